@@ -1,0 +1,527 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Management;
+using System.Net.NetworkInformation;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Data;
+using System.Windows.Documents;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using System.Windows.Threading;
+
+namespace BellaDex
+{
+    public partial class MainWindow : Window
+    {
+        private Grid BuildAdminLayer()
+        {
+            Grid holder = new Grid();
+            holder.Background = SolidWithAlpha("#000000", RadiusPill);
+
+            adminLoginPanel = BuildAdminLoginPanel();
+            adminEditorPanel = BuildAdminEditorPanelV2();
+            adminEditorPanel.Visibility = Visibility.Collapsed;
+            holder.Children.Add(adminLoginPanel);
+            holder.Children.Add(adminEditorPanel);
+
+            adminToastContainer = new Border();
+            adminToastContainer.CornerRadius = new CornerRadius(18);
+            adminToastContainer.Background = Solid("#1F8A4C");
+            adminToastContainer.Padding = new Thickness(16, 10, 16, 10);
+            adminToastContainer.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+            adminToastContainer.VerticalAlignment = System.Windows.VerticalAlignment.Top;
+            adminToastContainer.Margin = new Thickness(0, 24, 24, 0);
+            adminToastContainer.Visibility = Visibility.Collapsed;
+            adminToastContainer.Opacity = 0;
+            Panel.SetZIndex(adminToastContainer, 999);
+
+            adminToastText = new TextBlock();
+            adminToastText.Foreground = System.Windows.Media.Brushes.White;
+            adminToastText.FontSize = 16;
+            adminToastText.FontWeight = FontWeights.Bold;
+            adminToastContainer.Child = adminToastText;
+            holder.Children.Add(adminToastContainer);
+
+            adminToastStoryboard = new Storyboard();
+            DoubleAnimationUsingKeyFrames toastAnim = new DoubleAnimationUsingKeyFrames();
+            // Toast timeline: fade in over 0–200 ms, hold fully visible until 1700 ms, then fade
+            // out by 2100 ms.
+            toastAnim.KeyFrames.Add(new DiscreteDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.Zero)));
+            toastAnim.KeyFrames.Add(new LinearDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(200))));
+            toastAnim.KeyFrames.Add(new DiscreteDoubleKeyFrame(1, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(1700))));
+            toastAnim.KeyFrames.Add(new LinearDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(2100))));
+            Storyboard.SetTarget(toastAnim, adminToastContainer);
+            Storyboard.SetTargetProperty(toastAnim, new PropertyPath(UIElement.OpacityProperty));
+            adminToastStoryboard.Children.Add(toastAnim);
+            // When the fade-out ends, the toast is collapsed so the invisible border stops taking
+            // part in layout.
+            adminToastStoryboard.Completed += delegate { if (adminToastContainer != null) adminToastContainer.Visibility = Visibility.Collapsed; };
+
+            adminFullscreenPreview = BuildAdminFullscreenPreviewOverlay();
+            // The preview sits just below the toast, which has z-index 999, so a toast stays
+            // visible over an open preview.
+            Panel.SetZIndex(adminFullscreenPreview, 998);
+            holder.Children.Add(adminFullscreenPreview);
+            return holder;
+        }
+
+        private Grid BuildAdminFullscreenPreviewOverlay()
+        {
+            Grid overlay = new Grid();
+            overlay.Background = Solid("#000000");
+            overlay.Visibility = Visibility.Collapsed;
+            overlay.Focusable = true;
+            overlay.SizeChanged += delegate { ScaleAdminFullscreenPreviewScene(); };
+
+            adminFullscreenPreviewSceneHost = new Grid();
+            adminFullscreenPreviewSceneHost.Width = 2560;
+            adminFullscreenPreviewSceneHost.Height = ComputePreviewSceneHeight();
+            adminFullscreenPreviewSceneHost.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+            adminFullscreenPreviewSceneHost.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            overlay.Children.Add(adminFullscreenPreviewSceneHost);
+
+            Grid controls = new Grid();
+            controls.Margin = new Thickness(DefaultMainHeadlineFontSize);
+            controls.VerticalAlignment = System.Windows.VerticalAlignment.Top;
+            controls.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            controls.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            Panel.SetZIndex(controls, 5);
+            overlay.Children.Add(controls);
+
+            adminFullscreenPreviewDirtyMessageShell = new Border();
+            adminFullscreenPreviewDirtyMessageShell.Background = Solid("#FFF071");
+            adminFullscreenPreviewDirtyMessageShell.CornerRadius = new CornerRadius(GeoRefreshHours);
+            adminFullscreenPreviewDirtyMessageShell.Padding = new Thickness(14, 9, 14, 9);
+            adminFullscreenPreviewDirtyMessageShell.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            adminFullscreenPreviewDirtyMessageShell.VerticalAlignment = System.Windows.VerticalAlignment.Top;
+            adminFullscreenPreviewDirtyMessageShell.Visibility = Visibility.Collapsed;
+            controls.Children.Add(adminFullscreenPreviewDirtyMessageShell);
+
+            adminFullscreenPreviewDirtyMessage = new TextBlock();
+            adminFullscreenPreviewDirtyMessage.Text = "Aperçu basé sur les modifications NON ENREGISTRÉES";
+            adminFullscreenPreviewDirtyMessage.Foreground = Solid("#21194D");
+            adminFullscreenPreviewDirtyMessage.FontSize = 16;
+            adminFullscreenPreviewDirtyMessage.FontWeight = FontWeights.Bold;
+            adminFullscreenPreviewDirtyMessageShell.Child = adminFullscreenPreviewDirtyMessage;
+
+            WrapPanel buttonPanel = new WrapPanel();
+            buttonPanel.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+            Grid.SetColumn(buttonPanel, 1);
+            controls.Children.Add(buttonPanel);
+
+            adminFullscreenPreviewPreviousButton = BuildActionButton("‹ Précédent", "#FFFFFF", DefaultButtonGradientStartColor);
+            adminFullscreenPreviewPreviousButton.Margin = new Thickness(0, 0, 10, 0);
+            adminFullscreenPreviewPreviousButton.Click += delegate { NavigateAdminFullscreenPreview(-1); };
+            buttonPanel.Children.Add(adminFullscreenPreviewPreviousButton);
+
+            adminFullscreenPreviewNextButton = BuildActionButton("Suivant ›", "#FFFFFF", DefaultButtonGradientStartColor);
+            adminFullscreenPreviewNextButton.Margin = new Thickness(0, 0, 10, 0);
+            adminFullscreenPreviewNextButton.Click += delegate { NavigateAdminFullscreenPreview(1); };
+            buttonPanel.Children.Add(adminFullscreenPreviewNextButton);
+
+            adminFullscreenPreviewAnimationButton = BuildActionButton("▶ Tester l'animation", "#FFF071", "#21194D");
+            adminFullscreenPreviewAnimationButton.Margin = new Thickness(0, 0, 10, 0);
+            adminFullscreenPreviewAnimationButton.Click += delegate { ToggleAdminFullscreenPreviewAnimation(); };
+            buttonPanel.Children.Add(adminFullscreenPreviewAnimationButton);
+
+            Button closeButton = BuildActionButton("✕ Fermer (Échap)", "#FFFFFF", "#D80ABF");
+            closeButton.Click += delegate { CloseAdminFullscreenPreview(); };
+            buttonPanel.Children.Add(closeButton);
+            return overlay;
+        }
+
+        private void ScaleAdminFullscreenPreviewScene()
+        {
+            if (adminFullscreenPreview == null || adminFullscreenPreviewSceneHost == null) return;
+            double sceneWidth = 2560;
+            double sceneHeight = ComputePreviewSceneHeight();
+            double scale = 1;
+            // Before the first layout the overlay size is 0. The scale then stays 1, which avoids
+            // a zero or infinite scale.
+            if (adminFullscreenPreview.ActualWidth > 0 && adminFullscreenPreview.ActualHeight > 0 && sceneHeight > 0)
+            {
+                // Uniform letterboxed fit: the smaller ratio keeps the whole 2560-wide scene
+                // visible. On a 1920×1080 overlay with a 1440-high scene, both ratios are 0.75, so
+                // the scale is 0.75.
+                scale = Math.Min(adminFullscreenPreview.ActualWidth / sceneWidth, adminFullscreenPreview.ActualHeight / sceneHeight);
+            }
+            if (scale <= 0) scale = 1;
+            // A LayoutTransform makes layout use the scaled size, so the centred host fits the
+            // overlay instead of overflowing it.
+            adminFullscreenPreviewSceneHost.LayoutTransform = new ScaleTransform(scale, scale);
+        }
+
+        private void OpenAdminFullscreenPreview()
+        {
+            if (adminFullscreenPreview == null || adminFullscreenPreviewSceneHost == null) return;
+            // The attention flag is cleared and any running animation is stopped before the scene
+            // is rebuilt, so the new scene starts in product mode without leftover motion.
+            adminFullscreenPreviewProductIndex = GetAdminFullscreenOpeningProductIndex();
+            adminFullscreenPreviewAttentionMode = false;
+            StopAdminFullscreenPreviewAnimation();
+            SetAdminFullscreenPreviewControlVisibility();
+            RefreshAdminFullscreenPreviewScene();
+            SetAdminFullscreenPreviewDirtyMessage();
+            adminFullscreenPreview.Visibility = Visibility.Visible;
+            // Scaling runs after the overlay becomes visible, because while it is collapsed its
+            // ActualWidth and ActualHeight are 0.
+            ScaleAdminFullscreenPreviewScene();
+            // The overlay is Focusable so it can take keyboard focus here, which lets key handling
+            // such as Escape reach it.
+            adminFullscreenPreview.Focus();
+        }
+
+        private void OpenAdminAttentionFullscreenPreview()
+        {
+            if (adminFullscreenPreview == null || adminFullscreenPreviewSceneHost == null) return;
+            adminFullscreenPreviewAttentionMode = true;
+            StopAdminFullscreenPreviewAnimation();
+            SetAdminFullscreenPreviewControlVisibility();
+            RefreshAdminFullscreenPreviewScene();
+            SetAdminFullscreenPreviewDirtyMessage();
+            adminFullscreenPreview.Visibility = Visibility.Visible;
+            ScaleAdminFullscreenPreviewScene();
+            adminFullscreenPreview.Focus();
+        }
+
+        private void CloseAdminFullscreenPreview()
+        {
+            StopAdminFullscreenPreviewAnimation();
+            adminFullscreenPreviewAttentionMode = false;
+            if (adminFullscreenPreview != null) adminFullscreenPreview.Visibility = Visibility.Collapsed;
+            // Clearing the scene host drops the preview elements. A background MediaElement then
+            // gets unloaded, and its Unloaded handler stops the video.
+            if (adminFullscreenPreviewSceneHost != null) adminFullscreenPreviewSceneHost.Children.Clear();
+        }
+
+        private void SetAdminFullscreenPreviewControlVisibility()
+        {
+            Visibility visibility = adminFullscreenPreviewAttentionMode ? Visibility.Collapsed : Visibility.Visible;
+            if (adminFullscreenPreviewPreviousButton != null) adminFullscreenPreviewPreviousButton.Visibility = visibility;
+            if (adminFullscreenPreviewNextButton != null) adminFullscreenPreviewNextButton.Visibility = visibility;
+            if (adminFullscreenPreviewAnimationButton != null) adminFullscreenPreviewAnimationButton.Visibility = visibility;
+        }
+
+        private int GetAdminFullscreenOpeningProductIndex()
+        {
+            // The product being edited takes priority. IndexOf returns -1 when it is not in the
+            // list, and then the checks below choose the index.
+            int selectedProductIndex = adminEditingProduct == null ? -1 : products.IndexOf(adminEditingProduct);
+            if (selectedProductIndex >= 0) return selectedProductIndex;
+            // A new product that has not been saved yet has no place in the list. -1 tells the
+            // preview to show the unsaved form rather than an existing product.
+            if (adminEditingProduct == null && ShouldSaveAdminProductForm()) return -1;
+            // Fall back to the first active product when the current selection is not active, so
+            // the preview never opens on an inactive product.
+            if (!IsActiveProductIndex(selectedIndex)) return GetFirstActiveIndex();
+            return selectedIndex;
+        }
+
+        private void NavigateAdminFullscreenPreview(int direction)
+        {
+            if (adminFullscreenPreviewAttentionMode) return;
+            List<int> activeIndices = GetActiveProductIndices();
+            if (activeIndices.Count == 0) return;
+
+            int currentPosition = activeIndices.IndexOf(adminFullscreenPreviewProductIndex);
+            // If the previewed product is not active (for example an unsaved new product at index
+            // -1), start from before the first entry when going forward, so Next lands on position
+            // 0. When going back, start from 0, so Previous wraps to the last active product.
+            if (currentPosition < 0) currentPosition = direction >= 0 ? -1 : 0;
+            // Adding Count before the modulo keeps the result non-negative when stepping back from
+            // position 0, so navigation wraps both ways. With 4 active products at position 0,
+            // direction -1 gives (0 - 1 + 4) % 4 = 3, the last one.
+            int nextPosition = (currentPosition + direction + activeIndices.Count) % activeIndices.Count;
+            adminFullscreenPreviewProductIndex = activeIndices[nextPosition];
+            StopAdminFullscreenPreviewAnimation();
+            RefreshAdminFullscreenPreviewScene();
+            SetAdminFullscreenPreviewDirtyMessage();
+        }
+
+        private void SetAdminFullscreenPreviewDirtyMessage()
+        {
+            if (adminFullscreenPreviewDirtyMessageShell == null) return;
+            adminFullscreenPreviewDirtyMessageShell.Visibility = adminFormDirty ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        private void RefreshAdminFullscreenPreviewScene()
+        {
+            if (adminFullscreenPreviewSceneHost == null) return;
+            if (adminFullscreenPreviewAttentionMode)
+            {
+                // The attract-screen scene has no product, so the motion and image references are
+                // reset so nothing keeps pointing at a product scene that was removed.
+                adminFullscreenPreviewMotionProduct = null;
+                adminFullscreenPreviewProductImage = null;
+                adminFullscreenPreviewSceneHost.Children.Clear();
+                adminFullscreenPreviewSceneHost.Children.Add(BuildAdminAttentionPreviewScene());
+                return;
+            }
+
+            // The preview is built from a snapshot of the current form values, which may not be
+            // saved, rather than from the stored product.
+            DemoProduct previewProduct = CreateAdminFullscreenPreviewProductSnapshot();
+            adminFullscreenPreviewMotionProduct = previewProduct;
+            adminFullscreenPreviewSceneHost.Children.Clear();
+            adminFullscreenPreviewSceneHost.Children.Add(BuildAdminFullscreenPreviewScene(previewProduct, true));
+        }
+
+        private Grid BuildAdminAttentionPreviewScene()
+        {
+            Grid scene = new Grid();
+            scene.Width = 2560;
+            scene.Height = 1440;
+            scene.ClipToBounds = true;
+            scene.Background = SeriouslyGradient();
+
+            Canvas canvas = new Canvas();
+            canvas.Width = 2560;
+            canvas.Height = 1440;
+            canvas.ClipToBounds = true;
+            scene.Children.Add(canvas);
+            RenderAttentionCanvas(canvas, true);
+            return scene;
+        }
+
+        private void RenderAttentionCanvas(Canvas canvas, bool includeBackground)
+        {
+            if (canvas == null) return;
+            canvas.Children.Clear();
+
+            double sceneWidth = GetCanvasSceneWidth(canvas);
+            double sceneHeight = GetCanvasSceneHeight(canvas);
+            if (includeBackground) AddAttentionPreviewBackground(canvas, sceneWidth, sceneHeight);
+
+            if (GetAttentionLogoVisibleValue())
+            {
+                // The logo path typed in the editor is used only while admin editing is active.
+                // Otherwise the stored logo, or its fallback, is loaded.
+                ImageSource logo = LoadEditableImage(AdminEditing() && adminAttentionLogoBox != null ? adminAttentionLogoBox.Text : null, GetAttentionLogoFallbackFile());
+                double logoRatio = 1;
+                System.Windows.Media.Imaging.BitmapSource logoBitmap = logo as System.Windows.Media.Imaging.BitmapSource;
+                // The logo height follows the bitmap's own aspect ratio. If the source is not a
+                // bitmap or has zero width, the ratio stays 1 (square).
+                if (logoBitmap != null && logoBitmap.PixelWidth > 0) logoRatio = (double)logoBitmap.PixelHeight / (double)logoBitmap.PixelWidth;
+                double logoWidth = sceneWidth * ClampDouble(GetAttentionLogoWidthValue(), 0.04, 0.9);
+                double logoHeight = logoWidth * logoRatio;
+
+                Border glow = new Border();
+                // The glow is 35% taller than the logo and placed with the same x, y and width, so
+                // it forms a halo around the logo.
+                glow.Height = logoHeight * 1.35;
+                glow.CornerRadius = new CornerRadius(RadiusPill);
+                glow.Background = new RadialGradientBrush(System.Windows.Media.Color.FromArgb(112, 255, 240, 113), System.Windows.Media.Color.FromArgb(0, 255, 240, 113));
+                PlaceAttentionElement(glow, GetAttentionLogoXValue(), GetAttentionLogoYValue(), GetAttentionLogoWidthValue(), sceneWidth, sceneHeight);
+                canvas.Children.Add(glow);
+
+                Image image = new Image();
+                image.Stretch = Stretch.Uniform;
+                image.Opacity = ClampDouble(GetAttentionLogoOpacityValue(), 0.05, 1.0);
+                image.Source = logo;
+                image.Height = logoHeight;
+                PlaceAttentionElement(image, GetAttentionLogoXValue(), GetAttentionLogoYValue(), GetAttentionLogoWidthValue(), sceneWidth, sceneHeight);
+                canvas.Children.Add(image);
+            }
+
+            if (GetAttentionTitleVisibleValue())
+            {
+                TextBlock title = new TextBlock();
+                title.Text = GetAdminAttentionTitleValue();
+                title.Foreground = System.Windows.Media.Brushes.White;
+                title.FontSize = 58;
+                title.FontWeight = FontWeights.Bold;
+                title.TextWrapping = TextWrapping.Wrap;
+                title.LineHeight = 66;
+
+                string settingsFont = SafeTrim(attentionTitleFont);
+                if (settingsFont.Length > 0) ApplyTypographyToText(title, settingsFont); else ApplyProductTitleTypography(title);
+                title.TextAlignment = AttentionTextAlignment(attentionTitleAlign);
+                PlaceAttentionElement(title, GetAttentionTitleXValue(), GetAttentionTitleYValue(), GetAttentionTitleWidthValue(), sceneWidth, sceneHeight);
+                canvas.Children.Add(title);
+
+                // Entrance animation and particles are added only to the live canvas (no
+                // background). The admin preview passes true and stays static.
+                if (!includeBackground)
+                {
+                    string titleAnim;
+                    string titleFxUnused;
+                    SplitLegacyAttentionAnim(attentionTitleAnim, attentionTitleFx, out titleAnim, out titleFxUnused);
+                    // The burst effect replaces the plain title. When reduced motion is on, or the
+                    // burst cannot be built, the regular title animation is used instead.
+                    if (titleAnim == AttentionAnimTextBurst && !reduceMotion)
+                    {
+                        UIElement burst = BuildAttentionTitleBurst(title, title.Width);
+                        if (burst != null)
+                        {
+                            // The plain title is removed first so the burst does not render on top
+                            // of a second copy of the same text.
+                            canvas.Children.Remove(title);
+                            PlaceAttentionElement(burst as FrameworkElement, GetAttentionTitleXValue(), GetAttentionTitleYValue(), GetAttentionTitleWidthValue(), sceneWidth, sceneHeight);
+                            canvas.Children.Add(burst);
+                            AddAttentionTitleParticles(canvas, burst as FrameworkElement, sceneWidth, sceneHeight);
+                        }
+                        else
+                        {
+                            ApplyAttentionTitleAnimation(title);
+                            AddAttentionTitleParticles(canvas, title, sceneWidth, sceneHeight);
+                        }
+                    }
+                    else
+                    {
+                        ApplyAttentionTitleAnimation(title);
+                        AddAttentionTitleParticles(canvas, title, sceneWidth, sceneHeight);
+                    }
+                }
+            }
+
+            if (GetAttentionTaglineVisibleValue())
+            {
+                RichTextBox tagline = BuildReadOnlyRichText(DefaultMainHeadlineFontSize, "#DADCF0");
+                tagline.Height = 178;
+                SetRichTextContent(tagline, GetAdminAttentionTaglineValue(), DefaultMainHeadlineFontSize, "#DADCF0");
+                PlaceAttentionElement(tagline, GetAttentionTaglineXValue(), GetAttentionTaglineYValue(), GetAttentionTaglineWidthValue(), sceneWidth, sceneHeight);
+                canvas.Children.Add(tagline);
+            }
+
+            if (GetAttentionBulletsVisibleValue())
+            {
+                StackPanel bullets = new StackPanel();
+                PlaceAttentionElement(bullets, GetAttentionBulletsXValue(), GetAttentionBulletsYValue(), GetAttentionBulletsWidthValue(), sceneWidth, sceneHeight);
+                string[] lines = GetAdminAttentionBulletLines();
+                // At most three bullet lines are shown, whatever the editor holds.
+                for (int i = 0; i < Math.Min(3, lines.Length); i++) bullets.Children.Add(BuildBullet(lines[i], 18));
+                canvas.Children.Add(bullets);
+            }
+
+            if (GetAttentionCtaVisibleValue())
+            {
+                TextBlock ctaText = new TextBlock();
+                ctaText.Text = GetAdminAttentionCtaValue();
+                ctaText.Foreground = Solid(GetAttentionCtaTextColorValue());
+                ctaText.FontSize = 22;
+                ctaText.FontWeight = FontWeights.Bold;
+                ctaText.TextWrapping = TextWrapping.Wrap;
+                ctaText.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+                ctaText.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+
+                Button cta = BuildFlatButton(ctaText, GetAttentionCtaBgColorValue());
+                cta.MinHeight = 64;
+                cta.Cursor = System.Windows.Input.Cursors.Hand;
+                cta.Focusable = true;
+                cta.ToolTip = "Ouvrir le catalogue par gammes";
+                cta.Click += delegate { HandleKioskEvent(KioskEvent.CtaActivated); };
+                // The touch is marked handled so touch input does not also produce a promoted
+                // click, which would raise CtaActivated a second time.
+                cta.PreviewTouchDown += delegate(object s, TouchEventArgs te) { te.Handled = true; HandleKioskEvent(KioskEvent.CtaActivated); };
+                PlaceAttentionElement(cta, GetAttentionCtaXValue(), GetAttentionCtaYValue(), GetAttentionCtaWidthValue(), sceneWidth, sceneHeight);
+                canvas.Children.Add(cta);
+                if (!includeBackground) AddAttentionCtaParticles(canvas, cta, sceneWidth, sceneHeight);
+            }
+        }
+
+        private Button BuildFlatButton(UIElement content, string background)
+        {
+            Button button = new Button();
+            button.Content = content;
+            button.Padding = new Thickness(26, 16, 26, 16);
+            button.BorderThickness = new Thickness(0);
+            button.Background = Solid(background);
+            button.HorizontalContentAlignment = System.Windows.HorizontalAlignment.Center;
+            button.VerticalContentAlignment = System.Windows.VerticalAlignment.Center;
+
+            // The custom template removes the default button chrome. Background and Padding are
+            // bound to the button itself, so setting them on the button still takes effect.
+            ControlTemplate flatTemplate = new ControlTemplate(typeof(Button));
+            FrameworkElementFactory border = new FrameworkElementFactory(typeof(Border));
+            border.SetValue(Border.CornerRadiusProperty, new CornerRadius(14));
+            border.SetBinding(Border.BackgroundProperty, new Binding("Background") { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent) });
+            border.SetBinding(Border.PaddingProperty, new Binding("Padding") { RelativeSource = new RelativeSource(RelativeSourceMode.TemplatedParent) });
+            FrameworkElementFactory presenter = new FrameworkElementFactory(typeof(ContentPresenter));
+            presenter.SetValue(ContentPresenter.HorizontalAlignmentProperty, System.Windows.HorizontalAlignment.Center);
+            presenter.SetValue(ContentPresenter.VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center);
+            border.AppendChild(presenter);
+            flatTemplate.VisualTree = border;
+            button.Template = flatTemplate;
+            return button;
+        }
+
+        private void AddAttentionPreviewBackground(Canvas canvas, double sceneWidth, double sceneHeight)
+        {
+            string video = ResolveEditableVideoPath(AdminEditing() && adminAttentionVideoBox != null ? adminAttentionVideoBox.Text : null, attentionVideoFile);
+            if (video != null)
+            {
+                MediaElement media = new MediaElement();
+                // Manual load behaviour lets the Loaded handler start playback and the Unloaded
+                // handler stop it explicitly.
+                media.LoadedBehavior = MediaState.Manual;
+                media.UnloadedBehavior = MediaState.Manual;
+                media.Stretch = Stretch.UniformToFill;
+                // The background video is always muted.
+                media.Volume = 0;
+                media.Width = sceneWidth;
+                media.Height = sceneHeight;
+                media.Opacity = ClampDouble(GetAttentionBgFadeValue(), 0, 1);
+                media.Source = new Uri(video);
+                // Rewinding and playing again on MediaEnded makes the background video loop.
+                media.MediaEnded += delegate { media.Position = TimeSpan.Zero; media.Play(); };
+                // When playback fails, the error is logged and the video is stopped. The gradient
+                // overlay added afterwards still fills the scene.
+                media.MediaFailed += delegate(object sender, ExceptionRoutedEventArgs e) { LogLine("[BellaDex] attentionPreview.MediaFailed : " + (e.ErrorException == null ? "(unknown)" : e.ErrorException.Message)); StopVideo(media); };
+                media.Loaded += delegate { media.Play(); };
+                media.Unloaded += delegate { StopVideo(media); };
+                canvas.Children.Add(media);
+            }
+            else
+            {
+                Image image = new Image();
+                image.Stretch = Stretch.UniformToFill;
+                image.Width = sceneWidth;
+                image.Height = sceneHeight;
+                image.Source = LoadEditableImage(AdminEditing() && adminAttentionBackgroundBox != null ? adminAttentionBackgroundBox.Text : null, attentionBackgroundFile);
+                image.Opacity = ClampDouble(GetAttentionBgFadeValue(), 0, 1);
+                // If no background image can be loaded, the image is collapsed and only the
+                // gradient shows.
+                image.Visibility = image.Source == null ? Visibility.Collapsed : Visibility.Visible;
+                canvas.Children.Add(image);
+            }
+
+            // The tinted gradient overlay is added last, so it covers the video or image.
+            Border fade = new Border();
+            fade.Width = sceneWidth;
+            fade.Height = sceneHeight;
+            fade.Background = new LinearGradientBrush(System.Windows.Media.Color.FromArgb(188, 42, 22, 104), System.Windows.Media.Color.FromArgb(132, 31, 192, 184), DefaultMainHeadlineFontSize);
+            canvas.Children.Add(fade);
+        }
+
+        private double GetCanvasSceneWidth(Canvas canvas)
+        {
+            // An explicit Width is used when one is set. Otherwise the measured width is used, and
+            // before layout the default 2560×1440 scene size applies.
+            if (canvas.Width > 0 && !double.IsNaN(canvas.Width)) return canvas.Width;
+            if (canvas.ActualWidth > 0) return canvas.ActualWidth;
+            return 2560;
+        }
+
+        private double GetCanvasSceneHeight(Canvas canvas)
+        {
+            if (canvas.Height > 0 && !double.IsNaN(canvas.Height)) return canvas.Height;
+            if (canvas.ActualHeight > 0) return canvas.ActualHeight;
+            return 1440;
+        }
+
+        private void PlaceAttentionElement(FrameworkElement element, double x, double y, double width, double sceneWidth, double sceneHeight)
+        {
+            // Positions and width are fractions of the scene, clamped so an element can't vanish
+            // or start off-canvas. Width is limited to 4%–90% of the scene, left to 0–95% and top
+            // to 0–92%. On a 2560×1440 scene, x=0.5, y=0.25, width=0.3 gives Left 1280, Top 360,
+            // Width 768.
+            element.Width = sceneWidth * ClampDouble(width, 0.04, 0.9);
+            Canvas.SetLeft(element, sceneWidth * ClampDouble(x, 0.0, 0.95));
+            Canvas.SetTop(element, sceneHeight * ClampDouble(y, 0.0, 0.92));
+        }
+    }
+}
