@@ -117,4 +117,87 @@ namespace BellaDex
             Description = description;
         }
     }
+
+    /// <summary>
+    /// A product family as the hub or the admin describes it for the category home.
+    /// CompareMetrics lists the comparator's metric labels, separated by commas.
+    /// </summary>
+    public class CategoryRef
+    {
+        public string Key;
+        public string Name;
+        public string ImageFile;
+        public int Order;
+        public bool Enabled;
+        public string CompareMetrics;
+    }
+
+    /// <summary>
+    /// An attribute of the recommender and comparator. Kind is "single" or "multi"; Values keep
+    /// their order, and ValueLabels gives each value its display label.
+    /// </summary>
+    public class AttributeRef
+    {
+        public string Key;
+        public string Label;
+        public string Kind;
+        public int Order;
+        public string AskLabel;
+        public int AskOrder;
+        public double Weight = 1.0;
+        public List<string> Values = new List<string>();
+        public Dictionary<string, string> ValueLabels = new Dictionary<string, string>();
+    }
+
+    /// <summary>
+    /// One ranked product of the recommendation quiz, with the answer keys it matched.
+    /// </summary>
+    public class RecoResult
+    {
+        public DemoProduct Product;
+        public double Score;
+        public List<string> Matched = new List<string>();
+    }
+
+    /// <summary>
+    /// A device card of the Swarm simulator. ImageFile is a file of the image folder, or "".
+    /// </summary>
+    public class SwarmSimDevice
+    {
+        public string Name;
+        public string ImageFile = "";
+        public string CategoryKey = "";
+        public bool Connected;
+    }
+
+    /// <summary>
+    /// A connected device matched to a catalogue product, by USB id or by HID name.
+    /// </summary>
+    public class SwarmDeviceMatch
+    {
+        public string ProductName;
+        public string UsbId;
+        public string DeviceLabel;
+    }
+
+    /// <summary>
+    /// One screen of a product's Swarm tour, with its markers.
+    /// </summary>
+    public class SwarmTourScreen
+    {
+        public string Title = "";
+        public string ImageFile = "";
+        public List<SwarmTourMarker> Markers = new List<SwarmTourMarker>();
+    }
+
+    /// <summary>
+    /// A marker on a tour screen. X and Y are fractions of the screen; Description is never null.
+    /// </summary>
+    public class SwarmTourMarker
+    {
+        public string Label = "";
+        public string Description = "";
+        public double X;
+        public double Y;
+    }
 }

@@ -23,6 +23,31 @@ namespace BellaDex
 {
     public partial class MainWindow : Window
     {
+        private const long ExportHeavyMediaBytes = 26214400L;
+        private const string ExportManifestEntryName = "heavy-media-manifest.txt";
+        private static readonly Dictionary<string, string> _adminTooltips = new Dictionary<string, string>
+        {
+            { "attention", "Slide d'appel affiché en mode veille pour attirer les visiteurs vers la borne." },
+            { "buttonstyle", "Aspect des boutons de la borne : couleur unie ou dégradé." },
+            { "fade", "Opacité de la vidéo de fond : 0 = fond invisible, 1 = fond pleinement visible." },
+            { "highlights", "Arguments affichés sur la fiche produit, un par ligne. Trois à cinq lignes courtes se lisent le mieux." },
+            { "idlemode", "Sans interaction pendant un moment, la borne revient d'elle-même en mode veille." },
+            { "image", "Image principale du produit, en PNG ou JPG de 5 Mo maximum." },
+            { "metrics", "Une caractéristique par ligne, sous la forme « Libellé|Valeur »." },
+            { "motion", "Animation de l'image produit : type de mouvement, amplitude et durée d'une boucle." },
+            { "platform", "Consoles et systèmes avec lesquels le produit fonctionne." },
+            { "preview", "Le rendu est visible dans l'aperçu de la fiche produit avant l'enregistrement." },
+            { "price", "Affichage du prix sur la fiche produit : style, typographie et position." },
+            { "rotation", "Temps qu'un produit reste à l'écran avant de passer au suivant en mode veille." },
+            { "tagline", "Texte court qui présente le produit sous son nom." },
+            { "transition", "Effet et durée du passage d'un slide à l'autre." },
+            { "video", "Vidéo facultative de la fiche produit. MP4 H.264 en 1920×1080 recommandé." }
+        };
+        private string logFile;
+        private string storeName;
+        private readonly Dictionary<TextBox, TextBlock> adminPlaceholderLabels;
+        private readonly Dictionary<TextBox, TextBlock> adminRequiredWarnings;
+
         private void RefreshAdminVisualRecap()
         {
             if (adminVisualRecapBox == null)

@@ -18,6 +18,34 @@ using MessageBoxImage = System.Windows.MessageBoxImage;
 
 namespace BellaDex {
     public partial class MainWindow : Window {
+        private const string SliderMotionCycleLabel = "Rythme d'animation";
+        private TextBlock idleTitle;
+        private TextBlock detailTitle;
+        private double productMotionSeconds;
+        private Panel adminSectionHost;
+        private Button adminNavStaffButton;
+        private Button adminNavVisualsButton;
+        private Button adminNavAttentionButton;
+        private Button adminNavCategoriesButton;
+        private Button adminNavSettingsButton;
+        private Button adminNavPreviewButton;
+        private Button adminNavDiagButton;
+        private CheckBox adminSimpleModeBox;
+        private bool adminSimpleMode;
+        private ColumnDefinition adminProductEditorColumn;
+        private Border adminProductEditorCard;
+        private Border adminDraftBanner;
+        private TextBlock adminDirtyIndicator;
+        private DateTime adminLastSavedAt;
+        private Button adminRedoButton;
+        private ComboBox adminSpeedPresetBox;
+        private bool suppressSpeedPresetChange;
+        private bool suppressTypographyComboChange;
+        private bool suppressUndoCapture;
+        private Dictionary<string, string> lastProductState;
+        private readonly List<Dictionary<string, string>> productUndoStack;
+        private readonly List<Dictionary<string, string>> productRedoStack;
+
         /// <summary>
         /// Writes the editable fields as one "key&lt;TAB&gt;encoded value" line per field. Values
         /// pass through Enc so tabs or newlines inside them cannot break the line format read back

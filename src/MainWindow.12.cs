@@ -9,6 +9,24 @@ namespace BellaDex
 {
     public partial class MainWindow : Window
     {
+        private const double AdminPreviewProductBaseHeight = 460;
+        private Border adminPreviewButton;
+        private TextBlock adminPreviewCategory;
+        private CheckBox adminPreviewGridBox;
+        private Thumb adminPreviewHeadlineResizeHandle;
+        private TextBlock adminPreviewPlatform;
+        private Thumb adminPreviewProductResizeHandle;
+        private Border adminPreviewSceneCenterGuide;
+        private Image adminPreviewSecondaryLogo;
+        private Thumb adminPreviewSecondaryResizeHandle;
+        private Image adminPreviewSeriouslyLogo;
+        private Thumb adminPreviewSeriouslyResizeHandle;
+        private RichTextBox adminPreviewTagline;
+        private TextBlock adminPreviewTitle;
+        private Image adminPreviewTurtleLogo;
+        private Thumb adminPreviewTurtleResizeHandle;
+        private string adminResizedPreviewElement;
+
         private UIElement BuildAdminPreviewPanel()
         {
             var panel = new Border

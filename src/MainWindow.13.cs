@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -7,6 +8,32 @@ namespace BellaDex
 {
     public partial class MainWindow : Window
     {
+        private string buttonBackgroundColor;
+        private string buttonTextColor;
+        private string buttonActiveTextColor;
+        private double mainHeadlineFontSize;
+        private TextBox adminButtonBackgroundBox;
+        private TextBox adminButtonTextBox;
+        private TextBox adminButtonActiveBackgroundBox;
+        private TextBox adminButtonActiveTextBox;
+        private TextBox adminButtonGradientStartBox;
+        private TextBox adminButtonGradientEndBox;
+        private Border adminButtonPreviewButton;
+        private TextBlock adminButtonPreviewText;
+        private Border adminButtonPreviewActiveButton;
+        private TextBlock adminButtonPreviewActiveText;
+        private List<Action> adminColorFieldRefreshers;
+        private bool suppressColorFieldChange;
+        private TextBox adminCategoryBox;
+        private TextBox adminSeriouslyLogoBox;
+        private TextBox adminSecondaryLogoBox;
+        private ComboBox adminHeadlineFontBox;
+        private TextBox adminHeadlineSizeBox;
+        private ComboBox adminPreviewTitleTypographyBox;
+        private Image adminPreviewBackgroundImage;
+        private TextBlock adminPreviewHeadline;
+        private Viewbox adminAttentionPreviewViewbox;
+
         private UIElement BuildAdminButtonColorPanel()
         {
             StackPanel stack = new StackPanel();

@@ -17,6 +17,24 @@ namespace BellaDex
 {
     public partial class MainWindow : Window
     {
+        internal const string AttentionFxParticles = "particules";
+        internal const string AttentionFxBurst = "explosion";
+        internal const double DefaultSlideTransitionSeconds = 0.55;
+        internal const int Pbkdf2DkLen = 32;
+        private const double DefaultAttentionLogoY = 0.18;
+        private const double DefaultAttentionTaglineY = 0.44;
+        private const double FallbackOpacity = 0.30;
+        private const double VideoOpacityDetail = 0.22;
+        private const string DefaultTurtleLogoFile = "selrimex-logo.png";
+        private bool reduceMotion;
+        private double hubVisualX;
+        private double hubVisualY;
+        private double hubVisualW;
+        private List<AttributeRef> attributeRefs;
+        private Border attentionShade;
+        private Image detailBackgroundImage;
+        private Canvas exploreProductCanvas;
+
         private void AddAttentionParticles(
             Canvas canvas,
             FrameworkElement title,

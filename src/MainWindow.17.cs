@@ -171,7 +171,6 @@ namespace BellaDex
         private string buttonStyle;
         private string globalBackgroundFile;
         private double globalVideoFade;
-        private string priceDisplayStyle;
         // --- Vidéo + fond (live or off-screen) ---
 
         private void RenderBackgroundMedia(MediaElement video, Image fallbackImage, DemoProduct product, string videoFile, bool playVideo)
@@ -928,7 +927,6 @@ namespace BellaDex
             return NormalizeButtonStyle(buttonStyle) == ButtonStyleSoft ? 18.0 : 14.0;
         }
 
-        private const double PriceFontSmall = 16.0;
         private const string ButtonStyleSoft = "soft";
         private const string ButtonStyleOutline = "outline";
         private const string ButtonStyleGradient = "gradient";
@@ -936,12 +934,9 @@ namespace BellaDex
         private const string SlideTransitionMorph = "morph";
         private const string SlideTransitionPush = "push";
         private const string SlideTransitionWipe = "wipe";
-        private const string PriceDisplayPopout = "popout";
-        private const string PriceStyleInherit = "inherit";
         private const string TypographyManuscript = "manuscript";
         private const string TypographyModern = "modern";
         private const string TypographyCondensed = "condensed";
-        private const double GeoRefreshHours = 12.0;
 
     }
 }

@@ -20,6 +20,31 @@ namespace BellaDex
 {
     public partial class MainWindow : Window
     {
+        private const string DefaultButtonGradientEndColor = "#FF5C9A";
+        private const double FontIdleTitle = 92;
+        // The cache comes before ButtonFocusVisualStyle: that initialiser calls Solid, which reads
+        // the cache, and only initialisers in the same file run in a known order.
+        private static readonly Dictionary<string, Brush> _brushCache = new Dictionary<string, Brush>();
+        private static readonly Style ButtonFocusVisualStyle = CreateButtonFocusVisualStyle();
+        private static readonly object _logLock = new object();
+        private static string staticLogFile;
+        private readonly Dictionary<string, ImageSource> _imageCache = new Dictionary<string, ImageSource>();
+        private readonly LinkedList<string> _imageCacheOrder = new LinkedList<string>();
+        private readonly object _imageCacheLock = new object();
+        private int rotationSeconds;
+        private string productMotionMode;
+        private string buttonGradientStartColor;
+        private string buttonGradientEndColor;
+        private PasswordBox passwordBox;
+        private Button adminPasswordToggleButton;
+        private Button adminLoginSubmitButton;
+        private Button adminLoginExitButton;
+        private TextBlock adminFeedback;
+        private TextBlock adminLoginAttemptsLabel;
+        private int adminLoginAttempts;
+        private DateTime adminLoginLockedUntil;
+        private Button adminNavProductsButton;
+
         private Brush BuildButtonGradientBrush(string left, string right)
         {
             left = ValidateHexColor(left, DefaultButtonGradientStartColor);
@@ -527,6 +552,90 @@ namespace BellaDex
                     FocusAdminPasswordInput();
                 }
             }
+        }
+
+        // Plain-text twin of passwordBox, shown in its place while the password is revealed.
+        private TextBox adminPasswordRevealBox;
+        private bool adminPasswordRevealed;
+
+        private string GetAdminPasswordInput()
+        {
+            // The visible input holds what the user typed last.
+            if (adminPasswordRevealed && adminPasswordRevealBox != null) return adminPasswordRevealBox.Text ?? "";
+            return passwordBox == null ? "" : (passwordBox.Password ?? "");
+        }
+
+        private void ClearAdminPasswordInput()
+        {
+            if (passwordBox != null) passwordBox.Clear();
+            if (adminPasswordRevealBox != null) adminPasswordRevealBox.Text = "";
+        }
+
+        private void FocusAdminPasswordInput()
+        {
+            Control input = adminPasswordRevealed && adminPasswordRevealBox != null ? (Control)adminPasswordRevealBox : passwordBox;
+            // A locked input is disabled and cannot take focus.
+            if (input == null || !input.IsEnabled) return;
+            // Deferred to Input priority: when the admin layer has only just been made visible,
+            // the box cannot take focus before layout has run.
+            Dispatcher.BeginInvoke(DispatcherPriority.Input, new Action(delegate
+            {
+                if (!input.IsEnabled || !input.IsVisible) return;
+                input.Focus();
+                Keyboard.Focus(input);
+            }));
+        }
+
+        private void SelectAdminPasswordInput()
+        {
+            // The rejected password is selected so the next keystroke replaces it.
+            if (adminPasswordRevealed && adminPasswordRevealBox != null) adminPasswordRevealBox.SelectAll();
+            else if (passwordBox != null) passwordBox.SelectAll();
+        }
+
+        private void SetAdminPasswordVisibility(bool visible)
+        {
+            if (passwordBox == null || adminPasswordRevealBox == null)
+            {
+                adminPasswordRevealed = false;
+                return;
+            }
+            // The text is copied across both ways, so switching never loses what was typed.
+            if (visible)
+            {
+                adminPasswordRevealBox.Text = passwordBox.Password;
+                adminPasswordRevealBox.Visibility = Visibility.Visible;
+                passwordBox.Visibility = Visibility.Collapsed;
+                adminPasswordRevealBox.CaretIndex = adminPasswordRevealBox.Text.Length;
+            }
+            else
+            {
+                if (adminPasswordRevealed) passwordBox.Password = adminPasswordRevealBox.Text ?? "";
+                adminPasswordRevealBox.Text = "";
+                adminPasswordRevealBox.Visibility = Visibility.Collapsed;
+                passwordBox.Visibility = Visibility.Visible;
+            }
+            adminPasswordRevealed = visible;
+            UpdateAdminPasswordRevealButtonState();
+        }
+
+        private void CancelAdminPasswordReveal(bool refocus)
+        {
+            // Runs from the window's Deactivated handler, which is hooked before the login panel
+            // exists, so every control may still be null here.
+            if (adminPasswordRevealed) SetAdminPasswordVisibility(false);
+            if (refocus) FocusAdminPasswordInput();
+        }
+
+        private void UpdateAdminPasswordRevealButtonState()
+        {
+            if (adminPasswordToggleButton == null) return;
+            // The toggle follows the input: disabled and dimmed while the login is locked.
+            bool enabled = passwordBox != null && passwordBox.IsEnabled;
+            adminPasswordToggleButton.IsEnabled = enabled;
+            adminPasswordToggleButton.Opacity = enabled ? 1.0 : 0.5;
+            adminPasswordToggleButton.Content = adminPasswordRevealed ? "Masquer" : "👁 Afficher";
+            adminPasswordToggleButton.ToolTip = adminPasswordRevealed ? "Masquer le mot de passe" : "Afficher le mot de passe";
         }
 
         private void ShowAdminLoginConfigurationMissing()

@@ -6,6 +6,17 @@ namespace BellaDex
 {
     public partial class MainWindow : Window
     {
+        private System.Windows.Controls.TextBox adminBackgroundBox;
+        private System.Windows.Controls.TextBox adminImageBox;
+        private System.Windows.Controls.TextBox adminNameBox;
+        private System.Windows.Controls.StackPanel adminPreflightList;
+        private System.Windows.Controls.Border adminPreflightPanel;
+        private System.Windows.Controls.StackPanel adminProductList;
+        private System.Windows.Controls.ComboBox adminProductPickerBox;
+        private System.Windows.Controls.ComboBox adminStaffProductPickerBox;
+        private System.Windows.Controls.RichTextBox adminTaglineBox;
+        private System.Windows.Controls.TextBox adminVideoBox;
+
         // V1.2.83 – Etat de démarrage de la tâche planifiée via schtasks /Query
         // (fonctionne aussi en NON ADMIN, contrairement à Get-ScheduledTask).
         // On lit le champ "Mode d'exécution" : s'il contient "Disabled" ou "Désactivé", ou si on n'a pas

@@ -22,6 +22,9 @@ namespace BellaDex
 {
     public partial class MainWindow : Window
     {
+        private TextBlock adminStatus;
+        private string audioDir;
+
         /// <summary>
         /// Replaces the editable list with copies of the given demos, so edits in the editor do not
         /// alter the product's own array until saved. Null input yields an empty list; entries that

@@ -5,6 +5,21 @@ namespace BellaDex
 {
     public partial class MainWindow : Window
     {
+        private const double DeliberateMoveDistancePx = 40;
+        private Border adminCardContent;
+        private Border adminCardMedia;
+        private Border adminCardPrice;
+        private Grid adminClassicActions;
+        private TextBox adminDescriptionBox;
+        private TextBlock adminFormTitle;
+        private RichTextBox adminHighlightsRichBox;
+        private TextBox adminPlatformBox;
+        private TextBox adminProductDurationBox;
+        private Button adminProductSaveButton;
+        private TextBox adminProductScaleBox;
+        private TextBlock adminSelectedProductText;
+        private TextBox adminVideoOpacityBox;
+
         private UIElement BuildAdminProductsSection()
         {
             Grid grid = new Grid();

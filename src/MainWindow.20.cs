@@ -19,6 +19,29 @@ namespace BellaDex
 {
     public partial class MainWindow : Window
     {
+        private const string SliderVideoFadeLabel = "Fondu video";
+        private DemoProduct adminDraggedProduct;
+        private Point adminProductDragStart;
+        private DemoProduct adminStaffBackdropProduct;
+        private CheckBox adminStaffDiscountBox;
+        private bool adminStaffDraggingPricePreview;
+        private DemoProduct adminStaffEditingProduct;
+        private CheckBox adminStaffPriceEnabledBox;
+        private Canvas adminStaffPricePreviewCanvas;
+        private Point adminStaffPricePreviewGrabOffset;
+        private Border adminStaffPricePreviewPanel;
+        private StackPanel adminStaffPricePreviewStack;
+        private Grid adminStaffPriceSceneHost;
+        private CheckBox adminStaffPriceStrikeBox;
+        private ComboBox adminStaffPriceStyleBox;
+        private CheckBox adminStaffProductActiveBox;
+        private TextBox adminStaffPublicPriceBox;
+        private TextBlock adminStaffSelectedProductText;
+        private TextBox adminStaffStorePriceBox;
+        private TextBlock adminVisualSelectedProductText;
+        private string carouselSignature;
+        private bool suppressStaffPriceChange;
+
         private void LoadProductIntoStaffPriceForm(DemoProduct product)
         {
             adminStaffEditingProduct = product;

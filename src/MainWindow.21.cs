@@ -23,6 +23,16 @@ namespace BellaDex
 {
     public partial class MainWindow : Window
     {
+        private string dataDir;
+        private string deviceToken;
+        private string enseigneName;
+        private string kioskId;
+        private string lastContentForce;
+        private string pendingBootstrapHubUrl;
+        private string pendingNetDiag;
+        private string publishToken;
+        private string remoteUpdateUrl;
+
         /// <summary>Simule la sortie en renseignant le bon mot de passe.</summary>
         private void TryAdminExit()
         {

@@ -25,6 +25,29 @@ namespace BellaDex
     /// </summary>
     public partial class MainWindow : Window
     {
+        private const string DefaultCatHomeTitle = "Choisissez votre gamme";
+        private string catHomeTitle;
+        private string catHomeSubtitle;
+        private bool catLayoutManaged;
+        private double catTitleX;
+        private double catTitleY;
+        private double catTitleW;
+        private double catSubtitleX;
+        private double catSubtitleY;
+        private double catSubtitleW;
+        private double catCardsX;
+        private double catCardsY;
+        private double catCardsW;
+        private List<CategoryRef> categoryRefs;
+        private StackPanel categoryStack;
+        private Canvas categoryCanvas;
+        private TextBlock categoryTitleBlock;
+        private TextBlock categorySubtitleBlock;
+        private WrapPanel categoryCardsPanel;
+        private string currentSessionId;
+        private int slideIndex;
+        private int secondsOnSlide;
+
         // ==================== CATALOGUE ====================
 
         private static List<DemoProduct> CreateProducts()
@@ -273,6 +296,137 @@ namespace BellaDex
             ShowExplore();
         }
 
+        /// <summary>
+        /// Rest screen of the journey. An explicit main page wins when its screen is available;
+        /// otherwise (or with no main page) the attract loop comes first, then the category home,
+        /// then the product page. Only AttractLoop, CategoryHome or ProductBrowse is returned.
+        /// </summary>
+        private static KioskState RestStateFor(string mainPage, bool homeCategoriesEnabled, bool idleReturnEnabled, bool attentionSlideEnabled)
+        {
+            // The attract loop needs both the return to rest and the attract slide.
+            bool attractAvailable = idleReturnEnabled && attentionSlideEnabled;
+            switch (NormalizeMainPage(mainPage))
+            {
+                case "accroche":
+                    if (attractAvailable) return KioskState.AttractLoop;
+                    break;
+                case "accueil-gammes":
+                    if (homeCategoriesEnabled) return KioskState.CategoryHome;
+                    break;
+                case "fiche-produit":
+                    return KioskState.ProductBrowse;
+            }
+            // Page derivee (aucune page imposee, ou page indisponible).
+            if (attractAvailable) return KioskState.AttractLoop;
+            if (homeCategoriesEnabled) return KioskState.CategoryHome;
+            return KioskState.ProductBrowse;
+        }
+
+        /// <summary>
+        /// The visitor state machine. Each event only acts in the states where it means something,
+        /// so a late duplicate (a button click after the window's preview handler already woke the
+        /// kiosk) changes nothing.
+        /// </summary>
+        private void HandleKioskEvent(KioskEvent evt)
+        {
+            switch (evt)
+            {
+                case KioskEvent.MouseMove:
+                    // Mode "any" du hub : un mouvement de souris reveille comme un toucher.
+                    if (legacyWakeAny && isIdle) { HandleKioskEvent(KioskEvent.TouchOrClick); return; }
+                    // A deliberate move only pauses the attract loop and shows the cursor; the
+                    // pause is timed from lastMouseMoveActivity, which the caller has just set.
+                    if (kioskState == KioskState.AttractLoop)
+                    {
+                        kioskState = KioskState.AttractPaused;
+                        Cursor = Cursors.Arrow;
+                    }
+                    break;
+                case KioskEvent.AttractPauseElapsed:
+                    if (kioskState != KioskState.AttractPaused) return;
+                    kioskState = KioskState.AttractLoop;
+                    Cursor = Cursors.None;
+                    break;
+                case KioskEvent.TouchOrClick:
+                case KioskEvent.CtaActivated:
+                    // Only a wake from the attract loop acts. The CTA click that follows the
+                    // window's own preview handler arrives when the kiosk is already awake.
+                    if (!isIdle) return;
+                    Metric("wakeups");
+                    // The CTA reads "Ouvrir le catalogue par gammes": the category home when it
+                    // exists, the product page otherwise.
+                    if (homeCategoriesEnabled) ShowCategoryHome(); else ShowExplore();
+                    StartVisitorSession();
+                    // Woken straight onto a product page, the fiche on screen is opened from the
+                    // attract slide.
+                    if (kioskState == KioskState.ProductBrowse)
+                    {
+                        pendingOpenSource = OpenSourceSlide;
+                        TrackProductOpenedIfNeeded();
+                    }
+                    break;
+                case KioskEvent.ProductSlideClicked:
+                    // The caller then sets the open source and selects the product.
+                    if (isIdle) Metric("wakeups");
+                    if (kioskState != KioskState.ProductBrowse) ShowExplore();
+                    break;
+                case KioskEvent.HomeClicked:
+                    if (isIdle) Metric("wakeups");
+                    if (homeCategoriesEnabled) ShowCategoryHome(); else EnterRestState();
+                    break;
+                case KioskEvent.CategoryChosen:
+                    // The family filter is already set by the caller.
+                    if (kioskState == KioskState.CategoryHome) ShowExplore();
+                    break;
+                case KioskEvent.BrowseInactivityElapsed:
+                    if (kioskState != KioskState.CategoryHome && kioskState != KioskState.ProductBrowse) return;
+                    LogLine("[Parcours] Inactivite visiteur -> retour a la page de repos.");
+                    // The visit ends here whatever the rest screen, so a category or product rest
+                    // page also closes it. The family filter is cleared so the rest page starts
+                    // again from the main loop, with its own navigation.
+                    FlushProductDwell();
+                    EndVisitorSession("inactivity");
+                    currentCategoryFilter = "";
+                    EnterRestState();
+                    BuildProductNav();
+                    UpdateCarouselIndicators();
+                    break;
+                case KioskEvent.ScreenSleepStart:
+                    if (kioskState == KioskState.ScreenSleep) return;
+                    // Ecran noir : fin de visite, plus de son, de video ni d'animation.
+                    FlushProductDwell();
+                    EndVisitorSession("screen_sleep");
+                    HideSwarmTour();
+                    HideSwarmSim();
+                    CloseVisitorOverlays();
+                    StopAudio();
+                    if (heroVideo != null && heroVideo.Source != null) heroVideo.Pause();
+                    if (detailVideo != null && detailVideo.Source != null) detailVideo.Pause();
+                    if (idleInvitePulseStoryboard != null) idleInvitePulseStoryboard.Stop(this);
+                    kioskState = KioskState.ScreenSleep;
+                    ClearExploreRotationPause();
+                    idleLayer.Visibility = Visibility.Collapsed;
+                    exploreLayer.Visibility = Visibility.Collapsed;
+                    if (categoryLayer != null) categoryLayer.Visibility = Visibility.Collapsed;
+                    if (homeButton != null) homeButton.Visibility = Visibility.Collapsed;
+                    if (comparerButton != null) comparerButton.Visibility = Visibility.Collapsed;
+                    root.Background = Brushes.Black;
+                    Cursor = Cursors.None;
+                    LogLine("[BellaDex] Veille ecran : ecran noir.");
+                    break;
+                case KioskEvent.ScreenSleepEnd:
+                    if (kioskState != KioskState.ScreenSleep) return;
+                    root.Background = SeriouslyGradient();
+                    LogLine("[BellaDex] Fin de veille ecran : retour a la page de repos.");
+                    // lastActivity restarts here, so the inactivity delay counts from the wake.
+                    lastActivity = DateTime.Now;
+                    EnterRestState();
+                    break;
+            }
+            UpdateBreadcrumb();
+            UpdateIdleReturnProgress();
+        }
+
         // Ferme les overlays visiteur (recommandation et comparateur).
         private void CloseVisitorOverlays() { HideReco(); HideComparator(); }
 
@@ -342,6 +496,14 @@ namespace BellaDex
             // This is the catch-all, so every product gets exactly one family key, never null or
             // empty.
             return "autres";
+        }
+
+        // Gamme d'un produit : la gamme choisie cote admin (CategoryKey) si renseignee, sinon la
+        // famille automatique. Toujours en minuscules, jamais vide.
+        private static string FamilyKeyOf(DemoProduct p)
+        {
+            string key = p == null ? "" : (p.CategoryKey ?? "").Trim().ToLowerInvariant();
+            return key.Length > 0 ? key : CategoryFamily(p);
         }
 
         private static string DefaultFamilyDisplay(string key)

@@ -19,6 +19,73 @@ namespace BellaDex
 {
     public partial class MainWindow
     {
+        private static readonly string[] CategoryFamilyOrder = { "casques", "claviers", "souris", "manettes", "simulation", "autres" };
+        private const double DefaultMainHeadlineY = 0.1;
+        private const int MaxAudioIdleGuardSeconds = 600;
+        private const string OpenSourceCategory = "category";
+        private Dictionary<string, string> hubPolicy;
+        private KioskState kioskState;
+        private string mainPage;
+        private string categoryOpens;
+        private string currentCategoryFilter;
+        private string pendingOpenSource;
+        private bool categoryRefFromHub;
+        private bool homeCategoriesEnabled;
+        private bool comparatorEnabled;
+        private bool idleReturnEnabled;
+        private bool attentionSlideEnabled;
+        private bool legacyWakeAny;
+        private bool nightSleepEnabled;
+        private string wakeAtHhMm;
+        private int slideGammesButtonPolicy;
+        private string slideGammesLabel;
+        private double slideGammesX;
+        private double slideGammesY;
+        private double slideGammesWidth;
+        private int attractPauseSeconds;
+        private int browseInactivitySeconds;
+        private int audioIdleGuardSeconds;
+        private int checkinMinutes;
+        private int deviceCheckMinutes;
+        private int reactivateIdleMinutes;
+        private double maxAudioVolume;
+        private string attentionTitleFont;
+        private string attentionTitleAnimColor;
+        private string attentionCtaFxColor;
+        private double detailCategoryX;
+        private double detailCategoryY;
+        private double detailCategoryW;
+        private double detailTitleX;
+        private double detailTitleY;
+        private double detailTitleW;
+        private double detailTaglineX;
+        private double detailTaglineY;
+        private double detailTaglineW;
+        private double detailPlatformX;
+        private double detailPlatformY;
+        private double detailPlatformW;
+        private double detailMetricsX;
+        private double detailMetricsY;
+        private double detailMetricsW;
+        private double detailAudioX;
+        private double detailAudioY;
+        private double detailAudioW;
+        private double detailQrW;
+        private bool cmpFrameManaged;
+        private double cmpFrameX;
+        private double cmpFrameY;
+        private double cmpFrameW;
+        private double cmpFrameH;
+        private bool recoFrameManaged;
+        private double recoFrameX;
+        private double recoFrameY;
+        private double recoFrameW;
+        private double recoFrameH;
+        private MediaElement detailVideo;
+        private Storyboard idleInvitePulseStoryboard;
+        private DateTime exploreRotationStartedAt;
+        private int secondsOnExploreProduct;
+
         private void ShowCategoryHome()
         {
             // Without the category page the kiosk falls back to product browsing, so the home
@@ -166,7 +233,7 @@ namespace BellaDex
             // change, the first active one is shown instead.
             if (!IsActiveProductIndex(selectedIndex))
             {
-                SelectProduct(GetFirstActiveIndex());
+                SelectProduct(GetFirstActiveIndex(), false);
             }
 
             if (idleInvitePulseStoryboard != null) idleInvitePulseStoryboard.Stop(this);
@@ -207,6 +274,56 @@ namespace BellaDex
             UpdateCarouselIndicators();
             UpdateExploreRotationProgress();
             PrechargeNextImage(index);
+        }
+
+        /// <summary>
+        /// Remplit la fiche produit pour un produit : textes, métriques, points forts, audio,
+        /// visuel, fond, prix, QR, logos, puis la transition. An index outside the list (-1 at
+        /// start-up with no active product) leaves the page as it is.
+        /// </summary>
+        private void RenderProduct(int index)
+        {
+            if (index < 0 || index >= products.Count || products[index] == null) return;
+            DemoProduct p = products[index];
+            detailCategory.Text = (p.Category ?? "").ToUpperInvariant();
+            detailTitle.Text = p.Name ?? "";
+            ApplyProductTitleTypography(detailTitle);
+            SetRichTextContent(detailTagline, p.Tagline, 22, "#FFF1FC");
+            detailPlatform.Text = p.Platform ?? "";
+            // Metrics and highlights may be null on a product; they then show nothing.
+            metricRail.Children.Clear();
+            foreach (string metric in p.Metrics ?? new string[0]) metricRail.Children.Add(BuildMetric(metric));
+            detailBullets.Children.Clear();
+            foreach (string highlight in p.Highlights ?? new string[0]) detailBullets.Children.Add(BuildBullet(highlight, 17));
+            // The bullets are rebuilt before the audio panel: without audio demos, RenderAudioPanel
+            // appends the Swarm buttons under the bullets.
+            RenderAudioPanel(p);
+            // Same base size as the admin preview, so the product keeps the size staff gave it.
+            detailImage.Source = LoadProductImageOrPlaceholder(p.ImageFile);
+            ApplyProductVisualSize(detailImage, p, AdminPreviewProductBaseWidth, AdminPreviewProductBaseHeight);
+            ApplyProductImageMotion(detailImage, p);
+            RenderProductVideo(p);
+            RefreshDetailPrice(p);
+            UpdateDetailQr(p);
+            PositionExploreDetail();
+            UpdateExploreLogos();
+            ApplyExploreSlideTransition();
+            // The new product may belong to another family, with more or fewer comparable products.
+            UpdateComparatorButtonVisibility();
+            // A product change is a visible effect, so the tap that caused it is not a dead tap.
+            NoteUiEffect();
+        }
+
+        /// <summary>
+        /// Charge à l'avance le visuel du produit actif suivant dans le cache de LoadImage, at
+        /// background priority so the current render is not delayed.
+        /// </summary>
+        private void PrechargeNextImage(int index)
+        {
+            int next = GetNextActiveIndex(index);
+            if (next == index || next < 0 || next >= products.Count || products[next] == null) return;
+            string imageFile = products[next].ImageFile;
+            Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(delegate { LoadImage(imageFile); }));
         }
 
         private bool IsHubLocked(string key)

@@ -7,6 +7,14 @@ using System.Windows.Shapes;
 
 namespace BellaDex {
     public partial class MainWindow : Window {
+        private const double BorderMid = 1.5;
+        private const double DeviceSettleSeconds = 2.5;
+        private const double SustainedMoveDistancePx = 15;
+        private const string SwMuted = "#8A94A0";
+        private const string SwRail = "#3A424C";
+        private const string SwSide = "#0E1218";
+        private const string SwViolet = "#7B3FE4";
+
         UIElement BuildSwarmGlobalItem(string key, string tip, bool active, Action onTap) {
             var b = new Border {
                 Height = 46,
@@ -350,6 +358,127 @@ namespace BellaDex {
             panel.Child = stack;
             content = stack;
             return panel;
+        }
+
+        /// <summary>
+        /// Section PARAMÈTRES d'un casque : niveaux sur des bandes à glisser, et microphone. The
+        /// values live only in the drawn controls; nothing is kept or applied.
+        /// </summary>
+        UIElement BuildSwarmSettingsScreen() {
+            var root = new Grid();
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(18) });
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+
+            StackPanel levels;
+            var left = BuildSwarmPanel("NIVEAUX", out levels);
+            // Each entry is {label, left end, right end}; starts holds the cursor positions (0..1).
+            var bands = new[] {
+                new[] { "VOLUME PRINCIPAL", "0 %", "100 %" },
+                new[] { "MÉLANGE JEU / CHAT", "JEU", "CHAT" },
+                new[] { "RETOUR MICRO", "0 %", "100 %" }
+            };
+            var starts = new[] { 0.7, 0.5, 0.3 };
+            for (int i = 0; i < bands.Length; i++) {
+                levels.Children.Add(new TextBlock { Text = bands[i][0], Foreground = Solid("#FFFFFF"),
+                    FontSize = 12, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 18, 0, 2) });
+                var row = new Grid { Height = 30 };
+                row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                var tl = new TextBlock { Text = bands[i][1], Foreground = Solid(SwMuted), FontSize = 12,
+                    VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 12, 0) };
+                Grid.SetColumn(tl, 0);
+                row.Children.Add(tl);
+                var tr = new TextBlock { Text = bands[i][2], Foreground = Solid(SwMuted), FontSize = 12,
+                    VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 0, 0) };
+                Grid.SetColumn(tr, 2);
+                row.Children.Add(tr);
+                // The 8 px side margins leave room for the half knob that overhangs each end.
+                var track = new Canvas { Background = Brushes.Transparent, Margin = new Thickness(8, 0, 8, 0),
+                    Cursor = System.Windows.Input.Cursors.Hand };
+                var rail = new Rectangle { Height = 3, RadiusX = BorderMid, RadiusY = BorderMid, Fill = Solid(SwRail) };
+                track.Children.Add(rail);
+                var fill = new Rectangle { Height = 3, RadiusX = BorderMid, RadiusY = BorderMid, Fill = Solid(SwViolet) };
+                track.Children.Add(fill);
+                var knob = new Ellipse { Width = 14, Height = 14, Fill = Brushes.White };
+                track.Children.Add(knob);
+                double[] pos = { starts[i] };
+                Action place = () => {
+                    double w = track.ActualWidth;
+                    if (w <= 0) return;
+                    rail.Width = w;
+                    Canvas.SetTop(rail, 13.5);
+                    fill.Width = pos[0] * w;
+                    Canvas.SetTop(fill, 13.5);
+                    Canvas.SetLeft(knob, pos[0] * w - 7);
+                    Canvas.SetTop(knob, 8);
+                };
+                track.SizeChanged += (s, e) => place();
+                SetDemoSwarmBand(i, track, x => {
+                    double w = track.ActualWidth;
+                    pos[0] = w <= 0 ? 0 : Math.Max(0, Math.Min(1, x / w));
+                    place();
+                    lastActivity = DateTime.Now;
+                    NoteUiEffect();
+                });
+                Grid.SetColumn(track, 1);
+                row.Children.Add(track);
+                levels.Children.Add(row);
+            }
+            Grid.SetColumn(left, 0);
+            root.Children.Add(left);
+
+            StackPanel mic;
+            var right = BuildSwarmPanel("MICROPHONE", out mic);
+            mic.Children.Add(BuildSwarmSettingRow("MICRO ACTIVÉ", true, null));
+            mic.Children.Add(BuildSwarmSettingRow("RÉDUCTION DU BRUIT", true, null));
+            mic.Children.Add(BuildSwarmSettingRow("COUPURE EN RELEVANT LE MICRO", true, null));
+            mic.Children.Add(new TextBlock { Text = "SENSIBILITÉ", Foreground = Solid("#FFFFFF"), FontSize = 12,
+                FontWeight = FontWeights.Bold, Margin = new Thickness(0, 18, 0, 0) });
+            mic.Children.Add(BuildSwarmSlider("−", "+", 0.6, null));
+            Grid.SetColumn(right, 2);
+            root.Children.Add(right);
+            return root;
+        }
+
+        /// <summary>
+        /// Section PARAMÈTRES SUPPLÉMENTAIRES : alimentation, invites vocales et fiche de l'appareil.
+        /// Aperçu seulement.
+        /// </summary>
+        UIElement BuildSwarmExtraScreen() {
+            var root = new Grid();
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(18) });
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+
+            StackPanel power;
+            var left = BuildSwarmPanel("ALIMENTATION", out power);
+            // Same fixed 82 % as the battery drawn on the home card.
+            power.Children.Add(BuildSwarmValueRow("BATTERIE", "82 %", SwGreen));
+            power.Children.Add(BuildSwarmSettingRow("MISE EN VEILLE AUTOMATIQUE", true, null));
+            power.Children.Add(new TextBlock { Text = "DÉLAI AVANT LA VEILLE", Foreground = Solid("#FFFFFF"), FontSize = 12,
+                FontWeight = FontWeights.Bold, Margin = new Thickness(0, 18, 0, 0) });
+            power.Children.Add(BuildSwarmSlider("5 min", "60 min", 0.25, null));
+            power.Children.Add(BuildSwarmSettingRow("ALERTE DE BATTERIE FAIBLE", true, null));
+            Grid.SetColumn(left, 0);
+            root.Children.Add(left);
+
+            StackPanel voice;
+            var right = BuildSwarmPanel("INVITES VOCALES", out voice);
+            voice.Children.Add(BuildSwarmSettingRow("INVITES VOCALES", true, null));
+            voice.Children.Add(BuildSwarmSettingRow("BIP DE MICRO COUPÉ", true, null));
+            voice.Children.Add(new TextBlock { Text = "LANGUE DES INVITES", Foreground = Solid("#FFFFFF"), FontSize = 12,
+                FontWeight = FontWeights.Bold, Margin = new Thickness(0, 18, 0, 8) });
+            voice.Children.Add(BuildSwarmSegmented(new[] { "FRANÇAIS", "ENGLISH", "DEUTSCH" }, 0));
+            var sep = new Border { Height = 1, Background = Solid(SwLine), Margin = new Thickness(0, 20, 0, 0) };
+            voice.Children.Add(sep);
+            var parts = SwarmTradeName(swarmSimDevice != null ? swarmSimDevice.Name : "");
+            voice.Children.Add(BuildSwarmValueRow("APPAREIL", parts[1].Length > 0 ? parts[0] + " " + parts[1] : parts[0], null));
+            voice.Children.Add(BuildSwarmValueRow("MICROLOGICIEL", "À jour", SwGreen));
+            Grid.SetColumn(right, 2);
+            root.Children.Add(right);
+            return root;
         }
     }
 }

@@ -16,6 +16,27 @@ namespace BellaDex
     /// </summary>
     public partial class MainWindow
     {
+        private const string SwSubtitle = "#B4BCC6";
+        private static readonly string[][] SwarmLightEffects =
+        {
+            new string[] { "AIMO", "#FF3CAC", "#2B86C5" },
+            new string[] { "VAGUE DE COULEUR", "#FF4D4D", "#4D7CFF" },
+            new string[] { "PLEIN ÉCLAIRAGE", "#8A3FFC", "#AD3CCF" },
+            new string[] { "SERPENT", "#00E676", "#00B0FF" },
+            new string[] { "BATTEMENT", "#FF1744", "#FF9100" },
+            new string[] { "RESPIRATION", "#00E5FF", "#2979FF" },
+            new string[] { "FADE FX", "#FF4081", "#7C4DFF" },
+            new string[] { "ONDE", "#18FFFF", "#651FFF" }
+        };
+        private string swarmLightEffect;
+        private double swarmLightLevel;
+        private bool swarmLightOn;
+        private double swarmLightPhase;
+        private System.Collections.Generic.List<SwarmKeyCap> swarmLightKeys;
+        private System.Windows.Threading.DispatcherTimer swarmLightTimer;
+        private Border swarmLightPreviewHalo;
+        private Image swarmLightPreviewImage;
+
         UIElement BuildSwarmColorPicker(string current)
         {
             StackPanel box = new StackPanel();
@@ -227,6 +248,40 @@ namespace BellaDex
             return stackPanel;
         }
 
+        // Boutons segmentés (maquette Swarm) : le choix ne fait que changer le style.
+        UIElement BuildSwarmSegmented(string[] options, int selectedIndex)
+        {
+            Border frame = new Border { BorderBrush = Solid(SwLine), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(3), HorizontalAlignment = HorizontalAlignment.Left };
+            StackPanel row = new StackPanel() { Orientation = Orientation.Horizontal };
+            Border[] segments = new Border[options.Length];
+            TextBlock[] labels = new TextBlock[options.Length];
+            // The chosen segment gets the violet fill and white text, the others stay transparent
+            // with muted text. An index outside the options selects none.
+            Action<int> select = delegate(int chosen) {
+                for (int d = 0; d < segments.Length; d++)
+                {
+                    segments[d].Background = (d == chosen) ? Solid(SwViolet) : Brushes.Transparent;
+                    labels[d].Foreground = (d == chosen) ? Solid("#FFFFFF") : Solid(SwMuted);
+                }
+            };
+            for (int i = 0; i < options.Length; i++)
+            {
+                int captured = i;
+                TextBlock label = new TextBlock { Text = options[i], FontSize = 12, FontWeight = FontWeights.Bold, VerticalAlignment = VerticalAlignment.Center };
+                // Segments after the first get a hairline on their left edge as a divider.
+                Border segment = new Border { Padding = new Thickness(14, 7, 14, 7), Cursor = Cursors.Hand, BorderBrush = Solid(SwLine), BorderThickness = new Thickness(i > 0 ? 1 : 0, 0, 0, 0) };
+                segment.Child = label;
+                segments[i] = segment;
+                labels[i] = label;
+                segment.MouseLeftButtonUp += delegate(object s, MouseButtonEventArgs ev) { select(captured); this.lastActivity = DateTime.Now; NoteUiEffect(); };
+                segment.TouchUp += delegate(object s, TouchEventArgs ev) { select(captured); this.lastActivity = DateTime.Now; NoteUiEffect(); };
+                row.Children.Add(segment);
+            }
+            select(selectedIndex);
+            frame.Child = row;
+            return frame;
+        }
+
         // Vignette d'effet de la lumière (maquette SWARM LIGHT)
         UIElement BuildSwarmLightTile(string[] effect)
         {
@@ -280,6 +335,85 @@ namespace BellaDex
             tile.MouseLeftButtonUp += delegate(object s, MouseButtonEventArgs ev) { pick(null, null); };
             tile.TouchUp += delegate(object s, TouchEventArgs ev) { pick(null, null); };
             return tile;
+        }
+
+        /// <summary>
+        /// Écran ÉCLAIRAGE : aperçu vivant (clavier animé, ou image de l'appareil dans son halo),
+        /// vignettes d'effets, marche/arrêt, luminosité et couleur. Rien n'est appliqué.
+        /// </summary>
+        UIElement BuildSwarmLightScreen(bool keyboard)
+        {
+            Grid root = new Grid();
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2.05, GridUnitType.Star) });
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(18) });
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+
+            Border leftPanel = new Border { Background = Solid(SwPanel), Padding = new Thickness(18, 14, 18, 8) };
+            Grid leftGrid = new Grid();
+            leftGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            leftGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            leftGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            leftPanel.Child = leftGrid;
+
+            // Aperçu. The halo is built for keyboards too: ApplySwarmLightPreview stops early without
+            // it, and would then skip the keyboard refresh as well.
+            this.swarmLightPreviewHalo = new Border { Padding = new Thickness(28, 20, 28, 20), CornerRadius = new CornerRadius(8), Margin = new Thickness(0, 0, 0, 12) };
+            if (keyboard)
+            {
+                // The animated keyboard starts the light timer; RenderSwarmDevice stops it on the
+                // next screen.
+                this.swarmLightPreviewImage = null;
+                Viewbox keys = new Viewbox { Stretch = Stretch.Uniform, MaxHeight = 260 };
+                keys.Child = BuildSwarmKeyboardLayout(true);
+                this.swarmLightPreviewHalo.Child = keys;
+            }
+            else
+            {
+                // Same picture as the home card: the product image, else a generic render by
+                // category.
+                Image picture = new Image { Stretch = Stretch.Uniform, MaxHeight = 240 };
+                string file = this.swarmSimDevice != null ? this.swarmSimDevice.ImageFile : "";
+                if (!string.IsNullOrEmpty(file)) picture.Source = LoadProductImageOrPlaceholder(file);
+                else
+                {
+                    string category = this.swarmSimDevice != null ? (this.swarmSimDevice.CategoryKey ?? "") : "";
+                    picture.Source = SwarmAsset(category.ToLowerInvariant().Contains("souris") ? "device-pc.png" : "headset-render.png");
+                }
+                this.swarmLightPreviewImage = picture;
+                this.swarmLightPreviewHalo.Child = picture;
+            }
+            Grid.SetRow(this.swarmLightPreviewHalo, 0); leftGrid.Children.Add(this.swarmLightPreviewHalo);
+
+            TextBlock effectsTitle = new TextBlock { Text = "EFFETS", Foreground = Solid("#FFFFFF"), FontSize = 16, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 10) };
+            Grid.SetRow(effectsTitle, 1); leftGrid.Children.Add(effectsTitle);
+            WrapPanel tiles = new WrapPanel();
+            foreach (string[] e in SwarmLightEffects) tiles.Children.Add(BuildSwarmLightTile(e));
+            Grid.SetRow(tiles, 2); leftGrid.Children.Add(tiles);
+            Grid.SetColumn(leftPanel, 0); root.Children.Add(leftPanel);
+
+            // The effect's two colours feed the colour row and the picker; the fallback matches
+            // ApplySwarmKeyboardLight.
+            string c1 = SwViolet, c2 = "#AD3CCF";
+            foreach (string[] effect in SwarmLightEffects) if (effect[0] == this.swarmLightEffect) { c1 = effect[1]; c2 = effect[2]; break; }
+
+            StackPanel settings;
+            UIElement panel = BuildSwarmPanel("ÉCLAIRAGE", out settings);
+            settings.Children.Add(BuildSwarmValueRow("EFFET", this.swarmLightEffect, null));
+            settings.Children.Add(BuildSwarmSettingRow("ÉCLAIRAGE ACTIVÉ", this.swarmLightOn, v => { this.swarmLightOn = v; ApplySwarmLightPreview(); }));
+            settings.Children.Add(new TextBlock { Text = "LUMINOSITÉ", Foreground = Solid("#FFFFFF"), FontSize = 12, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 18, 0, 0) });
+            // The slider takes 0..1 but reports 0..100, and swarmLightLevel must stay in 0..1 for
+            // the halo and key arithmetic.
+            settings.Children.Add(BuildSwarmSlider("0 %", "100 %", this.swarmLightLevel, pct => { this.swarmLightLevel = pct / 100.0; ApplySwarmLightPreview(); }));
+            settings.Children.Add(new TextBlock { Text = "COULEURS DE L'EFFET", Foreground = Solid("#FFFFFF"), FontSize = 12, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 8, 0, 10) });
+            settings.Children.Add(BuildSwarmColorRow(new string[] { c1, c2 }, 0));
+            UIElement picker = BuildSwarmColorPicker(c1);
+            ((FrameworkElement)picker).Margin = new Thickness(0, 16, 0, 0);
+            settings.Children.Add(picker);
+            ScrollViewer scroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = panel };
+            Grid.SetColumn(scroll, 2); root.Children.Add(scroll);
+
+            ApplySwarmLightPreview();
+            return root;
         }
 
         /// <summary>

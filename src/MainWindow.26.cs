@@ -28,6 +28,38 @@ namespace BellaDex
 {
     public partial class MainWindow : Window
     {
+        internal const string OpenSourceNav = "nav";
+        internal const string OpenSourceCarousel = "carousel";
+        internal const string OpenSourceShortcut = "shortcut";
+        internal const string OpenSourceSlide = "slide";
+        internal const string OpenSourceDefault = "auto";
+        internal const double InSessionRotationPauseSeconds = 30;
+        internal static readonly string[] OpenSources = new string[] { OpenSourceNav, OpenSourceCarousel, OpenSourceShortcut, OpenSourceCategory, OpenSourceReco, OpenSourceSlide, OpenSourceDefault };
+        private static readonly TimeSpan DeadTapDelay = TimeSpan.FromSeconds(1);
+        private static readonly TimeSpan RageTapWindow = TimeSpan.FromSeconds(3);
+        private static readonly TimeSpan StaffWindow = TimeSpan.FromMinutes(10);
+        private static readonly TimeSpan MouseAccumWindow = TimeSpan.FromMilliseconds(500);
+        private DispatcherTimer deadTapTimer;
+        private int uiEffectSeq;
+        private int tapEffectSnapshot;
+        private string tapPage;
+        private string tapZone;
+        private Dictionary<string, int> tapsThisSession;
+        private int deadTapsThisSession;
+        private int rageTapsThisSession;
+        private string lastDeadZone;
+        private DateTime lastDeadZoneAt;
+        private int lastDeadZoneStreak;
+        private DateTime lastInteractionAt;
+        private string sessionWakeSource;
+        private DateTime currentSessionStartedAt;
+        private bool currentSessionStaff;
+        private DateTime staffUntil;
+        private DateTime mouseAccumStartedAt;
+        private DateTime mouseAccumLastAt;
+        private double mouseAccumDistance;
+        private int mouseAccumEvents;
+
         /// <summary>
         /// Returns false if any entry fails; files written before the failure stay in place, so a
         /// partial update is possible.
@@ -345,6 +377,40 @@ namespace BellaDex
             if (adminRemoteUpdateStatus != null) adminRemoteUpdateStatus.Text = message;
         }
 
+        /// <summary>
+        /// Takes the remote-update card's switch and publish token into the live fields and
+        /// persists them where they are read back: the switch in the admin TSV, the token in the
+        /// identity file. Unless silent, the result is shown in the card and as a toast.
+        /// </summary>
+        private void SaveRemoteUpdateSettings(bool silent)
+        {
+            if (adminRemoteUpdateBox == null || adminPublishTokenBox == null) return;
+            remoteUpdateEnabled = adminRemoteUpdateBox.IsChecked == true;
+            publishToken = SafeTrim(adminPublishTokenBox.Text);
+            try
+            {
+                SaveAdminConfig();
+            }
+            catch (Exception ex)
+            {
+                Log("SaveRemoteUpdateSettings : " + ex.Message);
+                if (!silent)
+                {
+                    SetRemoteUpdateStatus("Enregistrement impossible : " + ex.Message);
+                    ShowAdminToast("Enregistrement impossible", false);
+                }
+                return;
+            }
+            SaveKioskIdentity();
+            if (!silent)
+            {
+                SetRemoteUpdateStatus(remoteUpdateEnabled
+                    ? "Recherche automatique activée (identifiant " + kioskId + ")."
+                    : "Recherche automatique désactivée.");
+                ShowAdminToast("Mise à jour à distance enregistrée");
+            }
+        }
+
         private void PostRemoteUpdateStatus(string message)
         {
             try
@@ -577,6 +643,70 @@ namespace BellaDex
                    ",\"staff\":" + staff.ToString(CultureInfo.InvariantCulture) + "}";
         }
 
+        private void StartVisitorSession()
+        {
+            // A session already open is kept, so every action of the same visit shares one id.
+            if (!String.IsNullOrEmpty(currentSessionId)) return;
+            currentSessionId = NewEventId();
+            currentSessionStartedAt = DateTime.Now;
+            // Staff noted just before the visit (admin, staff login) marks the whole session.
+            currentSessionStaff = SessionIsStaff();
+            // A new visit records its first QR again, even for the product already on screen.
+            lastQrProductKey = "";
+            ResetUsageSession();
+            TrackEvent("session_started", "session", currentSessionId, 0, SessionStartProps());
+        }
+
+        /// <summary>
+        /// Closes the open visitor session with a reason ("returned_to_attract", "inactivity",
+        /// "screen_sleep"). Without an open session nothing is recorded.
+        /// </summary>
+        private void EndVisitorSession(string reason)
+        {
+            if (String.IsNullOrEmpty(currentSessionId)) return;
+            // Tap counts and the end event are written while the session id is still set, so they
+            // carry it.
+            FlushTapCounts();
+            long durationMs = (long)(DateTime.Now - currentSessionStartedAt).TotalMilliseconds;
+            TrackEvent("session_ended", "session", currentSessionId, durationMs, SessionEndProps(reason));
+            currentSessionId = "";
+            currentSessionStaff = false;
+            // The next visit notes its own wake source and open source.
+            sessionWakeSource = "";
+            pendingOpenSource = "";
+            lastQrProductKey = "";
+        }
+
+        // Début du temps passé sur la fiche suivie (dwellProductKey).
+        private DateTime dwellStartedAt;
+
+        private void TrackProductOpenedIfNeeded()
+        {
+            if (selectedIndex < 0 || selectedIndex >= products.Count) return;
+            string key = ProductKey(products[selectedIndex]);
+            // The product already followed is not opened twice, e.g. the same fiche selected again.
+            if (String.Equals(key, dwellProductKey, StringComparison.OrdinalIgnoreCase)) return;
+            string source = NormalizeOpenSource(pendingOpenSource);
+            TrackEvent("product_opened", "product", key, 0,
+                "{\"source\":\"" + JsonEscape(source) + "\",\"intent\":" + (OpenSourceIsIntent(source) ? "1" : "0") + "}");
+            Metric("productViews");
+            // The dwell clock starts with the open; the source is used once.
+            dwellProductKey = key;
+            dwellStartedAt = DateTime.Now;
+            pendingOpenSource = "";
+        }
+
+        private void FlushProductDwell()
+        {
+            // Dwell is only reported inside a session, for the product whose open was recorded.
+            if (!String.IsNullOrEmpty(dwellProductKey) && !String.IsNullOrEmpty(currentSessionId))
+            {
+                long dwellMs = (long)(DateTime.Now - dwellStartedAt).TotalMilliseconds;
+                TrackEvent("product_dwell", "product", dwellProductKey, dwellMs, null);
+            }
+            dwellProductKey = "";
+        }
+
         internal static long ActiveMsSince(DateTime start, DateTime lastInteraction)
         {
             // An unset time on either side gives 0.
@@ -742,6 +872,30 @@ namespace BellaDex
         private void TrackEvent(string eventName)
         {
             TrackEvent(eventName, "", "", 0, null);
+        }
+
+        private void TrackEvent(string eventName, string entityType, string entityId)
+        {
+            TrackEvent(eventName, entityType, entityId, 0, null);
+        }
+
+        /// <summary>
+        /// Appends one event line to config\events.jsonl (UTF-8 without BOM). The update worker
+        /// thread calls it too, so it touches no UI: the file is written under eventQueueLock and a
+        /// failure is only logged.
+        /// </summary>
+        private void TrackEvent(string eventName, string entityType, string entityId, long durationMs, string propsJson)
+        {
+            try
+            {
+                // The staff flag is added unless the caller already set one.
+                string line = BuildEventJson(eventName, entityType, entityId, durationMs, WithStaffFlag(propsJson, SessionIsStaff()));
+                lock (eventQueueLock)
+                {
+                    File.AppendAllText(GetEventsQueuePath(), line + "\n", new UTF8Encoding(false));
+                }
+            }
+            catch (Exception ex) { LogLine("[BellaDex] TrackEvent " + eventName + " : " + ex.Message); }
         }
 
     }

@@ -7,6 +7,17 @@ namespace BellaDex
 {
     public partial class MainWindow : System.Windows.Window
     {
+        private const double DefaultAttentionBulletsWidth = 0.45;
+        private const string DefaultSeriouslyLogoFile = "seriously-logo.png";
+        private bool productMotionEnabled;
+        private double productMotionIntensity;
+        private double pricePopoutX;
+        private double pricePopoutY;
+        private bool pricePopoutPositionCustomized;
+        private double priceBannerX;
+        private double priceBannerY;
+        private bool priceBannerPositionCustomized;
+
         /// <summary>
         /// Reads the tab-separated admin file one row at a time. The first column is a keyword
         /// matched without regard to case, and rows with an unknown keyword are skipped. When a

@@ -14,6 +14,24 @@ namespace BellaDex
 {
     public partial class MainWindow : Window
     {
+        private const double AdminPreviewProductBaseWidth = 614.4;
+        private const double ExpectedProductCenterY = 0.5;
+        private const double DefaultPricePopoutX = 0.3;
+        private const double DefaultPriceBannerBottomMargin = 0.06;
+        private Image adminPreviewProductImage;
+        private Canvas adminPreviewGridCanvas;
+        private Border adminPreviewProductCenterVerticalGuide;
+        private Border adminPreviewProductCenterHorizontalGuide;
+        private string adminDraggedPreviewElement;
+        private string adminDraggedPreviewLogo;
+        private Point adminPreviewLogoGrabOffset;
+        private Point adminPreviewResizeStart;
+        private double adminPreviewResizeStartWidth;
+        private bool suppressPreviewResizeRefresh;
+        private double adminDraftProductX;
+        private double adminDraftProductY;
+        private double mainHeadlineWidth;
+
         private void PositionPricePanel(Border panel, double canvasWidth, double canvasHeight, string styleOverride = null)
         {
             if (panel == null || panel.Visibility != Visibility.Visible) return;

@@ -20,6 +20,16 @@ namespace BellaDex
 {
     public partial class MainWindow : Window
     {
+        private const int MaxBrowseInactivitySeconds = 300;
+        private HashSet<string> staffRemovedKeys;
+        private bool turtleLogoVisible;
+        private bool seriouslyLogoVisible;
+        private bool headlineVisible;
+        private DateTime lastActivityRaw;
+        private DateTime lastVisitorInputAt;
+        private string pendingMissingFilesWarning;
+        private bool missingFilesWarningShown;
+
         /// <summary>
         /// Runs only when the staff list is non-empty. Any product whose key is in that list is set
         /// to inactive.
@@ -516,7 +526,7 @@ namespace BellaDex
         /// <summary>
         /// Both the idle media state and the paused attract state count as idle.
         /// </summary>
-        private bool isIdle { get { return kioskState == KioskState.IdleMedia || kioskState == KioskState.AttractPaused; } }
+        private bool isIdle { get { return kioskState == KioskState.AttractLoop || kioskState == KioskState.AttractPaused; } }
 
         // CategoryHome : ecran d'accueil "categories d'abord", distinct de l'idle media.
         private bool inCategoryHome { get { return kioskState == KioskState.CategoryHome; } }

@@ -29,6 +29,33 @@ namespace BellaDex
 {
     public partial class MainWindow : Window
     {
+        private const int WmDeviceChange = 0x0219; // WM_DEVICECHANGE
+        private const uint SpdrpFriendlyName = 0x0000000C; // SPDRP_FRIENDLYNAME
+        private static readonly Guid UsbDeviceInterface = new Guid("A5DCBF10-6530-11D2-901F-00C04FB951ED"); // GUID_DEVINTERFACE_USB_DEVICE
+        private static DevPropKey BusReportedDeviceDesc = new DevPropKey { FormatId = new Guid("540B947E-8B40-45BC-A8A2-6A0B894CBDA2"), Pid = 4 }; // DEVPKEY_Device_BusReportedDeviceDesc
+        private Dictionary<string, string> appliedAssets;
+        private object identityLock;
+        private object usageLock;
+        private Dictionary<string, int> usageCounters;
+        private string pendingMetricsBatchId;
+        private Dictionary<string, int> pendingMetricsCounters;
+        private string geoPublicIp;
+        private string geoCountry;
+        private string geoCity;
+        private string geoRegion;
+        private string geoIsp;
+        private DateTime geoFetchedAt;
+        private object sentPeripheralsLock;
+        private List<string> sentPeripheralIds;
+        private DispatcherTimer deviceSettleTimer;
+        private DispatcherTimer deviceCheckTimer;
+        private bool deviceScanRunning;
+        private DateTime lastDevicePingAt;
+        private DateTime missingSince;
+        private List<string> missingReference;
+        private object hardwareSpecsLock;
+        private string hardwareSpecsJson;
+
         /// <summary>
         /// Réglages pilotés par le hub : appliqués après chaque manifeste dont les valeurs diffèrent.
         /// Retourne true si quelque chose a changé.

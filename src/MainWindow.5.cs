@@ -12,6 +12,86 @@ namespace BellaDex
 {
     public partial class MainWindow : Window
     {
+        private const double DefaultAttentionBulletsY = 0.52;
+        private const double DefaultAttentionCtaFxSpread = 0.5;
+        private const string DefaultAttentionCtaTextColor = "#1A1320";
+        private const double DefaultAttentionCtaY = 0.78;
+        private const double DefaultAttentionLogoOpacity = 0.36;
+        private const double DefaultAttentionLogoX = 0.6;
+        private const int DefaultAudioIdleGuardSeconds = 120;
+        private const int DefaultBrowseInactivitySeconds = 60;
+        private const string DefaultCatHomeSubtitle = "Touchez une gamme pour découvrir nos produits";
+        private const string DefaultMainHeadline = "Trouvez l'équipement gaming qui vous ressemble";
+        private const double DefaultMainHeadlineWidth = 0.46875;
+        private const double DefaultMainHeadlineX = 0.140625;
+        private const double DefaultPricePopoutY = 0.35;
+        private const string DefaultRemoteUpdateUrl = "";
+        private const string ExitCauseAppClosed = "app_closed";
+        private const string ExitCauseShutdown = "os_shutdown";
+        private RoutedEventHandler _detailEndedHandler;
+        private RoutedEventHandler _heroEndedHandler;
+        private List<Button> adminExitButtons;
+        private Grid adminLayer;
+        private bool allowClose;
+        private DateTime appStartTime;
+        private double attentionBgFade;
+        private double attentionLogoOpacity;
+        private string autostartOverride;
+        private string binDir;
+        private TextBlock breadcrumbBlock;
+        private string cachedSsid;
+        private DateTime cachedSsidAt;
+        private int carouselSelectedIndex;
+        private Grid categoryLayer;
+        private DispatcherTimer checkinTimer;
+        private DispatcherTimer clock;
+        private Button comparerButton;
+        private DateTime deepSleepOverrideUntil;
+        private object deployProgressLock;
+        private Queue<string[]> deployProgressQueue;
+        private bool detailAudioLinked;
+        private string dwellProductKey;
+        private object eventQueueLock;
+        private Grid exploreLayer;
+        private double exploreRotationPausedElapsedSeconds;
+        private DateTime exploreRotationPausedUntil;
+        private bool hasTouchScreen;
+        private Button homeButton;
+        private Grid idleLayer;
+        private DateTime lastCheckinAttemptAt;
+        private DateTime lastDeployProgressAt;
+        private int lastDeployProgressPercent;
+        private string lastDeployProgressPhase;
+        private DateTime lastMachineSuspendAt;
+        private DateTime lastMouseMoveActivity;
+        private DateTime lastRemoteUpdateCheck;
+        private string lastRunVersion;
+        private DateTime lastSuspendRefusalLogAt;
+        private DateTime lastWakePrepareFailedAt;
+        private object netDiagLock;
+        private string netDownAt;
+        private object netFlapLock;
+        private List<DateTime> netFlapTimes;
+        private string pendingExitAt;
+        private string pendingExitCause;
+        private string pendingExitDetail;
+        private string pendingUpdateSucceededVersion;
+        private object perfLock;
+        private object presenceLock;
+        private List<double> productChangeMs;
+        private DispatcherTimer progressClock;
+        private bool remoteUpdateEnabled;
+        private Grid root;
+        private int startupMs;
+        private double swarmActuation;
+        private string swarmHallDetail;
+        private string swarmHallRapidTab;
+        private string swarmMacroGroup;
+        private DateTime swarmMatchesAt;
+        private string swarmSettingsTab;
+        private object updateLaunchLock;
+        private IntPtr wakeTimerHandle;
+
         public MainWindow()
         {
             failedAudioPaths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -576,6 +656,369 @@ namespace BellaDex
             // button.
             root.Children.Add(adminLayer);
             adminLayer.Visibility = Visibility.Collapsed;
+        }
+
+        // Bouton « Toutes les gammes » de la slide d'appel (placé par UpdateSlideGammesButtonVisibility).
+        private Button slideGammesButton;
+        // Navigation produit de l'écran Hors Jeu : flèches + pastilles, et barre de rotation.
+        private Grid productNavHost;
+        private StackPanel productNavDots;
+        private Border exploreRotationTrack;
+        private Border exploreRotationFill;
+
+        /// <summary>
+        /// Couche d'accroche : fond (image, vidéo, voile), slide d'appel, ancien contenu de slide et
+        /// bouton « Toutes les gammes ».
+        /// </summary>
+        private Grid BuildIdleLayer()
+        {
+            Grid layer = new Grid();
+            layer.ClipToBounds = true;
+
+            // The background stack is the one the attention preview draws: still image, then
+            // video, then the tinted shade. RenderAttentionIdleSlide picks the image or the video
+            // and sets the shared opacity.
+            heroBackgroundImage = new Image();
+            heroBackgroundImage.Stretch = Stretch.UniformToFill;
+            heroBackgroundImage.IsHitTestVisible = false;
+            heroBackgroundImage.Visibility = Visibility.Collapsed;
+            layer.Children.Add(heroBackgroundImage);
+
+            heroVideo = new MediaElement();
+            // Manual behaviour, otherwise Play, Pause and Stop called from code throw.
+            heroVideo.LoadedBehavior = MediaState.Manual;
+            heroVideo.UnloadedBehavior = MediaState.Manual;
+            heroVideo.Stretch = Stretch.UniformToFill;
+            // The attract video is always muted.
+            heroVideo.Volume = 0;
+            heroVideo.IsHitTestVisible = false;
+            heroVideo.Visibility = Visibility.Collapsed;
+            // The ended handler rewinds and plays again, so the video loops. A failure shows the
+            // fallback image instead.
+            heroVideo.MediaEnded += _heroEndedHandler;
+            heroVideo.MediaFailed += OnHeroVideoMediaFailed;
+            layer.Children.Add(heroVideo);
+
+            Border shade = new Border();
+            // Same gradient as the shade of the attention preview, so the live slide matches it.
+            shade.Background = new LinearGradientBrush(Color.FromArgb(188, 42, 22, 104), Color.FromArgb(132, 31, 192, 184), 24);
+            shade.IsHitTestVisible = false;
+            attentionShade = shade;
+            layer.Children.Add(shade);
+
+            // Ancien contenu de slide (marque, titre, visuel produit, invitation). The attention
+            // slide collapses it on every render, but it stays the fallback target of the slide
+            // transition.
+            Grid legacy = new Grid();
+            legacy.Visibility = Visibility.Collapsed;
+            idleBrandImage = new Image();
+            idleBrandImage.Stretch = Stretch.Uniform;
+            idleBrandImage.Width = 320;
+            idleBrandImage.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; idleBrandImage.VerticalAlignment = VerticalAlignment.Top;
+            idleBrandImage.Margin = new Thickness(146, 96, 0, 0);
+            idleBrandImage.IsHitTestVisible = false;
+            legacy.Children.Add(idleBrandImage);
+            idleTitle = new TextBlock();
+            idleTitle.Foreground = Brushes.White;
+            idleTitle.FontSize = 58; idleTitle.FontWeight = FontWeights.Bold;
+            idleTitle.LineHeight = 66;
+            idleTitle.TextWrapping = TextWrapping.Wrap;
+            idleTitle.Width = 1126;
+            idleTitle.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; idleTitle.VerticalAlignment = VerticalAlignment.Top;
+            idleTitle.Margin = new Thickness(146, 353, 0, 0);
+            ApplyProductTitleTypography(idleTitle);
+            legacy.Children.Add(idleTitle);
+            idleProductImage = new Image();
+            idleProductImage.Stretch = Stretch.Uniform;
+            idleProductImage.Width = AdminPreviewProductBaseWidth; idleProductImage.Height = AdminPreviewProductBaseHeight;
+            idleProductImage.HorizontalAlignment = System.Windows.HorizontalAlignment.Right; idleProductImage.VerticalAlignment = VerticalAlignment.Center;
+            idleProductImage.Margin = new Thickness(0, 0, 180, 0);
+            idleProductImage.IsHitTestVisible = false;
+            // Prepared once here, so the motion settings can animate it later.
+            PrepareProductMotionImage(idleProductImage);
+            legacy.Children.Add(idleProductImage);
+            StackPanel invite = new StackPanel();
+            invite.HorizontalAlignment = System.Windows.HorizontalAlignment.Center; invite.VerticalAlignment = VerticalAlignment.Bottom;
+            invite.Margin = new Thickness(0, 0, 0, 96);
+            invite.IsHitTestVisible = false;
+            // The invitation depends on the input detected at start-up: touch, or mouse and keyboard.
+            invite.Children.Add(new TextBlock { Text = DefaultIdleCtaText(hasTouchScreen), Foreground = Solid("#FFF071"), FontSize = 30, FontWeight = FontWeights.Bold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center });
+            invite.Children.Add(new TextBlock { Text = DefaultIdleCtaHint(hasTouchScreen), Foreground = Solid("#F4D7FF"), FontSize = 20, Margin = new Thickness(0, 8, 0, 0), HorizontalAlignment = System.Windows.HorizontalAlignment.Center });
+            legacy.Children.Add(invite);
+            idleSlideContent = legacy;
+            layer.Children.Add(legacy);
+
+            // The invitation pulses while the attract loop runs. ShowIdle begins the storyboard
+            // with the window as its containing object, so the target is set here directly.
+            System.Windows.Media.Animation.DoubleAnimation pulse = new System.Windows.Media.Animation.DoubleAnimation(1.0, 0.45, new Duration(TimeSpan.FromSeconds(1.2)));
+            pulse.AutoReverse = true;
+            pulse.RepeatBehavior = System.Windows.Media.Animation.RepeatBehavior.Forever;
+            pulse.EasingFunction = new System.Windows.Media.Animation.SineEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseInOut };
+            System.Windows.Media.Animation.Storyboard.SetTarget(pulse, invite);
+            System.Windows.Media.Animation.Storyboard.SetTargetProperty(pulse, new PropertyPath(UIElement.OpacityProperty));
+            System.Windows.Media.Animation.Storyboard pulseStoryboard = new System.Windows.Media.Animation.Storyboard();
+            pulseStoryboard.Children.Add(pulse);
+            idleInvitePulseStoryboard = pulseStoryboard;
+
+            // Slide d'appel : RenderAttentionCanvas clears and redraws it on every idle render.
+            attentionSlideCanvas = new Canvas();
+            attentionSlideCanvas.Width = 2560; attentionSlideCanvas.Height = 1440;
+            attentionSlideCanvas.ClipToBounds = true;
+            layer.Children.Add(attentionSlideCanvas);
+
+            // The gammes button sits outside the slide canvas, which is cleared on every render.
+            // UpdateSlideGammesButtonVisibility shows, labels and places it.
+            slideGammesButton = BuildActionButton(slideGammesLabel, buttonBackgroundColor, buttonTextColor);
+            slideGammesButton.FontSize = 26;
+            slideGammesButton.MinHeight = 64;
+            slideGammesButton.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; slideGammesButton.VerticalAlignment = VerticalAlignment.Top;
+            slideGammesButton.Visibility = Visibility.Collapsed;
+            slideGammesButton.Click += delegate { HandleKioskEvent(KioskEvent.HomeClicked); };
+            // The touch is marked handled so it does not also produce a promoted click.
+            slideGammesButton.PreviewTouchDown += delegate(object s, TouchEventArgs te) { te.Handled = true; HandleKioskEvent(KioskEvent.HomeClicked); };
+            layer.Children.Add(slideGammesButton);
+            return layer;
+        }
+
+        /// <summary>
+        /// Couche Hors Jeu (fiche produit) : fond vidéo/image, visuel produit, fiche détail, QR,
+        /// logos, accroche, prix, navigation et barre de rotation. RenderProduct la remplit.
+        /// </summary>
+        private Grid BuildExploreLayer()
+        {
+            Grid layer = new Grid();
+            layer.ClipToBounds = true;
+
+            detailBackgroundImage = new Image();
+            detailBackgroundImage.Stretch = Stretch.UniformToFill;
+            detailBackgroundImage.IsHitTestVisible = false;
+            detailBackgroundImage.Visibility = Visibility.Collapsed;
+            layer.Children.Add(detailBackgroundImage);
+
+            detailVideo = new MediaElement();
+            detailVideo.LoadedBehavior = MediaState.Manual;
+            detailVideo.UnloadedBehavior = MediaState.Manual;
+            detailVideo.Stretch = Stretch.UniformToFill;
+            detailVideo.Volume = 0;
+            detailVideo.IsHitTestVisible = false;
+            detailVideo.Visibility = Visibility.Collapsed;
+            detailVideo.MediaEnded += _detailEndedHandler;
+            detailVideo.MediaFailed += OnDetailVideoMediaFailed;
+            layer.Children.Add(detailVideo);
+
+            // Visuel produit : ApplyProductVisualSize places it on this canvas from the product's
+            // fractions, and the motion needs the transforms prepared here.
+            exploreProductCanvas = new Canvas();
+            detailImage = new Image();
+            detailImage.Stretch = Stretch.Uniform;
+            detailImage.Effect = new System.Windows.Media.Effects.DropShadowEffect
+            {
+                Color = Color.FromRgb(0x23, 0x10, 0x5B),
+                BlurRadius = 24,
+                ShadowDepth = 12,
+                Opacity = 0.52
+            };
+            PrepareProductMotionImage(detailImage);
+            exploreProductCanvas.Children.Add(detailImage);
+            layer.Children.Add(exploreProductCanvas);
+
+            // Fiche détail : the same shell as the admin preview, so both lay out the texts alike.
+            // PositionExploreDetail places them again after each render.
+            detailCategory = new TextBlock();
+            detailTitle = new TextBlock();
+            detailTagline = BuildReadOnlyRichText(22, "#FFF1FC");
+            detailPlatform = new TextBlock();
+            metricRail = new StackPanel();
+            detailBullets = new StackPanel();
+            audioPanel = new StackPanel();
+            audioPanel.Visibility = Visibility.Collapsed;
+            exploreDetailCanvas = BuildProductDetailLayoutShell(2560, 1440, detailCategory, detailTitle, detailTagline, detailPlatform, metricRail, detailBullets, audioPanel);
+
+            // QR vers la fiche web : UpdateDetailQr shows it only when the product has a QR asset.
+            detailQrImage = new Image();
+            detailQrImage.Stretch = Stretch.Uniform;
+            Border qrFrame = new Border();
+            qrFrame.Background = Brushes.White;
+            qrFrame.CornerRadius = new CornerRadius(6);
+            qrFrame.Padding = new Thickness(10);
+            qrFrame.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            qrFrame.Child = detailQrImage;
+            StackPanel qrStack = new StackPanel();
+            qrStack.Children.Add(qrFrame);
+            qrStack.Children.Add(new TextBlock { Text = "Scannez pour en savoir plus", Foreground = Solid("#F4D7FF"), FontSize = 18, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(2, 10, 0, 0) });
+            detailQrPanel = new Border();
+            detailQrPanel.Child = qrStack;
+            detailQrPanel.IsHitTestVisible = false;
+            detailQrPanel.Visibility = Visibility.Collapsed;
+            exploreDetailCanvas.Children.Add(detailQrPanel);
+            layer.Children.Add(exploreDetailCanvas);
+
+            // Logos flottants, accroche et prix : all placed from fractions of the scene on this
+            // canvas. It has no background, so its empty parts let taps through.
+            exploreLogoCanvas = new Canvas();
+            exploreTurtleLogo = BuildFloatingLogoImage();
+            exploreSeriouslyLogo = BuildFloatingLogoImage();
+            exploreSecondaryLogo = BuildFloatingLogoImage();
+            exploreLogoCanvas.Children.Add(exploreTurtleLogo);
+            exploreLogoCanvas.Children.Add(exploreSeriouslyLogo);
+            exploreLogoCanvas.Children.Add(exploreSecondaryLogo);
+            exploreHeadline = new TextBlock();
+            exploreHeadline.Foreground = Brushes.White;
+            exploreHeadline.FontWeight = FontWeights.Bold;
+            exploreHeadline.TextAlignment = TextAlignment.Center;
+            exploreHeadline.TextWrapping = TextWrapping.Wrap;
+            exploreHeadline.IsHitTestVisible = false;
+            exploreLogoCanvas.Children.Add(exploreHeadline);
+            explorePriceStack = new StackPanel();
+            explorePricePanel = new Border();
+            explorePricePanel.Child = explorePriceStack;
+            explorePricePanel.Visibility = Visibility.Collapsed;
+            // Hover zoom of the pop-out price card.
+            explorePricePanel.MouseEnter += OnExplorePriceMouseEnter;
+            explorePricePanel.MouseLeave += OnExplorePriceMouseLeave;
+            // The price stays above the logos and the headline, as in the admin preview.
+            Panel.SetZIndex(explorePricePanel, 20);
+            exploreLogoCanvas.Children.Add(explorePricePanel);
+            layer.Children.Add(exploreLogoCanvas);
+
+            // Navigation : previous/next arrows and one dot per active product (BuildProductNav).
+            productNavHost = new Grid();
+            Button previous = BuildProductNavArrow("‹");
+            previous.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            previous.Margin = new Thickness(59, 0, 0, 0);
+            previous.Click += delegate { OpenProductFromNav(GetPreviousActiveIndex(selectedIndex), OpenSourceNav); };
+            previous.PreviewTouchDown += delegate(object s, TouchEventArgs te) { te.Handled = true; OpenProductFromNav(GetPreviousActiveIndex(selectedIndex), OpenSourceNav); };
+            productNavHost.Children.Add(previous);
+            Button next = BuildProductNavArrow("›");
+            next.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+            next.Margin = new Thickness(0, 0, 59, 0);
+            next.Click += delegate { OpenProductFromNav(GetNextActiveIndex(selectedIndex), OpenSourceNav); };
+            next.PreviewTouchDown += delegate(object s, TouchEventArgs te) { te.Handled = true; OpenProductFromNav(GetNextActiveIndex(selectedIndex), OpenSourceNav); };
+            productNavHost.Children.Add(next);
+            productNavDots = new StackPanel();
+            productNavDots.Orientation = Orientation.Horizontal;
+            // Right-aligned, so a longer list grows towards the left and stays on screen.
+            productNavDots.HorizontalAlignment = System.Windows.HorizontalAlignment.Right; productNavDots.VerticalAlignment = VerticalAlignment.Top;
+            productNavDots.Margin = new Thickness(0, 1317, 32, 0);
+            productNavHost.Children.Add(productNavDots);
+            layer.Children.Add(productNavHost);
+
+            // Barre de rotation : the fill width shows the time spent on the product against its
+            // display time (UpdateExploreRotationProgress).
+            exploreRotationFill = new Border();
+            exploreRotationFill.Background = Solid("#FFF071");
+            exploreRotationFill.CornerRadius = new CornerRadius(3);
+            exploreRotationFill.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            exploreRotationFill.Width = 0;
+            exploreRotationTrack = new Border();
+            exploreRotationTrack.Width = 2368; exploreRotationTrack.Height = 6;
+            exploreRotationTrack.Background = SolidWithAlpha("#FFFFFF", 72);
+            exploreRotationTrack.CornerRadius = new CornerRadius(3);
+            exploreRotationTrack.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; exploreRotationTrack.VerticalAlignment = VerticalAlignment.Top;
+            exploreRotationTrack.Margin = new Thickness(48, 1365, 0, 0);
+            exploreRotationTrack.IsHitTestVisible = false;
+            exploreRotationTrack.Child = exploreRotationFill;
+            layer.Children.Add(exploreRotationTrack);
+
+            // The canvases only know their size after the first layout pass; until then the
+            // placements fall back to other sizes. Everything is placed again once it is known.
+            layer.SizeChanged += delegate
+            {
+                PositionExploreDetail();
+                UpdateExploreLogos();
+                PositionExplorePricePanel();
+                if (selectedIndex >= 0 && selectedIndex < products.Count)
+                {
+                    ApplyProductVisualSize(detailImage, products[selectedIndex], AdminPreviewProductBaseWidth, AdminPreviewProductBaseHeight);
+                }
+            };
+            return layer;
+        }
+
+        /// <summary>Flèche ronde de navigation produit, au style de l'aperçu admin.</summary>
+        private Button BuildProductNavArrow(string glyph)
+        {
+            Button arrow = new Button();
+            arrow.Content = glyph;
+            arrow.Width = 56; arrow.Height = 56;
+            arrow.FontSize = 30; arrow.FontWeight = FontWeights.Bold;
+            arrow.Padding = new Thickness(0, 0, 0, 4);
+            arrow.Foreground = Solid(DefaultButtonGradientStartColor);
+            arrow.Background = SolidWithAlpha("#FFFFFF", 130);
+            arrow.BorderBrush = SolidWithAlpha("#FFFFFF", 180);
+            arrow.BorderThickness = new Thickness(1);
+            arrow.VerticalAlignment = VerticalAlignment.Center;
+            arrow.Cursor = Cursors.Hand;
+            ApplyRoundedButtonTemplate(arrow, 28);
+            return arrow;
+        }
+
+        /// <summary>
+        /// Ouvre un produit depuis la navigation (flèche ou pastille) : la source est notée avant
+        /// la sélection, puis la rotation marque une pause comme après toute interaction.
+        /// </summary>
+        private void OpenProductFromNav(int index, string source)
+        {
+            pendingOpenSource = source;
+            SelectProduct(index, true);
+            PauseExploreRotationForInteraction();
+        }
+
+        /// <summary>
+        /// Une pastille par produit actif, dans l'ordre du catalogue. The dots are rebuilt only when
+        /// the filter or the ordered product keys change (callers clear carouselSignature to
+        /// force it); the navigation is hidden with fewer than two products.
+        /// </summary>
+        private void BuildProductNav()
+        {
+            if (productNavHost == null || productNavDots == null) return;
+            List<int> active = GetActiveProductIndices();
+            List<string> keys = new List<string>();
+            foreach (int index in active) keys.Add(ProductKey(products[index]));
+            string signature = (currentCategoryFilter ?? "") + "|" + string.Join("|", keys);
+            if (signature == carouselSignature) return;
+            carouselSignature = signature;
+            productNavDots.Children.Clear();
+            foreach (int index in active)
+            {
+                int target = index;
+                Border dot = new Border();
+                dot.Width = 11; dot.Height = 11;
+                dot.CornerRadius = new CornerRadius(5.5);
+                dot.Background = SolidWithAlpha("#FFFFFF", 120);
+                // The transparent cell around the small dot gives a finger a usable target.
+                Border cell = new Border();
+                cell.Background = Brushes.Transparent;
+                cell.Padding = new Thickness(8, 16, 8, 16);
+                cell.Cursor = Cursors.Hand;
+                cell.Tag = target;
+                cell.Child = dot;
+                cell.MouseLeftButtonUp += delegate { OpenProductFromNav(target, OpenSourceCarousel); };
+                cell.PreviewTouchDown += delegate(object s, TouchEventArgs te) { te.Handled = true; OpenProductFromNav(target, OpenSourceCarousel); };
+                productNavDots.Children.Add(cell);
+            }
+            productNavHost.Visibility = active.Count >= 2 ? Visibility.Visible : Visibility.Collapsed;
+            // New dots carry no highlight yet, so the next indicator update must paint them.
+            carouselSelectedIndex = -1;
+        }
+
+        /// <summary>
+        /// The dot of the selected product becomes the wide yellow pill, the others small
+        /// translucent dots.
+        /// </summary>
+        private void UpdateCarouselIndicators()
+        {
+            if (productNavDots == null || carouselSelectedIndex == selectedIndex) return;
+            foreach (UIElement child in productNavDots.Children)
+            {
+                Border cell = child as Border;
+                Border dot = cell == null ? null : cell.Child as Border;
+                if (dot == null) continue;
+                bool current = cell.Tag is int && (int)cell.Tag == selectedIndex;
+                dot.Width = current ? 35 : 11;
+                dot.Background = current ? Solid("#FFF071") : SolidWithAlpha("#FFFFFF", 120);
+            }
+            carouselSelectedIndex = selectedIndex;
         }
 
         private System.Windows.Controls.Viewbox WrapInDesignViewbox(UIElement child)

@@ -19,6 +19,17 @@ namespace BellaDex
 {
     public partial class MainWindow
     {
+        private const int FontBody = 16;
+        private const int Pbkdf2Iterations = 100000;
+        private const string SwBg = "#14191F";
+        private const string SwGreen = "#4CD964";
+        private const string SwarmScreenEvent = "swarm_sim_screen";
+        internal static readonly string[] SwarmEqPresets = { "SIGNATURE", "BASSES RENFORCÉES", "IMMERSION", "VOIX" };
+        private string swarmAssetDir;
+        private string lastSwarmScreenTracked;
+        private Grid swarmSimLayer;
+        private Grid swarmSimBody;
+
         private static string EncodePasswordEntry(string password)
         {
             // PBKDF2-SHA256 + sel aléatoire : seul un dérivé coûteux est conservé,
@@ -169,6 +180,29 @@ namespace BellaDex
             return new[] { "parametres", "egaliseur", "configuration", "supplementaires" };
         }
 
+        // Une phrase d'explication par section, pour le visiteur. "" = pas de ligne d'aide
+        // (jamais null : l'appelant lit Length).
+        internal static string SwarmSectionHint(string section)
+        {
+            switch (section ?? "")
+            {
+                case "parametres":
+                    return "Les réglages de base du casque : volumes, mélange jeu / chat et microphone. Touchez et glissez pour essayer.";
+                case "egaliseur":
+                    return "Glissez un point de la courbe vers le haut ou le bas pour renforcer ou atténuer une plage de fréquences, ou partez d'un préréglage.";
+                case "eclairage":
+                    return "Choisissez un effet lumineux, allumez ou éteignez l'éclairage et réglez sa luminosité : l'aperçu montre le rendu sur l'appareil.";
+                case "configuration":
+                    return "Chaque touche peut recevoir une autre fonction : raccourci, commande multimédia ou macro, couche par couche.";
+                case "supplementaires":
+                    return "Les options avancées de l'appareil : alimentation, mise en veille et invites vocales.";
+                case "analogique":
+                    return "Les touches à effet Hall mesurent la profondeur d'appui : réglez le point de déclenchement et le Rapid Trigger, touche par touche.";
+                default:
+                    return "";
+            }
+        }
+
         private bool SwarmIsKeyboard(SwarmSimDevice d)
         {
             if (d == null) return false;
@@ -294,6 +328,36 @@ namespace BellaDex
                 }
             }
             return devices;
+        }
+
+        // Appareils branchés reconnus dans le catalogue (par id USB, sinon par le nom HID),
+        // gardés quelques secondes : PickSwarmTour y prend la visite du produit branché.
+        private void RefreshSwarmMatches()
+        {
+            // A recent scan is reused, so paging through products does not rerun the SetupAPI scan
+            // each time. A device plugged in meanwhile shows up within 10 seconds.
+            if (swarmMatchesCache != null && (DateTime.Now - swarmMatchesAt).TotalSeconds < 10) return;
+            List<SwarmDeviceMatch> matches = new List<SwarmDeviceMatch>();
+            List<string> ids = new List<string>();
+            foreach (string[] d in EnumerateUsbDevices())
+            {
+                if (d == null || d.Length < 2) continue;
+                string id = d[1];
+                // An id is matched once. An interface whose label finds no product leaves the id
+                // open for the next interface of the same device.
+                if (ids.Contains(id)) continue;
+                DemoProduct match = null;
+                foreach (DemoProduct p in products)
+                    if (p != null && !string.IsNullOrEmpty(p.UsbId) && string.Equals(p.UsbId, id, StringComparison.OrdinalIgnoreCase))
+                        { match = p; break; }
+                // As in SwarmSimDevices, the HID name is only trusted for SelriMex devices.
+                if (match == null && id.StartsWith("VID_10F5", StringComparison.OrdinalIgnoreCase)) match = SwarmFicheByName(d[0]);
+                if (match == null) continue;
+                ids.Add(id);
+                matches.Add(new SwarmDeviceMatch { ProductName = match.Name, UsbId = id, DeviceLabel = d[0] });
+            }
+            swarmMatchesCache = matches;
+            swarmMatchesAt = DateTime.Now;
         }
 
         private ImageSource SwarmAsset(string fileName)
@@ -599,6 +663,211 @@ namespace BellaDex
             TextBlock g = new TextBlock { Text = "  " + glyph, Foreground = Solid(SwMuted), FontSize = 14, VerticalAlignment = VerticalAlignment.Center };
             row.Children.Add(g);
             return row;
+        }
+
+        // Ligne d'aide au visiteur : pictogramme « ⓘ » + texte replié sur la largeur.
+        private UIElement BuildSwarmHint(string text)
+        {
+            Grid row = new Grid();
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            TextBlock glyph = new TextBlock { Text = "ⓘ", Foreground = Solid(SwMuted), FontSize = 14, Margin = new Thickness(0, 0, 8, 0), VerticalAlignment = VerticalAlignment.Top };
+            Grid.SetColumn(glyph, 0); row.Children.Add(glyph);
+            TextBlock body = new TextBlock { Text = text ?? "", Foreground = Solid(SwSubtitle), FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 1, 0, 0) };
+            Grid.SetColumn(body, 1); row.Children.Add(body);
+            return row;
+        }
+
+        // MACROS : groupes à gauche, macros du groupe choisi à droite. Aperçu seulement.
+        private void RenderSwarmMacros()
+        {
+            // BeginSwarmGlobalPage draws the sidebar from swarmSimGlobal, so it is set first.
+            swarmSimGlobal = "macros";
+            Grid page = BeginSwarmGlobalPage("MACROS", "GESTIONNAIRE DE MACROS", BuildSwarmHeaderAction("NOUVELLE MACRO", "+"),
+                "Une macro enregistre une suite de touches et de clics, puis la rejoue d'une seule pression. On l'attribue ensuite à une touche depuis la page Configuration d'un appareil.");
+
+            // Each group is {key, title, then one "name|sequence" entry per macro}.
+            string[][] groups = new string[][]
+            {
+                new string[] { "jeux", "JEUX", "Apex Legends — soin rapide|4 · E · 4", "Rechargement + sprint|R · MAJ", "Construction rapide|Q · CLIC · E · CLIC" },
+                new string[] { "multimedia", "MULTIMÉDIA", "Couper le micro|CTRL + M", "Lecture / pause|FN + F2", "Piste suivante|FN + F3" },
+                new string[] { "bureau", "BUREAUTIQUE", "Coller sans mise en forme|CTRL + MAJ + V", "Capture d'écran|⊞ + MAJ + S", "Signature e-mail|Texte, 3 lignes" }
+            };
+
+            Grid body = new Grid { Margin = new Thickness(24, 6, 24, 20) };
+            body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(18) });
+            body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
+            Grid.SetRow(body, 1);
+
+            Border left = new Border { Background = Solid(SwPanel), Padding = new Thickness(0, 16, 0, 16) };
+            StackPanel list = new StackPanel();
+            list.Children.Add(new TextBlock { Text = "GROUPES", Foreground = Solid(SwMuted), FontSize = 12, FontWeight = FontWeights.Bold, Margin = new Thickness(18, 0, 18, 10) });
+            string[] selected = null;
+            foreach (string[] g in groups)
+            {
+                string key = g[0];
+                bool active = key == swarmMacroGroup;
+                if (active) selected = g;
+                Border item = new Border { Height = 44, Background = active ? Solid(SwPanelHi) : Brushes.Transparent, Cursor = System.Windows.Input.Cursors.Hand };
+                Grid row = new Grid();
+                if (active) row.Children.Add(new Border { Width = 3, Background = Solid("#AD3CCF"), HorizontalAlignment = System.Windows.HorizontalAlignment.Left });
+                row.Children.Add(new TextBlock
+                {
+                    Text = g[1], Foreground = Solid(active ? "#FFFFFF" : SwMuted), FontSize = 13, FontWeight = FontWeights.Bold,
+                    VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(18, 0, 0, 0)
+                });
+                // The count on the right is the number of macros in the group.
+                row.Children.Add(new TextBlock
+                {
+                    Text = (g.Length - 2).ToString(CultureInfo.InvariantCulture), Foreground = Solid(SwMuted), FontSize = 12,
+                    HorizontalAlignment = System.Windows.HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 18, 0)
+                });
+                item.Child = row;
+                item.MouseLeftButtonUp += delegate { swarmMacroGroup = key; RenderSwarmMacros(); };
+                item.TouchUp += delegate { swarmMacroGroup = key; RenderSwarmMacros(); };
+                list.Children.Add(item);
+            }
+            left.Child = list;
+            Grid.SetColumn(left, 0); body.Children.Add(left);
+
+            Border right = new Border { Background = Solid(SwPanel), Padding = new Thickness(20, 18, 20, 18) };
+            StackPanel macros = new StackPanel();
+            Grid head = new Grid { Margin = new Thickness(0, 0, 0, 8) };
+            head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            TextBlock headTitle = new TextBlock
+            {
+                Text = selected != null ? selected[1] : "MACROS", Foreground = Solid("#FFFFFF"), FontSize = 16,
+                FontWeight = FontWeights.Bold, VerticalAlignment = VerticalAlignment.Center
+            };
+            Grid.SetColumn(headTitle, 0); head.Children.Add(headTitle);
+            UIElement view = BuildSwarmGridButton();
+            Grid.SetColumn(view, 1); head.Children.Add(view);
+            macros.Children.Add(head);
+            // No group is chosen when the page opens (swarmMacroGroup ""), so the panel invites a pick.
+            if (selected == null)
+            {
+                macros.Children.Add(new TextBlock
+                {
+                    Text = "Choisissez un groupe à gauche pour afficher ses macros.", Foreground = Solid(SwSubtitle),
+                    FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 10, 0, 0)
+                });
+            }
+            else
+            {
+                for (int i = 2; i < selected.Length; i++)
+                {
+                    string[] macro = selected[i].Split(new char[] { '|' }, 2);
+                    macros.Children.Add(BuildSwarmValueRow(macro[0], macro.Length > 1 ? macro[1] : "", SwSubtitle));
+                    macros.Children.Add(new Border { Height = 1, Background = Solid(SwLine) });
+                }
+                macros.Children.Add(new TextBlock
+                {
+                    Text = "Touchez « NOUVELLE MACRO » puis jouez la séquence : Swarm II l'enregistre avec ses délais.",
+                    Foreground = Solid(SwSubtitle), FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 14, 0, 0)
+                });
+            }
+            right.Child = macros;
+            Grid.SetColumn(right, 2); body.Children.Add(right);
+
+            page.Children.Add(body);
+            TrackSwarmScreen("macros");
+        }
+
+        // PARAMÈTRES : réglages du logiciel, en deux onglets (mises à jour, général).
+        private void RenderSwarmSettings()
+        {
+            swarmSimGlobal = "reglages";
+            Grid page = BeginSwarmGlobalPage("PARAMÈTRES", "PARAMÈTRES DE SWARM II", null,
+                "Les réglages du logiciel lui-même : démarrage avec Windows, notifications et mises à jour des appareils.");
+
+            Grid body = new Grid { Margin = new Thickness(24, 6, 24, 20) };
+            body.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            body.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            Grid.SetRow(body, 1);
+
+            StackPanel tabs = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 14) };
+            // swarmSettingsTab opens on "maj", the updates tab.
+            tabs.Children.Add(BuildSwarmTab("MISES À JOUR", swarmSettingsTab == "maj", () => { swarmSettingsTab = "maj"; RenderSwarmSettings(); }));
+            tabs.Children.Add(BuildSwarmTab("GÉNÉRAL", swarmSettingsTab == "general", () => { swarmSettingsTab = "general"; RenderSwarmSettings(); }));
+            Grid.SetRow(tabs, 0); body.Children.Add(tabs);
+
+            StackPanel rows;
+            UIElement panel;
+            if (swarmSettingsTab == "general")
+            {
+                panel = BuildSwarmPanel("GÉNÉRAL", out rows);
+                rows.Children.Add(BuildSwarmValueRow("LANGUE", "FRANÇAIS", null));
+                rows.Children.Add(BuildSwarmSettingRow("LANCER SWARM II AU DÉMARRAGE DE WINDOWS", true, null));
+                rows.Children.Add(BuildSwarmSettingRow("RÉDUIRE DANS LA ZONE DE NOTIFICATION", true, null));
+                rows.Children.Add(BuildSwarmSettingRow("AFFICHER LES CHANGEMENTS DE PROFIL À L'ÉCRAN", false, null));
+                rows.Children.Add(new TextBlock { Text = "PAGE D'OUVERTURE", Foreground = Solid("#FFFFFF"), FontSize = 12, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 18, 0, 8) });
+                rows.Children.Add(BuildSwarmSegmented(new string[] { "GESTIONNAIRE D'APPAREIL", "DERNIER APPAREIL" }, 0));
+            }
+            else
+            {
+                panel = BuildSwarmPanel("MISES À JOUR", out rows);
+                rows.Children.Add(BuildSwarmValueRow("SWARM II", "À jour", SwGreen));
+                // One line per device the home screen would show as connected.
+                foreach (SwarmSimDevice d in SwarmSimDevices())
+                {
+                    if (d == null || !d.Connected) continue;
+                    string[] parts = SwarmTradeName(d.Name);
+                    rows.Children.Add(BuildSwarmValueRow(parts[1].Length > 0 ? parts[0] + " " + parts[1] : parts[0], "Micrologiciel à jour", SwGreen));
+                }
+                rows.Children.Add(BuildSwarmSettingRow("MISES À JOUR AUTOMATIQUES", true, null));
+                rows.Children.Add(new TextBlock
+                {
+                    Text = "Swarm II vérifie au démarrage les nouvelles versions du logiciel et du micrologiciel de chaque appareil branché.",
+                    Foreground = Solid(SwSubtitle), FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 14, 0, 0)
+                });
+            }
+            ((FrameworkElement)panel).MaxWidth = 760;
+            ((FrameworkElement)panel).HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            ((FrameworkElement)panel).VerticalAlignment = VerticalAlignment.Top;
+            Grid.SetRow(panel, 1); body.Children.Add(panel);
+
+            page.Children.Add(body);
+            TrackSwarmScreen("reglages");
+        }
+
+        // AIDE : questions fréquentes du visiteur.
+        private void RenderSwarmAide()
+        {
+            swarmSimGlobal = "aide";
+            Grid page = BeginSwarmGlobalPage("AIDE", "QUESTIONS FRÉQUENTES", null,
+                "Quelques réponses rapides sur Swarm II. Un conseiller peut aussi vous en faire la démonstration sur place.");
+
+            // Each entry is {question, answer}.
+            string[][] faq = new string[][]
+            {
+                new string[] { "Mes réglages suivent-ils l'appareil ?", "Oui. Profils, éclairage et affectations sont enregistrés dans la mémoire de l'appareil : ils restent actifs sur un autre PC, même sans Swarm II." },
+                new string[] { "Combien de profils puis-je garder ?", "Cinq profils par appareil, choisis depuis le menu en haut à droite de sa page." },
+                new string[] { "Puis-je régler plusieurs appareils ?", "Oui. Tous les appareils SelriMex branchés au même PC apparaissent dans le gestionnaire d'appareil, chacun avec ses propres réglages." },
+                new string[] { "À quoi servent les macros ?", "Une macro rejoue une suite de touches et de clics d'une seule pression. Elle se crée dans MACROS puis s'attribue à une touche dans Configuration." },
+                new string[] { "Cette démonstration modifie-t-elle quelque chose ?", "Non. Tout ce que vous essayez ici est un aperçu : aucun réglage réel n'est modifié." }
+            };
+
+            ScrollViewer scroll = new ScrollViewer
+            {
+                VerticalScrollBarVisibility = ScrollBarVisibility.Auto, PanningMode = PanningMode.VerticalOnly,
+                Margin = new Thickness(24, 6, 24, 20)
+            };
+            Grid.SetRow(scroll, 1);
+            StackPanel rows;
+            UIElement panel = BuildSwarmPanel("QUESTIONS FRÉQUENTES", out rows);
+            ((FrameworkElement)panel).MaxWidth = 860;
+            ((FrameworkElement)panel).HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            for (int i = 0; i < faq.Length; i++)
+            {
+                rows.Children.Add(new TextBlock { Text = faq[i][0], Foreground = Solid("#FFFFFF"), FontSize = 13, FontWeight = FontWeights.Bold, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 16, 0, 4) });
+                rows.Children.Add(new TextBlock { Text = faq[i][1], Foreground = Solid(SwSubtitle), FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 14) });
+                if (i < faq.Length - 1) rows.Children.Add(new Border { Height = 1, Background = Solid(SwLine) });
+            }
+            scroll.Content = panel;
+            page.Children.Add(scroll);
+            TrackSwarmScreen("aide");
         }
     }
 }

@@ -14,6 +14,13 @@ namespace BellaDex
 {
     public partial class MainWindow
     {
+        internal const string OpenSourceReco = "reco";
+        private Grid comparatorLayer;
+        private StackPanel comparatorContent;
+        private int recoIndex;
+        private readonly List<string> recoAnswerKeys;
+        private readonly List<string> recoAnswerValues;
+
         private Panel BuildRecoNav(int total)
         {
             var nav = new WrapPanel { Margin = new Thickness(0, 18, 0, 0) };

@@ -8,6 +8,15 @@ using System.Windows.Media;
 
 namespace BellaDex {
     public partial class MainWindow : Window {
+        private const string SwPanel = "#151A20";
+        private const string SwPanelHi = "#262E38";
+        private static readonly string[] SwarmProfileColors = { "#AD3CCF", "#00B0FF", "#00E676", "#FF9100", "#FF1744" };
+        private string swarmSimSection;
+        private string swarmSimGlobal;
+        private int swarmSimProfile;
+        private bool swarmDolbyOn;
+        private TextBlock swarmSimProfileLabel;
+        private Grid swarmSimProfileMenu;
 
         // ── Tuile d'appareil (écran d'accueil) ──────────────────────────────────────────────────
         private UIElement BuildSwarmDeviceCard(SwarmSimDevice device) {

@@ -17,6 +17,24 @@ namespace BellaDex
 {
     public partial class MainWindow : Window
     {
+        private const int RadiusPill = 200;
+        private FrameworkElement adminLoginPanel;
+        private FrameworkElement adminEditorPanel;
+        private Border adminToastContainer;
+        private TextBlock adminToastText;
+        private Storyboard adminToastStoryboard;
+        private Grid adminFullscreenPreview;
+        private Grid adminFullscreenPreviewSceneHost;
+        private Border adminFullscreenPreviewDirtyMessageShell;
+        private TextBlock adminFullscreenPreviewDirtyMessage;
+        private Button adminFullscreenPreviewPreviousButton;
+        private Button adminFullscreenPreviewNextButton;
+        private Button adminFullscreenPreviewAnimationButton;
+        private bool adminFullscreenPreviewAttentionMode;
+        private int adminFullscreenPreviewProductIndex;
+        private DemoProduct adminFullscreenPreviewMotionProduct;
+        private Image adminFullscreenPreviewProductImage;
+
         private Grid BuildAdminLayer()
         {
             Grid holder = new Grid();
@@ -67,6 +85,266 @@ namespace BellaDex
             Panel.SetZIndex(adminFullscreenPreview, 998);
             holder.Children.Add(adminFullscreenPreview);
             return holder;
+        }
+
+        private FrameworkElement BuildAdminLoginPanel()
+        {
+            Border card = new Border();
+            card.Width = 540;
+            card.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+            card.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            card.Background = Solid("#FFFFFF");
+            card.BorderBrush = Solid("#E9DDF8");
+            card.BorderThickness = new Thickness(1);
+            card.CornerRadius = new CornerRadius(22);
+            card.Padding = new Thickness(34, 30, 34, 30);
+
+            StackPanel stack = new StackPanel();
+            card.Child = stack;
+            stack.Children.Add(new TextBlock
+            {
+                Text = "Accès administration",
+                Foreground = Solid("#21194D"),
+                FontSize = 26,
+                FontWeight = FontWeights.Bold
+            });
+            stack.Children.Add(new TextBlock
+            {
+                Text = "Mot de passe magasin : visibilité des fiches et prix. Mot de passe administrateur : configuration complète.",
+                Foreground = Solid("#6D668C"),
+                FontSize = 14,
+                TextWrapping = TextWrapping.Wrap,
+                Margin = new Thickness(0, 4, 0, 18)
+            });
+
+            Grid inputRow = new Grid();
+            inputRow.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            inputRow.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            stack.Children.Add(inputRow);
+
+            // The hidden PasswordBox and the plain reveal box share one cell, so showing the
+            // password swaps one for the other without moving anything.
+            Grid inputHost = new Grid();
+            inputRow.Children.Add(inputHost);
+            passwordBox = new PasswordBox();
+            passwordBox.Height = 44;
+            passwordBox.FontSize = 18;
+            passwordBox.Padding = new Thickness(11, 8, 11, 8);
+            passwordBox.VerticalContentAlignment = System.Windows.VerticalAlignment.Center;
+            passwordBox.Background = Solid("#FFFFFF");
+            passwordBox.Foreground = Solid("#21194D");
+            passwordBox.BorderBrush = Solid("#E5D9F4");
+            passwordBox.BorderThickness = new Thickness(1);
+            inputHost.Children.Add(passwordBox);
+
+            adminPasswordRevealBox = BuildAdminTextBox(44, false);
+            adminPasswordRevealBox.FontSize = 18;
+            adminPasswordRevealBox.VerticalContentAlignment = System.Windows.VerticalAlignment.Center;
+            adminPasswordRevealBox.Visibility = Visibility.Collapsed;
+            inputHost.Children.Add(adminPasswordRevealBox);
+
+            // Enter in either input submits, as the "Déverrouiller" button does.
+            KeyEventHandler submitOnEnter = delegate(object sender, KeyEventArgs e)
+            {
+                if (e.Key != Key.Enter) return;
+                e.Handled = true;
+                TryAdminUnlock();
+            };
+            passwordBox.KeyDown += submitOnEnter;
+            adminPasswordRevealBox.KeyDown += submitOnEnter;
+
+            adminPasswordToggleButton = BuildActionButton("👁 Afficher", "#FFFFFF", DefaultButtonGradientStartColor);
+            adminPasswordToggleButton.Margin = new Thickness(10, 0, 0, 0);
+            adminPasswordToggleButton.Click += delegate
+            {
+                SetAdminPasswordVisibility(!adminPasswordRevealed);
+                FocusAdminPasswordInput();
+            };
+            Grid.SetColumn(adminPasswordToggleButton, 1);
+            inputRow.Children.Add(adminPasswordToggleButton);
+
+            adminFeedback = new TextBlock();
+            adminFeedback.Foreground = Solid("#FFB347");
+            adminFeedback.FontSize = 14;
+            adminFeedback.FontWeight = FontWeights.SemiBold;
+            adminFeedback.TextWrapping = TextWrapping.Wrap;
+            adminFeedback.Margin = new Thickness(0, 12, 0, 0);
+            stack.Children.Add(adminFeedback);
+
+            adminLoginAttemptsLabel = new TextBlock();
+            adminLoginAttemptsLabel.Foreground = Solid("#FFB347");
+            adminLoginAttemptsLabel.FontSize = 13;
+            adminLoginAttemptsLabel.Margin = new Thickness(0, 4, 0, 0);
+            stack.Children.Add(adminLoginAttemptsLabel);
+
+            WrapPanel actions = new WrapPanel();
+            actions.Margin = new Thickness(0, 18, 0, 0);
+            stack.Children.Add(actions);
+
+            adminLoginSubmitButton = BuildActionButton("Déverrouiller", DefaultButtonGradientStartColor, "#FFFFFF");
+            adminLoginSubmitButton.Margin = new Thickness(0, 0, 10, 10);
+            adminLoginSubmitButton.Click += delegate { TryAdminUnlock(); };
+            actions.Children.Add(adminLoginSubmitButton);
+
+            // Not registered in adminExitButtons: its effect depends on the password typed, so the
+            // "Réduire/Fermer la borne" relabelling would not fit it.
+            adminLoginExitButton = BuildActionButton("Quitter / réduire", "#FFFFFF", "#D80ABF");
+            adminLoginExitButton.Margin = new Thickness(0, 0, 10, 10);
+            adminLoginExitButton.ToolTip = "Mot de passe magasin : réduire la borne. Mot de passe administrateur : fermer la borne.";
+            adminLoginExitButton.Click += delegate { TryAdminExit(); };
+            actions.Children.Add(adminLoginExitButton);
+
+            Button backButton = BuildActionButton("Retour à la borne", "#FFFFFF", "#6D668C");
+            backButton.Margin = new Thickness(0, 0, 0, 10);
+            backButton.Click += delegate { CloseAdmin(); };
+            actions.Children.Add(backButton);
+
+            UpdateAdminPasswordRevealButtonState();
+            return card;
+        }
+
+        private FrameworkElement BuildAdminEditorPanelV2()
+        {
+            Border frame = new Border();
+            frame.Margin = new Thickness(DefaultMainHeadlineFontSize);
+            frame.Background = Solid("#F6F1FF");
+            frame.CornerRadius = new CornerRadius(22);
+            frame.ClipToBounds = true;
+
+            Grid layout = new Grid();
+            layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            layout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(270) });
+            layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            frame.Child = layout;
+
+            // Header: status line, unsaved-changes mark and the session actions.
+            Border header = new Border();
+            header.Background = Solid("#FFFFFF");
+            header.BorderBrush = Solid("#E9DDF8");
+            header.BorderThickness = new Thickness(0, 0, 0, 1);
+            header.Padding = new Thickness(22, 14, 22, 14);
+            Grid.SetColumnSpan(header, 2);
+            layout.Children.Add(header);
+            Grid headerGrid = new Grid();
+            headerGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            headerGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            header.Child = headerGrid;
+
+            StackPanel titleStack = new StackPanel();
+            titleStack.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            headerGrid.Children.Add(titleStack);
+            titleStack.Children.Add(new TextBlock
+            {
+                Text = "Administration de la borne",
+                Foreground = Solid("#21194D"),
+                FontSize = 22,
+                FontWeight = FontWeights.Bold
+            });
+            adminStatus = new TextBlock();
+            adminStatus.Foreground = Solid("#6D668C");
+            adminStatus.FontSize = 13;
+            adminStatus.TextWrapping = TextWrapping.Wrap;
+            adminStatus.Margin = new Thickness(0, 3, 0, 0);
+            titleStack.Children.Add(adminStatus);
+
+            WrapPanel headerActions = new WrapPanel();
+            headerActions.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            headerActions.HorizontalAlignment = System.Windows.HorizontalAlignment.Right;
+            Grid.SetColumn(headerActions, 1);
+            headerGrid.Children.Add(headerActions);
+
+            adminDirtyIndicator = new TextBlock();
+            adminDirtyIndicator.FontSize = 14;
+            adminDirtyIndicator.FontWeight = FontWeights.Bold;
+            adminDirtyIndicator.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            adminDirtyIndicator.Margin = new Thickness(0, 0, 16, 0);
+            headerActions.Children.Add(adminDirtyIndicator);
+
+            adminSimpleModeBox = new CheckBox();
+            adminSimpleModeBox.Content = "Mode simple (prix et visibilité)";
+            adminSimpleModeBox.Foreground = Solid("#21194D");
+            adminSimpleModeBox.FontSize = 14;
+            adminSimpleModeBox.FontWeight = FontWeights.Bold;
+            adminSimpleModeBox.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            adminSimpleModeBox.Margin = new Thickness(0, 0, 16, 0);
+            adminSimpleModeBox.Checked += delegate { SetAdminSimpleMode(true); };
+            adminSimpleModeBox.Unchecked += delegate { SetAdminSimpleMode(false); };
+            headerActions.Children.Add(adminSimpleModeBox);
+
+            Button saveButton = BuildActionButton("Enregistrer", DefaultButtonGradientStartColor, "#FFFFFF");
+            saveButton.Margin = new Thickness(0, 0, 10, 0);
+            saveButton.Click += delegate { SaveAdminSettings(); };
+            headerActions.Children.Add(saveButton);
+
+            Button backButton = BuildActionButton("Retour à la borne", "#FFFFFF", DefaultButtonGradientStartColor);
+            backButton.Margin = new Thickness(0, 0, 10, 0);
+            backButton.Click += delegate { CloseAdmin(); };
+            headerActions.Children.Add(backButton);
+
+            Button exitButton = BuildActionButton("Fermer la borne", "#FFFFFF", "#D80ABF");
+            exitButton.Click += delegate { ConfirmExitFromAdmin(); };
+            headerActions.Children.Add(exitButton);
+            adminExitButtons.Add(exitButton);
+
+            // Navigation: one button per section key known to ShowAdminSection.
+            Border navShell = new Border();
+            navShell.Background = SeriouslyGradient();
+            navShell.Padding = new Thickness(14);
+            Grid.SetRow(navShell, 1);
+            layout.Children.Add(navShell);
+            ScrollViewer navScroll = new ScrollViewer();
+            navScroll.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
+            navShell.Child = navScroll;
+            StackPanel nav = new StackPanel();
+            navScroll.Content = nav;
+            adminNavProductsButton = BuildAdminNavButton("Produits", "Fiches, médias et ordre du carrousel", "products");
+            adminNavStaffButton = BuildAdminNavButton("Prix magasin", "Visibilité des fiches et prix", "staff");
+            adminNavVisualsButton = BuildAdminNavButton("Visuels", "Logos, fond et boutons", "visuals");
+            adminNavAttentionButton = BuildAdminNavButton("Slide d'appel", "Écran d'attente de la veille", "attention");
+            adminNavCategoriesButton = BuildAdminNavButton("Gammes", "Accueil par catégories", "categories");
+            adminNavSettingsButton = BuildAdminNavButton("Paramètres", "Rythme, affichage, transfert", "settings");
+            adminNavPreviewButton = BuildAdminNavButton("Aperçu", "Actions rapides sur la démo", "preview");
+            adminNavDiagButton = BuildAdminNavButton("Diagnostic", "Santé, journal et support", "diag");
+            nav.Children.Add(adminNavProductsButton);
+            nav.Children.Add(adminNavStaffButton);
+            nav.Children.Add(adminNavVisualsButton);
+            nav.Children.Add(adminNavAttentionButton);
+            nav.Children.Add(adminNavCategoriesButton);
+            nav.Children.Add(adminNavSettingsButton);
+            nav.Children.Add(adminNavPreviewButton);
+            nav.Children.Add(adminNavDiagButton);
+
+            // Each section is one child of the host, tagged with its key; ShowAdminSection shows
+            // the child whose Tag matches and collapses the others.
+            adminSectionHost = new Grid();
+            adminSectionHost.Margin = new Thickness(20);
+            Grid.SetRow(adminSectionHost, 1);
+            Grid.SetColumn(adminSectionHost, 1);
+            layout.Children.Add(adminSectionHost);
+            Action<string, UIElement> addSection = delegate(string key, UIElement content)
+            {
+                FrameworkElement section = content as FrameworkElement ?? new Border { Child = content };
+                section.Tag = key;
+                section.Visibility = Visibility.Collapsed;
+                adminSectionHost.Children.Add(section);
+            };
+            addSection("products", BuildAdminProductsSection());
+            addSection("staff", BuildAdminStaffPriceSection());
+            addSection("visuals", BuildAdminVisualsSection());
+            addSection("attention", BuildAdminAttentionSection());
+            addSection("categories", BuildAdminCategoriesSection());
+            addSection("settings", BuildAdminSettingsSection());
+            addSection("preview", BuildAdminPreviewSection());
+            addSection("diag", BuildAdminDiagnosticsSection());
+
+            // The preview hooks reach boxes of several sections, so they are attached once, after
+            // every section exists.
+            HookAdminPreviewEvents();
+            UpdateExitButtonsLabel();
+            UpdateAdminDirtyIndicator();
+            ShowAdminSection("products");
+            return frame;
         }
 
         private Grid BuildAdminFullscreenPreviewOverlay()

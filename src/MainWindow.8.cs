@@ -14,6 +14,18 @@ namespace BellaDex
         //  Onglets Admin + étapes du mode assistant
         // ================================================================
 
+        private static readonly string[] AdminStepTitles = new string[] { "Identité et contenu", "Médias", "Prix", "Vérification" };
+        private bool adminWizardMode;
+        private int adminProductStep;
+        private CheckBox adminWizardToggle;
+        private Button adminUndoButton;
+        private StackPanel adminStepBar;
+        private List<Border> adminStepChips;
+        private List<TextBlock> adminStepChipTexts;
+        private Grid adminStepNavRow;
+        private Button adminStepPrevButton;
+        private Button adminStepNextButton;
+
         /// <summary>Bouton standard admin avec click section.</summary>
         private Button BuildAdminNavButton(string title, string subtitle, string section)
         {

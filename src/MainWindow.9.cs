@@ -10,6 +10,23 @@ namespace BellaDex
 {
     public partial class MainWindow
     {
+        private DateTime lastCheckinOkAt;
+        private string lastCheckinResult;
+        private Border adminHealthPill;
+        private TextBlock adminHealthPillText;
+        private TextBlock adminHealthPillHint;
+        private StackPanel adminHealthSignals;
+        private TextBlock adminHealthActions;
+        private Border adminHealthSessionBadge;
+        private TextBlock adminHealthSessionText;
+        private TextBlock adminGuidedDiagResult;
+        private TextBlock adminDiagStateText;
+        private TextBox adminDiagStoreNameBox;
+        private TextBlock adminDiagUsageText;
+        private TextBlock adminDiagMissingFilesText;
+        private TextBox adminVisualRecapBox;
+        private TextBox adminDiagLogBox;
+
         // Human-readable age of a timestamp ("a l'instant", "il y a 5 min", ...).
         private static string HumanAge(DateTime when)
         {
@@ -344,6 +361,26 @@ namespace BellaDex
             return sb.ToString();
         }
 
+        // Nearest-rank percentiles of the product-change times that RecordProductChange keeps;
+        // with no sample, count is 0 and both percentiles 0.
+        private void GetProductChangePercentiles(out double p50, out double p95, out int count)
+        {
+            List<double> samples;
+            lock (perfLock) {
+                samples = new List<double>(productChangeMs);
+            }
+            samples.Sort();
+            count = samples.Count;
+            if (count == 0) {
+                p50 = 0;
+                p95 = 0;
+                return;
+            }
+            // Rank = ceil(p * n), 1-based, in integers so no rounding moves it.
+            p50 = samples[Math.Max(1, (50 * count + 99) / 100) - 1];
+            p95 = samples[Math.Max(1, (95 * count + 99) / 100) - 1];
+        }
+
         // The guided diagnostic pings the hub on a worker thread (never the UI
         // thread); the result always lands on the UI, even on error.
         private void RunGuidedDiagnostic()
@@ -394,6 +431,37 @@ namespace BellaDex
             // process alive at shutdown.
             worker.IsBackground = true;
             worker.Start();
+        }
+
+        // A short French cause for a failed hub request, from the WebException status or the
+        // HTTP code. Touches no UI: it runs on worker threads.
+        private static string ClassifyNetError(Exception ex)
+        {
+            System.Net.WebException web = ex as System.Net.WebException;
+            if (web == null) {
+                return ex == null ? "erreur inconnue" : ex.GetType().Name;
+            }
+            switch (web.Status) {
+                case System.Net.WebExceptionStatus.NameResolutionFailure:
+                    return "DNS : nom du hub introuvable";
+                case System.Net.WebExceptionStatus.ProxyNameResolutionFailure:
+                    return "proxy introuvable";
+                case System.Net.WebExceptionStatus.Timeout:
+                    return "délai dépassé";
+                case System.Net.WebExceptionStatus.ConnectFailure:
+                    return "connexion refusée";
+                case System.Net.WebExceptionStatus.TrustFailure:
+                case System.Net.WebExceptionStatus.SecureChannelFailure:
+                    return "TLS/certificat refusé";
+                case System.Net.WebExceptionStatus.ProtocolError:
+                    System.Net.HttpWebResponse response = web.Response as System.Net.HttpWebResponse;
+                    if (response == null) return "erreur HTTP";
+                    int code = (int)response.StatusCode;
+                    if (code == 401 || code == 403) return "HTTP " + code + " : jeton refusé";
+                    return "HTTP " + code;
+                default:
+                    return web.Status.ToString();
+            }
         }
 
         private void ExportDiagnosticReport()

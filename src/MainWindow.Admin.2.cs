@@ -18,6 +18,27 @@ namespace BellaDex
 {
     public partial class MainWindow
     {
+        private const long MaxAudioAssetBytes = 314572800L;
+        private double turtleLogoX;
+        private double turtleLogoY;
+        private double turtleLogoWidth;
+        private double seriouslyLogoX;
+        private double seriouslyLogoY;
+        private double seriouslyLogoWidth;
+        private double secondaryLogoX;
+        private double secondaryLogoY;
+        private double secondaryLogoWidth;
+        private double mainHeadlineX;
+        private double mainHeadlineY;
+        private AdminLiveSnapshot adminLiveSnapshot;
+        private bool adminStaffSession;
+        private bool staffTracePending;
+        private bool windowedTestMode;
+        private bool appClosing;
+        private bool kioskMinimized;
+        private DateTime kioskMinimizedSince;
+        private System.Windows.Forms.NotifyIcon trayIcon;
+
         void ChooseColor(TextBox target)
         {
             // With no target box there is nothing to write to, so no dialog is shown.
@@ -552,6 +573,68 @@ namespace BellaDex
             SetPlainRichTextBoxText(adminHighlightsRichBox, "");
             adminMetricsBox.Text = "";
             RefreshAdminPreview();
+        }
+
+        // Fills the categories section's family list from categoryRefs, in their order, and brings
+        // the home title and subtitle boxes back to the live values. Does nothing while that
+        // section is not built.
+        private void RefreshAdminCategoryRefList()
+        {
+            if (adminCatTitleBox != null) adminCatTitleBox.Text = catHomeTitle ?? "";
+            if (adminCatSubtitleBox != null) adminCatSubtitleBox.Text = catHomeSubtitle ?? "";
+            if (adminCatRefList == null) return;
+            adminCatRefList.Children.Clear();
+            List<CategoryRef> refs = categoryRefs.OrderBy(r => r.Order).ToList();
+            if (refs.Count == 0)
+            {
+                TextBlock empty = new TextBlock();
+                empty.Text = "Aucune gamme définie : les familles sont déduites des produits.";
+                empty.Foreground = Solid("#6D668C");
+                empty.FontSize = 13;
+                empty.TextWrapping = TextWrapping.Wrap;
+                adminCatRefList.Children.Add(empty);
+                return;
+            }
+            foreach (CategoryRef r in refs)
+            {
+                Border row = new Border();
+                row.Background = Solid(r.Enabled ? "#FFFFFF" : "#F3EFF9");
+                row.BorderBrush = Solid("#E5D9F4");
+                row.BorderThickness = new Thickness(1);
+                row.CornerRadius = new CornerRadius(14);
+                row.Padding = new Thickness(GeoRefreshHours);
+                row.Margin = new Thickness(0, 0, 0, 10);
+                Grid grid = new Grid();
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                row.Child = grid;
+                Image thumb = new Image();
+                thumb.Width = 58;
+                thumb.Height = 42;
+                thumb.Stretch = Stretch.Uniform;
+                thumb.Margin = new Thickness(0, 0, GeoRefreshHours, 0);
+                thumb.Source = LoadImage(FamilyRefImage(r.Key));
+                grid.Children.Add(thumb);
+                StackPanel text = new StackPanel();
+                text.VerticalAlignment = VerticalAlignment.Center;
+                Grid.SetColumn(text, 1);
+                grid.Children.Add(text);
+                TextBlock name = new TextBlock();
+                name.Text = FamilyDisplayName(r.Key) + "  (" + r.Key + ")";
+                name.Foreground = Solid("#21194D");
+                name.FontSize = 14;
+                name.FontWeight = FontWeights.Bold;
+                text.Children.Add(name);
+                TextBlock detail = new TextBlock();
+                detail.Text = (r.Enabled ? "Affichée" : "Masquée") + " · ordre " + r.Order
+                    + (string.IsNullOrWhiteSpace(r.CompareMetrics) ? "" : " · comparateur : " + r.CompareMetrics);
+                detail.Foreground = Solid("#6D668C");
+                detail.FontSize = GeoRefreshHours;
+                detail.TextWrapping = TextWrapping.Wrap;
+                detail.Margin = new Thickness(0, 2, 0, 0);
+                text.Children.Add(detail);
+                adminCatRefList.Children.Add(row);
+            }
         }
 
         internal static string FormatCategoryRefLine(string key, string name, string image, int order, bool enabled, string metrics)

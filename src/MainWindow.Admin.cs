@@ -60,6 +60,10 @@ namespace BellaDex
 {
     public partial class MainWindow
     {
+        private const string FamilyAutoLabel = "Automatique";
+        private ComboBox adminCategoryComboBox;
+        private ComboBox adminFamilyComboBox;
+
         private UIElement BuildAdminComboField(string label, ComboBox combo)
         {
             return BuildAdminComboField(label, combo, null);

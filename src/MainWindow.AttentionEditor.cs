@@ -29,6 +29,35 @@ namespace BellaDex;
 
 public partial class MainWindow
 {
+    private TextBox adminAttentionBulletsBox;
+    private TextBox adminAttentionCtaBox;
+    private TextBox adminAttentionTaglineBox;
+    private TextBox adminAttentionTitleBox;
+    private TextBox adminAttentionLogoOpacityBox;
+    private TextBox adminAttentionBgFadeBox;
+    private TextBox adminAttentionCtaBgBox;
+    private TextBox adminAttentionCtaTextColorBox;
+    private CheckBox adminAttentionTitleVisibleBox;
+    private TextBox adminAttentionTitleXBox;
+    private TextBox adminAttentionTitleYBox;
+    private TextBox adminAttentionTitleWidthBox;
+    private CheckBox adminAttentionTaglineVisibleBox;
+    private TextBox adminAttentionTaglineXBox;
+    private TextBox adminAttentionTaglineYBox;
+    private TextBox adminAttentionTaglineWidthBox;
+    private CheckBox adminAttentionBulletsVisibleBox;
+    private TextBox adminAttentionBulletsXBox;
+    private TextBox adminAttentionBulletsYBox;
+    private TextBox adminAttentionBulletsWidthBox;
+    private CheckBox adminAttentionLogoVisibleBox;
+    private TextBox adminAttentionLogoXBox;
+    private TextBox adminAttentionLogoYBox;
+    private TextBox adminAttentionLogoWidthBox;
+    private CheckBox adminAttentionCtaVisibleBox;
+    private TextBox adminAttentionCtaXBox;
+    private TextBox adminAttentionCtaYBox;
+    private TextBox adminAttentionCtaWidthBox;
+
     /// <summary>
     /// Builds the attention slide editor: a form of text, asset, colour and placement fields on the
     /// left and a scaled live preview on the right. It assigns the adminAttention* fields that the
@@ -360,7 +389,7 @@ public partial class MainWindow
         box.Text = FormatAttentionLayoutPercent(value);
         // Limits entry to 0–100, with decimals allowed, to match the percentage range produced by
         // FormatAttentionLayoutPercent.
-        RestrictToNumeric(box, 0, 100, allowDecimals: true);
+        RestrictToNumeric(box, 0, 100, allowDecimal: true);
         return box;
     }
 

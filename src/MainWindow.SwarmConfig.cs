@@ -12,6 +12,10 @@ namespace BellaDex
 
     public partial class MainWindow : Window
     {
+        private const string SwLine = "#2A313A";
+        private SwarmSimDevice swarmSimDevice;
+        private string swarmSubTab;
+
         private UIElement BuildSwarmKeyboardLayout(bool preview)
         {
             if (preview)
@@ -349,6 +353,37 @@ namespace BellaDex
             return row;
         }
 
+        /// <summary>
+        /// Champ de recherche de la maquette : décoratif, il ne filtre rien.
+        /// </summary>
+        private UIElement BuildSwarmSearchBox(string placeholder)
+        {
+            var box = new Border
+            {
+                Background = Solid("#12161B"),
+                BorderBrush = Solid(SwLine),
+                BorderThickness = new Thickness(1),
+                CornerRadius = new CornerRadius(3),
+                Padding = new Thickness(10, 7, 10, 7),
+                Margin = new Thickness(0, 12, 0, 4)
+            };
+            var row = new Grid();
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+
+            var text = new TextBlock { Text = placeholder ?? "", Foreground = Solid(SwMuted), FontSize = 12 };
+            text.VerticalAlignment = VerticalAlignment.Center;
+            Grid.SetColumn(text, 0);
+            row.Children.Add(text);
+
+            var glyph = new TextBlock { Text = "⌕", Foreground = Solid(SwMuted), FontSize = 14 };
+            glyph.VerticalAlignment = VerticalAlignment.Center;
+            Grid.SetColumn(glyph, 1);
+            row.Children.Add(glyph);
+            box.Child = row;
+            return box;
+        }
+
         private UIElement BuildSwarmConfigScreen(bool keyboard)
         {
             var root = new Grid();
@@ -545,6 +580,188 @@ namespace BellaDex
                 instructions.TextWrapping = TextWrapping.Wrap;
                 instructions.Margin = new Thickness(0, 10, 0, 0);
                 content.Children.Add(instructions);
+            }
+
+            rightPanel.Child = content;
+            Grid.SetColumn(rightPanel, 2);
+            root.Children.Add(rightPanel);
+            return root;
+        }
+
+        /// <summary>
+        /// En-tête d'onglet : blanc souligné de violet quand il est actif, gris sinon. A null onTap
+        /// is allowed, and the tap still records activity.
+        /// </summary>
+        private UIElement BuildSwarmTab(string label, bool active, Action onTap)
+        {
+            // The transparent background makes the whole tab, gaps included, take the tap.
+            var tab = new StackPanel { Margin = new Thickness(12, 0, 12, 0), Background = Brushes.Transparent, Cursor = Cursors.Hand };
+            var text = new TextBlock
+            {
+                Text = label,
+                Foreground = Solid(active ? "#FFFFFF" : SwMuted),
+                FontSize = 12,
+                FontWeight = FontWeights.Bold,
+                HorizontalAlignment = HorizontalAlignment.Center,
+                Margin = new Thickness(2, 4, 2, 7)
+            };
+            tab.Children.Add(text);
+            // Inactive tabs keep a transparent underline of the same height, so the labels stay
+            // level when the active tab changes.
+            var underline = new Border { Height = 2, Background = active ? Solid("#AD3CCF") : Brushes.Transparent };
+            tab.Children.Add(underline);
+            tab.MouseLeftButtonUp += (s, e) => { if (onTap != null) onTap(); lastActivity = DateTime.Now; };
+            tab.TouchUp += (s, e) => { if (onTap != null) onTap(); lastActivity = DateTime.Now; };
+            return tab;
+        }
+
+        /// <summary>
+        /// Changes the layer tab and rebuilds the current section. RenderSwarmDevice keeps the
+        /// sub-tab because the section does not change.
+        /// </summary>
+        private void SwarmSetSubTab(string tab)
+        {
+            swarmSubTab = tab ?? "";
+            RenderSwarmDevice(swarmSimSection);
+        }
+
+        /// <summary>
+        /// Fonction analogique (touches à effet Hall) : clavier à gauche, réglages à droite. The
+        /// GAME MODE and EASY SHIFT tabs show their side panel; the analogue tab shows the Hall
+        /// overview, or the detail named by swarmHallDetail ("activation" or "rapid").
+        /// </summary>
+        private UIElement BuildSwarmAnalogScreen()
+        {
+            var root = new Grid();
+            // Same split as the configuration screen.
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2.05, GridUnitType.Star) });
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(18) });
+            root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+
+            var leftPanel = new Border { Background = Solid(SwPanel), Padding = new Thickness(18, 14, 18, 16) };
+            var leftGrid = new Grid();
+            leftGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            leftGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            leftPanel.Child = leftGrid;
+
+            var tabs = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Center };
+            tabs.Children.Add(BuildSwarmTab("ANALOGIQUE", swarmSubTab != "game" && swarmSubTab != "easy", () => SwarmSetSubTab("")));
+            tabs.Children.Add(BuildSwarmTab("GAME MODE", swarmSubTab == "game", () => SwarmSetSubTab("game")));
+            tabs.Children.Add(BuildSwarmTab("EASY SHIFT", swarmSubTab == "easy", () => SwarmSetSubTab("easy")));
+            Grid.SetRow(tabs, 0);
+            leftGrid.Children.Add(tabs);
+
+            var keyboardView = new Viewbox { Stretch = Stretch.Uniform, Margin = new Thickness(6, 20, 6, 6), MaxHeight = 260 };
+            keyboardView.Child = BuildSwarmKeyboardLayout(false);
+            Grid.SetRow(keyboardView, 1);
+            leftGrid.Children.Add(keyboardView);
+            Grid.SetColumn(leftPanel, 0);
+            root.Children.Add(leftPanel);
+
+            if (swarmSubTab == "game" || swarmSubTab == "easy")
+            {
+                var side = BuildSwarmAnalogSidePanel(swarmSubTab);
+                Grid.SetColumn(side, 2);
+                root.Children.Add(side);
+                return root;
+            }
+
+            var rightPanel = new Border { Background = Solid(SwPanel), Padding = new Thickness(20, 18, 20, 18) };
+            var content = new StackPanel();
+            var header = new Grid();
+            header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            // A detail view gets a back arrow to the overview.
+            if (swarmHallDetail.Length > 0)
+            {
+                var back = new TextBlock { Text = "‹", Foreground = Solid("#FFFFFF"), FontSize = 20, Margin = new Thickness(0, -4, 12, 0), Cursor = Cursors.Hand };
+                back.MouseLeftButtonUp += (s, e) => { swarmHallDetail = ""; RenderSwarmDevice(swarmSimSection); };
+                back.TouchUp += (s, e) => { swarmHallDetail = ""; RenderSwarmDevice(swarmSimSection); };
+                Grid.SetColumn(back, 0);
+                header.Children.Add(back);
+            }
+            string title = swarmHallDetail == "activation" ? "POINT D'ACTIVATION"
+                         : swarmHallDetail == "rapid" ? "RAPID TRIGGER" : "EFFET HALL";
+            var titleText = new TextBlock { Text = title, Foreground = Solid("#FFFFFF"), FontSize = 16, FontWeight = FontWeights.Bold };
+            Grid.SetColumn(titleText, 1);
+            header.Children.Add(titleText);
+            var help = new TextBlock { Text = "?", Foreground = Solid(SwMuted), FontSize = 14 };
+            Grid.SetColumn(help, 2);
+            header.Children.Add(help);
+            content.Children.Add(header);
+
+            if (swarmHallDetail == "activation")
+            {
+                content.Children.Add(new TextBlock
+                {
+                    Text = "Profondeur à laquelle l'appui est pris en compte : court pour réagir plus vite, profond pour éviter les frappes involontaires.",
+                    Foreground = Solid(SwSubtitle), FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 14, 0, 12)
+                });
+                var depth = new TextBlock
+                {
+                    Text = swarmActuation.ToString("0.0", CultureInfo.InvariantCulture) + " mm",
+                    Foreground = Solid("#FFFFFF"), FontSize = 28, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 4)
+                };
+                content.Children.Add(depth);
+                // The slider works in 0..1 over 0.1 to 4.0 mm and reports a percentage; the depth
+                // is kept to 0.1 mm steps.
+                content.Children.Add(BuildSwarmSlider("0.1 mm", "4.0 mm", (swarmActuation - 0.1) / 3.9, pct =>
+                {
+                    swarmActuation = Math.Round(0.1 + 3.9 * pct / 100.0, 1);
+                    depth.Text = swarmActuation.ToString("0.0", CultureInfo.InvariantCulture) + " mm";
+                }));
+                content.Children.Add(BuildSwarmValueRow("COURSE TOTALE", "4.0 mm", null));
+                content.Children.Add(BuildSwarmSettingRow("MÊME RÉGLAGE POUR TOUTES LES TOUCHES", true, null));
+            }
+            else if (swarmHallDetail == "rapid")
+            {
+                var rapidTabs = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(-12, 14, 0, 6) };
+                rapidTabs.Children.Add(BuildSwarmTab("FRAPPE", swarmHallRapidTab == "frappe",
+                    () => { swarmHallRapidTab = "frappe"; RenderSwarmDevice(swarmSimSection); }));
+                rapidTabs.Children.Add(BuildSwarmTab("RELÂCHEMENT", swarmHallRapidTab == "relache",
+                    () => { swarmHallRapidTab = "relache"; RenderSwarmDevice(swarmSimSection); }));
+                content.Children.Add(rapidTabs);
+                content.Children.Add(BuildSwarmSettingRow("RAPID TRIGGER ACTIVÉ", true, null));
+                content.Children.Add(new TextBlock
+                {
+                    Text = swarmHallRapidTab == "relache"
+                        ? "Distance de remontée qui relâche la touche, sans attendre son point d'activation."
+                        : "Distance d'enfoncement qui réactive la touche dès qu'elle repart vers le bas, sans revenir au repos.",
+                    Foreground = Solid(SwSubtitle), FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 14, 0, 6)
+                });
+                content.Children.Add(BuildSwarmSlider("0.1 mm", "1.0 mm", 0.3, null));
+            }
+            else
+            {
+                content.Children.Add(new TextBlock
+                {
+                    Text = "Chaque touche mesure sa propre profondeur d'appui. Touchez une fonction pour la régler.",
+                    Foreground = Solid(SwSubtitle), FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 14, 0, 10)
+                });
+                // Each entry is {detail key, label, current value}.
+                string[][] functions =
+                {
+                    new[] { "activation", "POINT D'ACTIVATION", swarmActuation.ToString("0.0", CultureInfo.InvariantCulture) + " mm" },
+                    new[] { "rapid", "RAPID TRIGGER", "Activé" }
+                };
+                foreach (string[] function in functions)
+                {
+                    string key = function[0];
+                    var row = new Grid { Background = Brushes.Transparent, Cursor = Cursors.Hand };
+                    row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                    row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+                    var label = new TextBlock { Text = function[1], Foreground = Solid("#FFFFFF"), FontSize = 12, FontWeight = FontWeights.Bold, VerticalAlignment = VerticalAlignment.Center };
+                    Grid.SetColumn(label, 0);
+                    row.Children.Add(label);
+                    var value = new TextBlock { Text = function[2] + "   ›", Foreground = Solid(SwMuted), FontSize = 12, VerticalAlignment = VerticalAlignment.Center };
+                    Grid.SetColumn(value, 1);
+                    row.Children.Add(value);
+                    var line = new Border { Padding = new Thickness(0, 12, 0, 12), Background = Brushes.Transparent, Cursor = Cursors.Hand, BorderBrush = Solid(SwLine), BorderThickness = new Thickness(0, 0, 0, 1), Child = row };
+                    line.MouseLeftButtonUp += (s, e) => { swarmHallDetail = key; RenderSwarmDevice(swarmSimSection); };
+                    line.TouchUp += (s, e) => { swarmHallDetail = key; RenderSwarmDevice(swarmSimSection); };
+                    content.Children.Add(line);
+                }
             }
 
             rightPanel.Child = content;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -21,6 +22,73 @@ namespace BellaDex
 {
     public partial class MainWindow : Window
     {
+        private const string DefaultAttentionSlideTitle = "Essayez avant d'acheter";
+        private const string DefaultAttentionSlideTagline = "Casques, manettes et accessoires SelriMex : comparez les modèles et trouvez celui qui vous convient.";
+        private const string DefaultAttentionCtaText = "Découvrir la gamme";
+        private const string SliderTransitionDurationLabel = "Durée de la transition";
+        private const string SliderMotionIntensityLabel = "Intensité du flottement";
+        private string imageDir;
+        private bool launchAtStartup;
+        private bool storeHoursEnabled;
+        private int storeOpenMinutes;
+        private int storeCloseMinutes;
+        private string turtleLogoFile;
+        private string seriouslyLogoFile;
+        private string secondaryLogoFile;
+        private readonly List<Image> turtleLogoImages;
+        private readonly List<Image> seriouslyLogoImages;
+        private string buttonActiveBackgroundColor;
+        private string mainHeadline;
+        private string slideTransitionStyle;
+        private double slideTransitionSeconds;
+        private string attentionSlideTitle;
+        private string attentionSlideTagline;
+        private string attentionCtaText;
+        private string attentionLogoFile;
+        private string attentionBackgroundFile;
+        private string attentionVideoFile;
+        private bool attentionTitleVisible;
+        private bool attentionTaglineVisible;
+        private bool attentionBulletsVisible;
+        private bool attentionLogoVisible;
+        private bool attentionCtaVisible;
+        private double attentionTitleX;
+        private double attentionTitleY;
+        private double attentionTitleWidth;
+        private double attentionTaglineX;
+        private double attentionTaglineY;
+        private double attentionTaglineWidth;
+        private double attentionBulletsX;
+        private double attentionBulletsY;
+        private double attentionBulletsWidth;
+        private double attentionLogoX;
+        private double attentionLogoY;
+        private double attentionLogoWidth;
+        private double attentionCtaX;
+        private double attentionCtaY;
+        private double attentionCtaWidth;
+        private string attentionCtaBgColor;
+        private string attentionCtaTextColor;
+        private TextBox adminTurtleLogoBox;
+        private TextBox adminGlobalBackgroundBox;
+        private TextBox adminGlobalVideoFadeBox;
+        private CheckBox adminTurtleLogoVisibleBox;
+        private CheckBox adminSeriouslyLogoVisibleBox;
+        private CheckBox adminHeadlineVisibleBox;
+        private ComboBox adminButtonStyleBox;
+        private TextBox adminHeadlineBox;
+        private Slider adminRotationSlider;
+        private TextBlock adminRotationValueText;
+        private TextBox adminCatTitleBox;
+        private TextBox adminCatSubtitleBox;
+        private CheckBox adminAttentionSlideBox;
+        private TextBox adminAttentionLogoBox;
+        private TextBox adminAttentionBackgroundBox;
+        private TextBox adminAttentionVideoBox;
+        private ComboBox adminSlideTransitionBox;
+        private ComboBox adminPriceDisplayStyleBox;
+        private ComboBox adminStaffPriceDisplayStyleBox;
+
         /// <summary>
         /// Reads the layout part of the admin panel into fields, then refreshes every view that
         /// uses them. It returns false only when the asset or visibility block throws. Colours,

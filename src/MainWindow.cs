@@ -26,6 +26,20 @@ using System.IO.Compression;
 
 namespace BellaDex {
     public partial class MainWindow : Window {
+        private StackPanel audioPanel;
+        private TextBlock audioStatus;
+        private TextBlock audioCaption;
+        private Grid audioProgressRow;
+        private Border audioProgressTrack;
+        private Border audioProgressFill;
+        private Border audioProgressThumb;
+        private TextBlock audioProgressLabel;
+        private MediaPlayer audioPlayer;
+        private DispatcherTimer audioProgressTimer;
+        private string currentAudioPath;
+        private bool isAudioPlaying;
+        private bool audioSeekDragging;
+        private HashSet<string> failedAudioPaths;
 
         // Audio demo playback
 

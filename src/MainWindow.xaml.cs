@@ -20,6 +20,32 @@ namespace BellaDex
     /// </summary>
     public partial class MainWindow : Window
     {
+        private const string DefaultProductMotionMode = "floatZoom";
+        private const int ErrorNotSupported = 50;
+        private Border comparatorCard;
+        private TextBlock comparatorTitle;
+        private double detailBulletsW;
+        private double detailBulletsX;
+        private double detailBulletsY;
+        private TextBlock detailCategory;
+        private TextBlock detailPlatform;
+        private Image detailQrImage;
+        private Border detailQrPanel;
+        private RichTextBox detailTagline;
+        private Canvas exploreDetailCanvas;
+        private TextBlock exploreHeadline;
+        private Canvas exploreLogoCanvas;
+        private Image exploreSecondaryLogo;
+        private Image exploreSeriouslyLogo;
+        private Image exploreTurtleLogo;
+        private string lastQrProductKey;
+        private StackPanel metricRail;
+        private Border recoCard;
+        private StackPanel recoContent;
+        private Grid recoLayer;
+        private TextBlock recoStep;
+        private TextBlock recoTitle;
+
         /// <summary>
         /// Diagonal brush from the top-left corner to the bottom-right corner. A new instance is
         /// returned on each call, so callers never share or freeze one brush.
@@ -344,6 +370,60 @@ namespace BellaDex
             canvas.Children.Add(element);
         }
 
+        /// <summary>
+        /// Canevas de la fiche produit à la taille de la scène. The blank placeholders get their
+        /// detail look here, then PlaceShellDetail places each one from the detail fractions.
+        /// The admin preview and the live product page both use it; their refresh code only
+        /// sets the content.
+        /// </summary>
+        private Canvas BuildProductDetailLayoutShell(double sceneWidth, double sceneHeight, TextBlock category, TextBlock title, RichTextBox tagline, TextBlock platform, StackPanel metrics, StackPanel bullets, FrameworkElement audio)
+        {
+            // No background: the empty parts of the shell let clicks through to what lies below.
+            Canvas canvas = new Canvas();
+            canvas.Width = sceneWidth;
+            canvas.Height = sceneHeight;
+
+            category.Foreground = Solid("#FFF071");
+            category.FontSize = 20;
+            category.FontWeight = FontWeights.Bold;
+            category.TextWrapping = TextWrapping.Wrap;
+            title.Foreground = Brushes.White;
+            title.FontSize = 58;
+            title.FontWeight = FontWeights.Bold;
+            title.LineHeight = 64;
+            title.TextWrapping = TextWrapping.Wrap;
+            ApplyProductTitleTypography(title);
+            // The tagline already carries its size and colour from BuildReadOnlyRichText.
+            platform.Foreground = Solid("#F4D7FF");
+            platform.FontSize = 20;
+            platform.FontWeight = FontWeights.SemiBold;
+            platform.TextWrapping = TextWrapping.Wrap;
+            // BuildMetric gives each metric a right margin, so the metrics form a rail.
+            metrics.Orientation = Orientation.Horizontal;
+            bullets.Orientation = Orientation.Vertical;
+            // The preview passes a text line for the audio; it takes the look of the audio heading.
+            TextBlock audioText = audio as TextBlock;
+            if (audioText != null)
+            {
+                audioText.Foreground = Solid("#FFF071");
+                audioText.FontSize = 16;
+                audioText.FontWeight = FontWeights.Bold;
+                audioText.TextWrapping = TextWrapping.Wrap;
+            }
+
+            PlaceShellDetail(canvas, category, detailCategoryX, detailCategoryY, detailCategoryW, sceneWidth, sceneHeight);
+            PlaceShellDetail(canvas, title, detailTitleX, detailTitleY, detailTitleW, sceneWidth, sceneHeight);
+            PlaceShellDetail(canvas, tagline, detailTaglineX, detailTaglineY, detailTaglineW, sceneWidth, sceneHeight);
+            PlaceShellDetail(canvas, platform, detailPlatformX, detailPlatformY, detailPlatformW, sceneWidth, sceneHeight);
+            PlaceShellDetail(canvas, metrics, detailMetricsX, detailMetricsY, detailMetricsW, sceneWidth, sceneHeight);
+            PlaceShellDetail(canvas, bullets, detailBulletsX, detailBulletsY, detailBulletsW, sceneWidth, sceneHeight);
+            // Same rule as PositionExploreDetail: a linked audio panel follows the bullets, 0.16 of
+            // the scene height lower.
+            if (detailAudioLinked) PlaceShellDetail(canvas, audio, detailBulletsX, ClampDouble(detailBulletsY + 0.16, 0.0, 0.95), detailBulletsW, sceneWidth, sceneHeight);
+            else PlaceShellDetail(canvas, audio, detailAudioX, detailAudioY, detailAudioW, sceneWidth, sceneHeight);
+            return canvas;
+        }
+
         /// <summary>Ouvre la facette au survol du panneau prix.</summary>
         private void OnExplorePriceMouseEnter(object sender, MouseEventArgs e)
         {
@@ -565,6 +645,33 @@ namespace BellaDex
             scroll.Content = comparatorContent;
             frame.Children.Add(scroll);
             return layer;
+        }
+
+        /// <summary>
+        /// Cadre d'une carte modale (comparateur, recommandation). When the hub serves the frame,
+        /// its fractions of the layer place and size the card; otherwise the card keeps the
+        /// built-in 60 px margin on every side.
+        /// </summary>
+        private void ApplyModalFrame(Border card, double layerWidth, double layerHeight, bool managed, double x, double y, double w, double h)
+        {
+            if (card == null || layerWidth <= 0 || layerHeight <= 0) return;
+            if (!managed)
+            {
+                card.HorizontalAlignment = HorizontalAlignment.Stretch;
+                card.VerticalAlignment = VerticalAlignment.Stretch;
+                card.Width = double.NaN;
+                card.Height = double.NaN;
+                card.Margin = new Thickness(60);
+                return;
+            }
+            // The layers sit directly on the window, so the fractions apply to the real layer
+            // size. Width and height are cut so the card never runs past the right or bottom edge:
+            // x 0.5 with w 0.8 gives half the layer width.
+            card.HorizontalAlignment = HorizontalAlignment.Left;
+            card.VerticalAlignment = VerticalAlignment.Top;
+            card.Margin = new Thickness(layerWidth * x, layerHeight * y, 0, 0);
+            card.Width = layerWidth * Math.Min(w, 1 - x);
+            card.Height = layerHeight * Math.Min(h, 1 - y);
         }
 
         private Grid BuildRecoLayer()

@@ -30,6 +30,20 @@ namespace BellaDex
 {
     public partial class MainWindow : Window
     {
+                private const long NetMinDownloadSample = 1048576L;
+                private string appliedContentVersion;
+                private bool remoteUpdateInProgress;
+                private DateTime deferredUpdateRetryAt;
+                private string updateLaunchedVersion;
+                private DateTime updateLaunchedAt;
+                private int updateFailCount;
+                private string updateFailVersion;
+                private string updateFailReason;
+                private string updateFailDetail;
+                private string updateFailAt;
+                private double netDownKbps;
+                private long netDownBytes;
+
                 /// <summary>
                 /// The task route never prompts; otherwise only an already elevated process can
                 /// install without a UAC prompt.

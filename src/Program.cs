@@ -11,6 +11,30 @@ namespace BellaDex
 {
     public partial class MainWindow : Window
     {
+        private const string DefaultButtonGradientStartColor = "#7146FF";
+        private const double MaxSlideTransitionSeconds = 2;
+        private const int MaxStartupMs = 600000;
+        private const string SliderRotationLabel = "Rotation des produits";
+        private TextBox adminRotationBox;
+        private CheckBox adminIdleReturnBox;
+        private ComboBox adminPriceTypographyBox;
+        private ComboBox adminTitleTypographyBox;
+        private CheckBox adminPricePopoutPassiveAnimationBox;
+        private CheckBox adminPricePopoutHoverZoomBox;
+        private TextBox adminSlideTransitionDurationBox;
+        private TextBlock adminSpeedPresetCycleText;
+        private ComboBox adminMotionModeBox;
+        private CheckBox adminMotionEnabledBox;
+        private TextBox adminMotionIntensityBox;
+        private TextBox adminMotionSpeedBox;
+        private CheckBox adminStartupBox;
+        private CheckBox adminStoreHoursBox;
+        private TextBox adminStoreOpenBox;
+        private TextBox adminStoreCloseBox;
+        private CheckBox adminRemoteUpdateBox;
+        private TextBox adminPublishTokenBox;
+        private TextBlock adminRemoteUpdateStatus;
+
         #region Administration
 
         /// <summary>
@@ -135,7 +159,7 @@ namespace BellaDex
             // loading or when no item is selected.
             adminSpeedPresetBox.SelectionChanged += delegate(object sender, SelectionChangedEventArgs e)
             {
-                if (isLoadingAdminForm)
+                if (suppressSpeedPresetChange)
                 {
                     return;
                 }
@@ -232,12 +256,12 @@ namespace BellaDex
                 v => adminMotionSpeedBox.Text = FormatAdminDouble(v),
                 "Temps que prend une boucle complete d'animation. Petite valeur = mouvement rapide.",
                 "motion"));
-            // The fade slider writes into adminPriceVideoFadeBox, which is not created in this
+            // The fade slider writes into adminVideoOpacityBox, which is not created in this
             // method. That box must exist before the slider raises a change.
             displayPanel.Children.Add(BuildLabeledSlider(SliderVideoFadeLabel,
                 0, 1, 0.05, "",
                 () => GetAdminVideoFadeValue(),
-                v => adminPriceVideoFadeBox.Text = FormatAdminDouble(v),
+                v => adminVideoOpacityBox.Text = FormatAdminDouble(v),
                 "0 = fond invisible, 1 = fond pleinement visible.",
                 "fade"));
 
@@ -329,15 +353,15 @@ namespace BellaDex
             transferPanel.Children.Add(transferRow);
             Button exportButton = BuildActionButton("Exporter la configuration…", DefaultButtonGradientStartColor, "#FFFFFF");
             exportButton.Margin = new Thickness(0, 4, GeoRefreshHours, 0);
-            exportButton.Click += delegate { ExportConfigurationArchive(); };
+            exportButton.Click += delegate { ExportConfigurationToZip(); };
             transferRow.Children.Add(exportButton);
             Button importButton = BuildActionButton("Importer une configuration…", "#FFFFFF", DefaultButtonGradientStartColor);
             importButton.Margin = new Thickness(0, 4, 0, 0);
-            importButton.Click += delegate { ImportConfigurationArchive(); };
+            importButton.Click += delegate { ImportConfigurationFromZip(); };
             transferRow.Children.Add(importButton);
             Button publishButton = BuildActionButton("Publier vers le hub…", "#1FA97A", "#FFFFFF");
             publishButton.Margin = new Thickness(0, 4, 0, 0);
-            publishButton.Click += delegate { PublishConfigurationToHub(); };
+            publishButton.Click += delegate { PublishConfigToHub(); };
             transferRow.Children.Add(publishButton);
             TextBlock transferHint = new TextBlock();
             transferHint.Text = "L'archive contient la configuration (produits, prix, visuels, reglages) et les fichiers medias. En mode archive legere, les medias lourds (videos) ne sont pas inclus : l'import les demandera et les copiera au bon endroit. Les mots de passe de la borne ne sont jamais exportes ni modifies par un import.";
@@ -375,7 +399,15 @@ namespace BellaDex
             saveUpdateButton.Click += delegate { SaveRemoteUpdateSettings(false); };
             updateRow.Children.Add(saveUpdateButton);
             Button checkUpdateButton = BuildActionButton("Vérifier maintenant", "#FFFFFF", DefaultButtonGradientStartColor);
-            checkUpdateButton.Click += delegate { StartRemoteUpdateCheck(true); };
+            checkUpdateButton.Click += delegate
+            {
+                // As the diagnostics' refresh does: the check is noted, and none starts while one runs.
+                if (!remoteUpdateInProgress)
+                {
+                    lastRemoteUpdateCheck = DateTime.Now;
+                    CheckForRemoteUpdate(true);
+                }
+            };
             updateRow.Children.Add(checkUpdateButton);
             adminRemoteUpdateStatus = new TextBlock();
             adminRemoteUpdateStatus.Foreground = Solid("#6D668C");
@@ -392,7 +424,7 @@ namespace BellaDex
             resetButton.BorderThickness = new Thickness(BorderMid);
             resetButton.Foreground = Solid("#E25555");
             resetButton.Margin = new Thickness(0, PriceFontSmall, 0, 0);
-            resetButton.Click += delegate { ResetDemoSettings(); };
+            resetButton.Click += delegate { ResetAdminSettingsToDefaults(); };
             Grid.SetRow(resetButton, 3);
             Grid.SetColumnSpan(resetButton, 2);
             grid.Children.Add(resetButton);

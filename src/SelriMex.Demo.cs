@@ -19,6 +19,12 @@ namespace BellaDex
 {
     public partial class MainWindow : Window
     {
+        private bool adminFormDirty;
+        private DispatcherTimer adminDraftTimer;
+        private Dictionary<string, AdminSliderBinding> adminSliderBindings;
+        private bool suppressAdminSliderChange;
+        private ComboBox adminStaffPriceTypographyBox;
+
         private void OpenVideoAssetPreview(string input, string directory, string title)
         {
             string path = GetExistingEditableAssetPath(directory, input);
@@ -417,7 +423,11 @@ namespace BellaDex
             }
             if (adminSpeedPresetBox != null)
             {
+                // Under the suppress flag, so the preset's handler does not rewrite the rotation
+                // reset above.
+                suppressSpeedPresetChange = true;
                 adminSpeedPresetBox.SelectedItem = "Normal";
+                suppressSpeedPresetChange = false;
             }
             UpdateLabeledSliderValue(SliderMotionCycleLabel, 6d);
             UpdateSpeedPresetCycleText(6d);
