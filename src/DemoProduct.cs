@@ -181,7 +181,8 @@ namespace BellaDex
     }
 
     /// <summary>
-    /// One screen of a product's Swarm tour, with its markers.
+    /// One screen of a product's Swarm tour, with its markers. ImageFile is a file of
+    /// data\assets\swarm, or "" (the text format is described at MainWindow.ParseSwarmTour).
     /// </summary>
     public class SwarmTourScreen
     {

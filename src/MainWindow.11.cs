@@ -379,6 +379,29 @@ namespace BellaDex {
             UpdateSpeedPresetCycleText(productMotionSeconds);
         }
 
+        /// <summary>
+        /// Runs when a price or title picker of the settings card changes. Like the staff and
+        /// preview pickers, the choice takes effect at once so the previews and the live page show
+        /// it; "Enregistrer" then stores it. Only while the editor is on screen: the syncs done
+        /// while it is hidden (opening, hub policy) only mirror the live values into the pickers.
+        /// </summary>
+        private void RefreshAdminPricePreview() {
+            if (!AdminEditing()) return;
+            if (adminPriceDisplayStyleBox != null && adminPriceDisplayStyleBox.SelectedItem != null) {
+                priceDisplayStyle = NormalizePriceDisplayStyle(adminPriceDisplayStyleBox.SelectedItem.ToString());
+                if (adminStaffPriceDisplayStyleBox != null) {
+                    // Keeps the staff picker on the same style without it reporting a staff change.
+                    suppressStaffPriceChange = true;
+                    adminStaffPriceDisplayStyleBox.SelectedItem = PriceDisplayLabel(priceDisplayStyle);
+                    suppressStaffPriceChange = false;
+                }
+            }
+            ApplyPriceTypographySelectionFromCombo(adminPriceTypographyBox);
+            ApplyTitleTypographySelectionFromCombo(adminTitleTypographyBox);
+            // Refreshes the admin, staff and live price panels once the style is applied.
+            ApplyPricePopoutMotionOptionsFromAdmin();
+        }
+
         private void ApplyPricePopoutMotionOptionsFromAdmin() {
             if (adminPricePopoutPassiveAnimationBox != null) pricePopoutPassiveAnimationEnabled = adminPricePopoutPassiveAnimationBox.IsChecked == true;
             if (adminPricePopoutHoverZoomBox != null) pricePopoutHoverZoomEnabled = adminPricePopoutHoverZoomBox.IsChecked == true;

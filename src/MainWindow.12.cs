@@ -91,6 +91,12 @@ namespace BellaDex
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Margin = new Thickness(0, 8, 0, 0)
             });
+            // Shows the page at full size, built from the current form values, saved or not.
+            var fullscreenButton = BuildActionButton("Plein écran", DefaultButtonGradientStartColor, "#FFFFFF");
+            fullscreenButton.HorizontalAlignment = HorizontalAlignment.Center;
+            fullscreenButton.Margin = new Thickness(0, 10, 0, 0);
+            fullscreenButton.Click += (_, _) => OpenAdminFullscreenPreview();
+            stack.Children.Add(fullscreenButton);
             var viewBox = new Viewbox
             {
                 Stretch = Stretch.Uniform,

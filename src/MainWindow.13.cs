@@ -34,6 +34,69 @@ namespace BellaDex
         private TextBlock adminPreviewHeadline;
         private Viewbox adminAttentionPreviewViewbox;
 
+        /// <summary>
+        /// Visuals section: logos, common background and what the product page shows on the left,
+        /// button style and colours on the right. The boxes are read by ApplyAdminLayoutSettings
+        /// when the settings are saved.
+        /// </summary>
+        private UIElement BuildAdminVisualsSection()
+        {
+            Grid grid = new Grid();
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+
+            Border brandCard = BuildAdminCard("Logos et fond", "Logos de la page produit, fond commun et elements affiches.");
+            brandCard.Margin = new Thickness(0, 0, PriceFontSmall, 0);
+            grid.Children.Add(brandCard);
+            StackPanel brandStack = (StackPanel)brandCard.Child;
+
+            adminVisualSelectedProductText = new TextBlock();
+            adminVisualSelectedProductText.Text = "Aucun produit selectionne";
+            adminVisualSelectedProductText.Foreground = Solid(DefaultButtonGradientStartColor);
+            adminVisualSelectedProductText.FontSize = 13;
+            adminVisualSelectedProductText.FontWeight = FontWeights.Bold;
+            adminVisualSelectedProductText.Margin = new Thickness(0, 0, 0, 4);
+            brandStack.Children.Add(adminVisualSelectedProductText);
+
+            adminTurtleLogoBox = new TextBox { Text = ResolveEditableAssetPath(imageDir, turtleLogoFile) };
+            brandStack.Children.Add(BuildFriendlyPickerCard("Logo principal", adminTurtleLogoBox, "Images|*.png;*.jpg;*.jpeg;*.webp", true, "PNG transparent recommandé, max 5 Mo"));
+            adminSeriouslyLogoBox = new TextBox { Text = ResolveEditableAssetPath(imageDir, seriouslyLogoFile) };
+            brandStack.Children.Add(BuildFriendlyPickerCard("Logo SelriMex", adminSeriouslyLogoBox, "Images|*.png;*.jpg;*.jpeg;*.webp", true, "PNG transparent recommandé, max 5 Mo"));
+            adminSecondaryLogoBox = new TextBox { Text = ResolveEditableAssetPath(imageDir, secondaryLogoFile) };
+            brandStack.Children.Add(BuildFriendlyPickerCard("Logo de l'enseigne (optionnel)", adminSecondaryLogoBox, "Images|*.png;*.jpg;*.jpeg;*.webp", true, "Vide = pas de logo enseigne", null, true));
+            adminGlobalBackgroundBox = new TextBox { Text = ResolveEditableAssetPath(imageDir, globalBackgroundFile) };
+            brandStack.Children.Add(BuildFriendlyPickerCard("Fond commun (optionnel)", adminGlobalBackgroundBox, "Images|*.png;*.jpg;*.jpeg;*.webp", true, "Pour les fiches sans video ni fond propre", null, true));
+
+            adminGlobalVideoFadeBox = BuildAdminTextBox(DeliberateMoveDistancePx, false);
+            // Blank means "no common fade": each product keeps its own video opacity.
+            adminGlobalVideoFadeBox.Text = globalVideoFade >= 0 ? globalVideoFade.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "";
+            RestrictToNumeric(adminGlobalVideoFadeBox, 0, 1, true);
+            brandStack.Children.Add(BuildAdminTextField("Fondu commun de la video de fond (0 a 1, vide = reglage de chaque fiche)", false, adminGlobalVideoFadeBox, "fade"));
+
+            TextBlock visibleHeader = BuildFieldLabel("Elements affiches", false);
+            visibleHeader.Margin = new Thickness(0, PriceFontSmall, 0, 5);
+            brandStack.Children.Add(visibleHeader);
+            adminTurtleLogoVisibleBox = BuildBrandVisibilityRow("Afficher le logo principal", turtleLogoVisible);
+            brandStack.Children.Add(adminTurtleLogoVisibleBox);
+            adminSeriouslyLogoVisibleBox = BuildBrandVisibilityRow("Afficher le logo SelriMex", seriouslyLogoVisible);
+            brandStack.Children.Add(adminSeriouslyLogoVisibleBox);
+            adminHeadlineVisibleBox = BuildBrandVisibilityRow("Afficher la phrase principale", headlineVisible);
+            brandStack.Children.Add(adminHeadlineVisibleBox);
+
+            Border buttonCard = BuildAdminCard("Boutons", "Style et couleurs des boutons de la borne.");
+            Grid.SetColumn(buttonCard, 1);
+            grid.Children.Add(buttonCard);
+            ((StackPanel)buttonCard.Child).Children.Add(BuildAdminButtonColorPanel());
+
+            // Every control that ApplyAdminLayoutSettings reads counts as an unsaved change.
+            HookDirtyTracking(
+                adminTurtleLogoBox, adminSeriouslyLogoBox, adminSecondaryLogoBox, adminGlobalBackgroundBox,
+                adminGlobalVideoFadeBox, adminTurtleLogoVisibleBox, adminSeriouslyLogoVisibleBox, adminHeadlineVisibleBox,
+                adminButtonStyleBox, adminButtonBackgroundBox, adminButtonTextBox, adminButtonActiveBackgroundBox,
+                adminButtonActiveTextBox, adminButtonGradientStartBox, adminButtonGradientEndBox);
+            return WrapScrollableSection(grid);
+        }
+
         private UIElement BuildAdminButtonColorPanel()
         {
             StackPanel stack = new StackPanel();

@@ -163,6 +163,38 @@ namespace BellaDex
             }
             return p.VideoFile ?? "";
         }
+
+        /// <summary>
+        /// Placement of a product: "featured" (main loop, also written "home"), "catalog" (only in
+        /// its range) or "hidden". Blank or unknown values are "featured", the product default.
+        /// </summary>
+        internal static string NormalizePlacement(string placement)
+        {
+            switch ((placement ?? "").Trim().ToLowerInvariant())
+            {
+                case "catalog":
+                case "catalogue":
+                    return "catalog";
+                case "hidden":
+                case "masque":
+                case "masqué":
+                case "cache":
+                case "caché":
+                    return "hidden";
+                default:
+                    return "featured";
+            }
+        }
+
+        internal static bool IsFeaturedProduct(DemoProduct p)
+        {
+            return p != null && NormalizePlacement(p.Placement) == "featured";
+        }
+
+        internal static bool IsHiddenProduct(DemoProduct p)
+        {
+            return p != null && NormalizePlacement(p.Placement) == "hidden";
+        }
         private readonly string videoDir;
         internal const string AttentionAnimNone = "aucune";
         internal const string AttentionFxNone = "aucun";

@@ -36,6 +36,9 @@ namespace BellaDex
         private string buttonGradientStartColor;
         private string buttonGradientEndColor;
         private PasswordBox passwordBox;
+        // Plain-text twin of passwordBox, shown in its place while the password is revealed.
+        private TextBox adminPasswordRevealBox;
+        private bool adminPasswordRevealed;
         private Button adminPasswordToggleButton;
         private Button adminLoginSubmitButton;
         private Button adminLoginExitButton;
@@ -553,10 +556,6 @@ namespace BellaDex
                 }
             }
         }
-
-        // Plain-text twin of passwordBox, shown in its place while the password is revealed.
-        private TextBox adminPasswordRevealBox;
-        private bool adminPasswordRevealed;
 
         private string GetAdminPasswordInput()
         {

@@ -42,6 +42,149 @@ namespace BellaDex
         private string carouselSignature;
         private bool suppressStaffPriceChange;
 
+        /// <summary>
+        /// Staff price editor: product picker, visibility and price form on the left, the product
+        /// page backdrop with its draggable price panel on the right.
+        /// </summary>
+        private UIElement BuildAdminStaffPriceSection()
+        {
+            Grid grid = new Grid();
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(0.85, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1.15, GridUnitType.Star) });
+
+            Border formCard = BuildAdminCard("Prix et visibilite", "Choisissez une fiche, affichez-la ou masquez-la, puis reglez son prix magasin.");
+            formCard.Margin = new Thickness(0, 0, PriceFontSmall, 0);
+            grid.Children.Add(formCard);
+            StackPanel form = (StackPanel)formCard.Child;
+
+            adminStaffProductPickerBox = BuildSimpleCombo(new string[0]);
+            adminStaffProductPickerBox.SelectionChanged += delegate { LoadSelectedStaffPriceProduct(); };
+            form.Children.Add(BuildLabeledElement("Fiche produit", adminStaffProductPickerBox));
+
+            adminStaffSelectedProductText = new TextBlock();
+            adminStaffSelectedProductText.Text = "Aucun produit selectionne";
+            adminStaffSelectedProductText.Foreground = Solid(DefaultButtonGradientStartColor);
+            adminStaffSelectedProductText.FontSize = 13;
+            adminStaffSelectedProductText.FontWeight = FontWeights.Bold;
+            adminStaffSelectedProductText.Margin = new Thickness(0, 8, 0, 4);
+            form.Children.Add(adminStaffSelectedProductText);
+
+            adminStaffProductActiveBox = BuildBrandVisibilityRow("Afficher cette fiche dans le diaporama", false);
+            adminStaffProductActiveBox.Margin = new Thickness(0, 6, 0, 6);
+            form.Children.Add(adminStaffProductActiveBox);
+            adminStaffPriceEnabledBox = BuildBrandVisibilityRow("Afficher une zone prix", false);
+            adminStaffPriceEnabledBox.Margin = new Thickness(0, 0, 0, 6);
+            form.Children.Add(adminStaffPriceEnabledBox);
+
+            adminStaffPublicPriceBox = BuildAdminTextBox(DeliberateMoveDistancePx, false);
+            form.Children.Add(BuildAdminTextField("Prix public conseille", false, adminStaffPublicPriceBox, "price"));
+            AttachPlaceholder(adminStaffPublicPriceBox, "ex: 149,99 €");
+            adminStaffStorePriceBox = BuildAdminTextBox(DeliberateMoveDistancePx, false);
+            form.Children.Add(BuildAdminTextField("Prix magasin", false, adminStaffStorePriceBox));
+            AttachPlaceholder(adminStaffStorePriceBox, "ex: 129,99 €");
+
+            adminStaffPriceStrikeBox = BuildBrandVisibilityRow("Barrer le prix public", true);
+            adminStaffPriceStrikeBox.Margin = new Thickness(0, 12, 0, 6);
+            form.Children.Add(adminStaffPriceStrikeBox);
+            adminStaffDiscountBox = BuildBrandVisibilityRow("Afficher la remise", true);
+            adminStaffDiscountBox.Margin = new Thickness(0, 0, 0, 6);
+            form.Children.Add(adminStaffDiscountBox);
+
+            adminStaffPriceStyleBox = BuildSimpleCombo(PricePerFicheOptions());
+            adminStaffPriceStyleBox.SelectedItem = PricePerFicheLabel(PriceStyleInherit);
+            form.Children.Add(BuildLabeledElement("Style du prix sur cette fiche", adminStaffPriceStyleBox, "price"));
+
+            // The global display style is kept by the settings picker, which applies it and is
+            // saved with the configuration; this picker forwards the staff's choice to it.
+            adminStaffPriceDisplayStyleBox = BuildSimpleCombo(PriceDisplayOptions());
+            adminStaffPriceDisplayStyleBox.SelectedItem = PriceDisplayLabel(priceDisplayStyle);
+            adminStaffPriceDisplayStyleBox.SelectionChanged += delegate
+            {
+                if (suppressStaffPriceChange || adminStaffPriceDisplayStyleBox.SelectedItem == null) return;
+                if (IsHubLocked("priceDisplay"))
+                {
+                    // A style imposed by the hub cannot be changed here either.
+                    suppressStaffPriceChange = true;
+                    adminStaffPriceDisplayStyleBox.SelectedItem = PriceDisplayLabel(priceDisplayStyle);
+                    suppressStaffPriceChange = false;
+                    return;
+                }
+                if (adminPriceDisplayStyleBox != null) adminPriceDisplayStyleBox.SelectedItem = adminStaffPriceDisplayStyleBox.SelectedItem;
+                MarkStaffPriceChanged();
+            };
+            form.Children.Add(BuildLabeledElement("Mode d'affichage du prix (toutes les fiches)", adminStaffPriceDisplayStyleBox));
+
+            adminStaffPriceTypographyBox = BuildSimpleCombo(TypographyOptions());
+            adminStaffPriceTypographyBox.SelectedItem = TypographyLabel(priceTypographyStyle);
+            adminStaffPriceTypographyBox.SelectionChanged += delegate { ApplyPriceTypographySelectionFromCombo(adminStaffPriceTypographyBox); };
+            form.Children.Add(BuildLabeledElement("Typo des prix (toutes les fiches)", adminStaffPriceTypographyBox));
+
+            Button saveButton = BuildActionButton("Enregistrer le prix", DefaultButtonGradientStartColor, "#FFFFFF");
+            saveButton.Margin = new Thickness(0, PriceFontSmall, 0, 0);
+            saveButton.Click += delegate { SaveStaffPriceForm(true); };
+            form.Children.Add(saveButton);
+
+            Border previewCard = BuildAdminCard("Apercu de la fiche", "Glissez la zone prix pour la placer sur la page produit.");
+            Grid.SetColumn(previewCard, 1);
+            grid.Children.Add(previewCard);
+            StackPanel previewStack = (StackPanel)previewCard.Child;
+            Border canvasFrame = new Border
+            {
+                BorderBrush = AccentOutlineBrush(),
+                BorderThickness = new Thickness(BorderMid),
+                CornerRadius = new CornerRadius(14),
+                Height = AdminPreviewProductBaseHeight,
+                Width = AdminPreviewProductBaseHeight * (2560 / ComputePreviewSceneHeight()),
+                HorizontalAlignment = HorizontalAlignment.Center
+            };
+            previewStack.Children.Add(canvasFrame);
+            Viewbox viewBox = new Viewbox { Stretch = Stretch.Uniform, StretchDirection = StretchDirection.Both };
+            canvasFrame.Child = viewBox;
+            adminStaffPricePreviewCanvas = new Canvas
+            {
+                Background = SeriouslyGradient(),
+                Width = 2560,
+                Height = ComputePreviewSceneHeight(),
+                ClipToBounds = true
+            };
+            viewBox.Child = adminStaffPricePreviewCanvas;
+            // The canvas also gets move and release, so a fast drag that slips off the panel still
+            // follows the pointer and ends.
+            adminStaffPricePreviewCanvas.MouseMove += OnAdminStaffPricePreviewMouseMove;
+            adminStaffPricePreviewCanvas.MouseLeftButtonUp += OnAdminStaffPricePreviewMouseUp;
+
+            // The static page backdrop is rebuilt by RefreshAdminStaffPricePreview when the product
+            // changes. It ignores the mouse so only the price panel can be dragged.
+            adminStaffPriceSceneHost = new Grid
+            {
+                Width = adminStaffPricePreviewCanvas.Width,
+                Height = adminStaffPricePreviewCanvas.Height,
+                IsHitTestVisible = false
+            };
+            adminStaffPricePreviewCanvas.Children.Add(adminStaffPriceSceneHost);
+
+            adminStaffPricePreviewPanel = new Border
+            {
+                Padding = new Thickness(16, 10, 16, 10),
+                CornerRadius = new CornerRadius(12),
+                Background = SolidWithAlpha("#FFFFFF", 42),
+                BorderBrush = SolidWithAlpha("#FFFFFF", 105),
+                BorderThickness = new Thickness(1),
+                Cursor = Cursors.SizeAll,
+                ToolTip = "Glissez pour placer la zone prix"
+            };
+            adminStaffPricePreviewStack = new StackPanel();
+            adminStaffPricePreviewPanel.Child = adminStaffPricePreviewStack;
+            Panel.SetZIndex(adminStaffPricePreviewPanel, 20);
+            adminStaffPricePreviewPanel.MouseLeftButtonDown += OnAdminStaffPricePreviewMouseDown;
+            adminStaffPricePreviewPanel.MouseMove += OnAdminStaffPricePreviewMouseMove;
+            adminStaffPricePreviewPanel.MouseLeftButtonUp += OnAdminStaffPricePreviewMouseUp;
+            adminStaffPricePreviewCanvas.Children.Add(adminStaffPricePreviewPanel);
+
+            HookStaffPriceControls();
+            return WrapScrollableSection(grid);
+        }
+
         private void LoadProductIntoStaffPriceForm(DemoProduct product)
         {
             adminStaffEditingProduct = product;

@@ -224,6 +224,51 @@ namespace BellaDex
             }
         }
 
+        /// <summary>
+        /// Writes a password entry pushed by the hub (a ready entry, never a plain password) to
+        /// config\fileName. The entry must be one LoadPasswordEntry accepts, checked on the temp
+        /// file before the swap, so a malformed push never replaces a working password. The value
+        /// is never logged.
+        /// </summary>
+        private bool ApplyPushedPasswordEntry(string fileName, string pushedValue)
+        {
+            string path = Path.Combine(dataDir, "config", fileName);
+            string tempPath = path + ".tmp";
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                File.WriteAllText(tempPath, SafeTrim(pushedValue), Encoding.ASCII);
+                if (!LoadPasswordEntry(fileName + ".tmp").IsConfigured)
+                {
+                    try { File.Delete(tempPath); }
+                    catch { }
+                    LogLine("[BellaDex] Reinitialisation distante refusee : entree invalide pour " + fileName + ".");
+                    return false;
+                }
+                // Same temp-file swap as the migration, then the restrictive ACL again.
+                if (File.Exists(path))
+                {
+                    File.Replace(tempPath, path, null);
+                }
+                else
+                {
+                    File.Move(tempPath, path);
+                }
+                ApplyRestrictiveAcl(path);
+                bool applied = LoadPasswordEntry(fileName).IsConfigured;
+                LogLine("[BellaDex] Reinitialisation distante du mot de passe " + fileName
+                    + (applied ? " appliquee." : " ecrite mais illisible."));
+                return applied;
+            }
+            catch (Exception ex)
+            {
+                try { if (File.Exists(tempPath)) File.Delete(tempPath); }
+                catch { }
+                LogLine("[BellaDex] ApplyPushedPasswordEntry : " + ex.Message);
+                return false;
+            }
+        }
+
         private void ApplyPasswordFileAcls()
         {
             ApplyRestrictiveAcl(Path.Combine(dataDir, "config", "admin.sha256"));

@@ -350,8 +350,10 @@ namespace BellaDex
                 case KioskEvent.TouchOrClick:
                 case KioskEvent.CtaActivated:
                     // Only a wake from the attract loop acts. The CTA click that follows the
-                    // window's own preview handler arrives when the kiosk is already awake.
+                    // window's own preview handler arrives when the kiosk is already awake. A CTA
+                    // clicked in the admin's preview of the slide does not wake the kiosk behind.
                     if (!isIdle) return;
+                    if (adminLayer != null && adminLayer.Visibility == Visibility.Visible) return;
                     Metric("wakeups");
                     // The CTA reads "Ouvrir le catalogue par gammes": the category home when it
                     // exists, the product page otherwise.
@@ -363,6 +365,8 @@ namespace BellaDex
                     {
                         pendingOpenSource = OpenSourceSlide;
                         TrackProductOpenedIfNeeded();
+                        // Not left over for a later open when nothing was recorded.
+                        pendingOpenSource = "";
                     }
                     break;
                 case KioskEvent.ProductSlideClicked:
@@ -383,13 +387,11 @@ namespace BellaDex
                     LogLine("[Parcours] Inactivite visiteur -> retour a la page de repos.");
                     // The visit ends here whatever the rest screen, so a category or product rest
                     // page also closes it. The family filter is cleared so the rest page starts
-                    // again from the main loop, with its own navigation.
+                    // again from the main loop.
                     FlushProductDwell();
                     EndVisitorSession("inactivity");
                     currentCategoryFilter = "";
                     EnterRestState();
-                    BuildProductNav();
-                    UpdateCarouselIndicators();
                     break;
                 case KioskEvent.ScreenSleepStart:
                     if (kioskState == KioskState.ScreenSleep) return;
@@ -429,6 +431,15 @@ namespace BellaDex
 
         // Ferme les overlays visiteur (recommandation et comparateur).
         private void CloseVisitorOverlays() { HideReco(); HideComparator(); }
+
+        // Un overlay visiteur (comparateur, guide, visite ou simulateur Swarm) couvre la fiche.
+        private bool IsVisitorOverlayOpen()
+        {
+            return (comparatorLayer != null && comparatorLayer.Visibility == Visibility.Visible)
+                   || (recoLayer != null && recoLayer.Visibility == Visibility.Visible)
+                   || (swarmTourLayer != null && swarmTourLayer.Visibility == Visibility.Visible)
+                   || (swarmSimLayer != null && swarmSimLayer.Visibility == Visibility.Visible);
+        }
 
         private void ShowIdle()
         {

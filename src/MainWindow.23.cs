@@ -240,6 +240,7 @@ namespace BellaDex
             idleLayer.Visibility = Visibility.Collapsed; exploreLayer.Visibility = Visibility.Visible;
             if (heroVideo.Source != null) heroVideo.Pause();
             if (detailVideo.Source != null) detailVideo.Play();
+            BuildProductNav();
             UpdateCarouselIndicators();
             UpdateExploreRotationProgress();
             UpdateHomeButtonVisibility();
@@ -274,6 +275,164 @@ namespace BellaDex
             UpdateCarouselIndicators();
             UpdateExploreRotationProgress();
             PrechargeNextImage(index);
+        }
+
+        // Temps de rendu des changements de fiche (p50/p95 du diagnostic) : fenetre glissante.
+        private void RecordProductChange(double milliseconds)
+        {
+            lock (perfLock)
+            {
+                productChangeMs.Add(milliseconds);
+                // Only the 200 latest changes are kept, so the percentiles follow recent behaviour.
+                if (productChangeMs.Count > 200) productChangeMs.RemoveRange(0, productChangeMs.Count - 200);
+            }
+        }
+
+        /// <summary>
+        /// Products of the current loop, in catalogue order: active, not hidden, and either of the
+        /// chosen family (category filter set) or placed "featured" (main loop).
+        /// </summary>
+        private List<int> GetActiveProductIndices()
+        {
+            List<int> indices = new List<int>();
+            bool filtered = !string.IsNullOrEmpty(currentCategoryFilter);
+            for (int i = 0; i < products.Count; i++)
+            {
+                DemoProduct p = products[i];
+                if (p == null || !p.IsActive || IsHiddenProduct(p)) continue;
+                if (filtered ? string.Equals(FamilyKeyOf(p), currentCategoryFilter, StringComparison.OrdinalIgnoreCase) : IsFeaturedProduct(p))
+                    indices.Add(i);
+            }
+            return indices;
+        }
+
+        /// <summary>
+        /// First product of the loop. With an empty loop it falls back to the first active product,
+        /// then to 0, so callers get a valid index whenever products is not empty; -1 only when
+        /// there is no product at all.
+        /// </summary>
+        private int GetFirstActiveIndex()
+        {
+            if (products.Count == 0) return -1;
+            List<int> indices = GetActiveProductIndices();
+            if (indices.Count > 0) return indices[0];
+            for (int i = 0; i < products.Count; i++)
+                if (products[i] != null && products[i].IsActive && !IsHiddenProduct(products[i])) return i;
+            return 0;
+        }
+
+        // Produit suivant de la boucle, en bouclant ; hors boucle, le premier.
+        private int GetNextActiveIndex(int currentIndex)
+        {
+            List<int> indices = GetActiveProductIndices();
+            if (indices.Count == 0) return currentIndex;
+            int position = indices.IndexOf(currentIndex);
+            if (position < 0) return indices[0];
+            return indices[(position + 1) % indices.Count];
+        }
+
+        // Produit precedent de la boucle, en bouclant ; hors boucle, le dernier.
+        private int GetPreviousActiveIndex(int currentIndex)
+        {
+            List<int> indices = GetActiveProductIndices();
+            if (indices.Count == 0) return currentIndex;
+            int position = indices.IndexOf(currentIndex);
+            if (position < 0) return indices[indices.Count - 1];
+            return indices[(position - 1 + indices.Count) % indices.Count];
+        }
+
+        private bool IsActiveProductIndex(int index)
+        {
+            return index >= 0 && index < products.Count && GetActiveProductIndices().Contains(index);
+        }
+
+        private void ClearExploreRotationPause()
+        {
+            exploreRotationPausedUntil = DateTime.MinValue;
+            exploreRotationPausedElapsedSeconds = -1.0;
+        }
+
+        /// <summary>
+        /// A visitor action holds the product rotation: the progress freezes where it was and the
+        /// next product waits until the pause ends (longer outside a session).
+        /// </summary>
+        private void PauseExploreRotationForInteraction()
+        {
+            DateTime now = DateTime.Now;
+            // The elapsed time is frozen only by the first action, so repeated taps keep the
+            // position reached before the pause.
+            if (exploreRotationPausedUntil == DateTime.MinValue)
+                exploreRotationPausedElapsedSeconds = Math.Max(0.0, (now - exploreRotationStartedAt).TotalSeconds);
+            exploreRotationPausedUntil = now.AddSeconds(RotationPauseSecondsFor(!string.IsNullOrEmpty(currentSessionId), browseInactivitySeconds));
+        }
+
+        // Une selection pendant une pause la relance de zero pour la nouvelle fiche.
+        private void RestartExploreRotationPauseAfterSelection()
+        {
+            if (exploreRotationPausedUntil == DateTime.MinValue) return;
+            exploreRotationPausedElapsedSeconds = 0.0;
+            exploreRotationPausedUntil = DateTime.Now.AddSeconds(RotationPauseSecondsFor(!string.IsNullOrEmpty(currentSessionId), browseInactivitySeconds));
+        }
+
+        // Barre de progression de la rotation (creee par BuildExploreLayer) : piste + remplissage.
+        private Border exploreRotationProgressTrack;
+        private Border exploreRotationProgressFill;
+
+        private void UpdateExploreRotationProgress()
+        {
+            if (exploreRotationProgressTrack == null || exploreRotationProgressFill == null) return;
+            // The bar only means something on the product page with at least two products to
+            // rotate through.
+            bool show = kioskState == KioskState.ProductBrowse
+                        && selectedIndex >= 0 && selectedIndex < products.Count
+                        && GetActiveProductIndices().Count >= 2;
+            Visibility visibility = show ? Visibility.Visible : Visibility.Collapsed;
+            if (exploreRotationProgressTrack.Visibility != visibility) exploreRotationProgressTrack.Visibility = visibility;
+            if (exploreRotationProgressFill.Visibility != visibility) exploreRotationProgressFill.Visibility = visibility;
+            if (!show) return;
+            DemoProduct p = products[selectedIndex];
+            double displaySeconds = p.DisplaySeconds > 0 ? p.DisplaySeconds : rotationSeconds;
+            // While paused the bar stays where the pause froze it.
+            double elapsed = exploreRotationPausedElapsedSeconds >= 0 && exploreRotationPausedUntil != DateTime.MinValue
+                ? exploreRotationPausedElapsedSeconds
+                : (DateTime.Now - exploreRotationStartedAt).TotalSeconds;
+            double ratio = displaySeconds > 0 ? Math.Max(0.0, Math.Min(1.0, elapsed / displaySeconds)) : 0.0;
+            double trackWidth = double.IsNaN(exploreRotationProgressTrack.Width) ? exploreRotationProgressTrack.ActualWidth : exploreRotationProgressTrack.Width;
+            exploreRotationProgressFill.Width = Math.Max(0.0, trackWidth * ratio);
+        }
+
+        // Compte a rebours avant le retour automatique a la page de repos (bas de l'ecran).
+        private Border idleReturnProgressBar;
+        private Border idleReturnProgressFill;
+
+        /// <summary>
+        /// Shows the time left before the inactivity return as a bar that empties. It is shown
+        /// only when a return is pending: on the category or product page, with the admin closed,
+        /// and with a visit open or a rest page different from the current one.
+        /// </summary>
+        private void UpdateIdleReturnProgress()
+        {
+            if (idleReturnProgressBar == null || idleReturnProgressFill == null) return;
+            bool browsing = kioskState == KioskState.CategoryHome || kioskState == KioskState.ProductBrowse;
+            bool adminOpen = adminLayer != null && adminLayer.Visibility == Visibility.Visible;
+            bool pending = browsing && !adminOpen
+                           && (!string.IsNullOrEmpty(currentSessionId) || kioskState != RestStateFor(mainPage, homeCategoriesEnabled, idleReturnEnabled, attentionSlideEnabled));
+            Visibility visibility = pending ? Visibility.Visible : Visibility.Collapsed;
+            if (idleReturnProgressBar.Visibility != visibility) idleReturnProgressBar.Visibility = visibility;
+            if (!pending) return;
+            // Same delay as the clock: longer while a demo track plays.
+            double limit = browseInactivitySeconds;
+            if (isAudioPlaying) limit = Math.Max(limit, audioIdleGuardSeconds);
+            double elapsed = (DateTime.Now - lastActivity).TotalSeconds;
+            double remaining = limit > 0 ? Math.Max(0.0, Math.Min(1.0, 1.0 - elapsed / limit)) : 0.0;
+            ScaleTransform scale = idleReturnProgressFill.RenderTransform as ScaleTransform;
+            if (scale == null)
+            {
+                scale = new ScaleTransform(1, 1);
+                idleReturnProgressFill.RenderTransformOrigin = new Point(0, 0.5);
+                idleReturnProgressFill.RenderTransform = scale;
+            }
+            scale.ScaleX = remaining;
         }
 
         /// <summary>
@@ -577,6 +736,70 @@ namespace BellaDex
             // The log repeats the resolved routing decisions so the effect of the served policy
             // can be checked without reading the manifest.
             LogLine("[Parcours] page principale=" + (NormalizeMainPage(mainPage).Length > 0 ? NormalizeMainPage(mainPage) : "(derivee)") + " -> " + RestStateFor(mainPage, homeCategoriesEnabled, idleReturnEnabled, attentionSlideEnabled) + " ; clic gamme=" + categoryOpens + " ; bouton gammes=" + (ShouldShowGammesButton(slideGammesButtonPolicy, homeCategoriesEnabled, attentionSlideEnabled) ? "oui" : "non") + " (accueil gammes=" + (homeCategoriesEnabled ? "oui" : "non") + ", page d'accroche=" + (attentionSlideEnabled ? "oui" : "non") + ")");
+        }
+
+        /// <summary>
+        /// Page principale servie par le hub : "accroche" (slide d'appel), "accueil-gammes" ou
+        /// "fiche-produit", with English and short aliases. Anything else gives "", meaning the
+        /// rest page is derived from the other settings. Normalizing twice gives the same value.
+        /// </summary>
+        private static string NormalizeMainPage(string raw)
+        {
+            string v = (raw ?? "").Trim().ToLowerInvariant().Replace('_', '-').Replace(' ', '-');
+            switch (v)
+            {
+                case "accroche":
+                case "page-accroche":
+                case "attract":
+                case "attractloop":
+                case "attract-loop":
+                case "slide":
+                case "idle":
+                    return "accroche";
+                case "accueil-gammes":
+                case "gammes":
+                case "accueil":
+                case "categories":
+                case "category":
+                case "categoryhome":
+                case "category-home":
+                    return "accueil-gammes";
+                case "fiche-produit":
+                case "fiche":
+                case "produit":
+                case "product":
+                case "productbrowse":
+                case "product-browse":
+                    return "fiche-produit";
+                default:
+                    return "";
+            }
+        }
+
+        // Clic sur une gamme : "comparateur" ou "fiche" (defaut, y compris valeur inconnue).
+        private static string NormalizeCategoryOpens(string raw)
+        {
+            switch ((raw ?? "").Trim().ToLowerInvariant())
+            {
+                case "comparateur":
+                case "comparer":
+                case "comparaison":
+                case "comparator":
+                case "compare":
+                    return "comparateur";
+                default:
+                    return "fiche";
+            }
+        }
+
+        /// <summary>
+        /// The "gammes" button lives on the attract slide and leads to the category home, so it
+        /// needs both. Policy 0 hides it, 1 shows it, -1 (auto, the default) shows it.
+        /// </summary>
+        private static bool ShouldShowGammesButton(int policy, bool homeCategoriesEnabled, bool attentionSlideEnabled)
+        {
+            if (!homeCategoriesEnabled || !attentionSlideEnabled) return false;
+            return policy != 0;
         }
 
         /// <summary>

@@ -226,6 +226,7 @@ namespace BellaDex {
                 // callback is allowed, and the toggle still flips.
                 if (onChange != null) onChange(state[0]);
                 lastActivity = DateTime.Now;
+                NoteUiEffect();
             };
             // Both the mouse and touch handlers call flip.
             shell.MouseLeftButtonUp += (s, e) => flip();
@@ -299,6 +300,7 @@ namespace BellaDex {
                 // Callers receive a percentage from 0 to 100, while the slider takes its initial
                 // value as a fraction from 0 to 1.
                 if (onChange != null) onChange(frac[0] * 100);
+                NoteUiEffect();
             };
             bool[] dragging = { false };
             // Capturing the mouse keeps MouseMove and MouseLeftButtonUp coming to the track when

@@ -240,6 +240,7 @@ namespace BellaDex
                         dots[d].BorderThickness = new Thickness((d == captured) ? 2 : 1);
                     }
                     this.lastActivity = DateTime.Now;
+                    NoteUiEffect();
                 };
                 dot.MouseLeftButtonUp += delegate(object s, MouseButtonEventArgs ev) { pick(); };
                 dot.TouchUp += delegate(object s, TouchEventArgs ev) { pick(); };

@@ -253,6 +253,121 @@ namespace BellaDex
         }
 
         /// <summary>
+        /// Per-file content update: the file list is checked against its SHA-256, files already
+        /// up to date are skipped, the others are staged (config first, videos last) and applied
+        /// together on the UI thread, then the application restarts. True means handled; false
+        /// sends the caller back to the full zip. The staging folder survives a failure, so the
+        /// next attempt reuses the files already verified.
+        /// </summary>
+        private bool TryDeltaContentUpdate(string contentVersion, string filesUrl, string filesSha)
+        {
+            if (!filesUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
+            {
+                Log("Maj morcelee : URL non https refusee.");
+                return false;
+            }
+            try
+            {
+                PostRemoteUpdateStatus("Contenu (morcelé) : liste des fichiers…");
+                ReportDeployProgress("content", contentVersion, "checking", 0, 0, 0, 0, "", true);
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                byte[] listBytes;
+                using (WebClient client = new WebClient())
+                {
+                    client.Headers.Add("User-Agent", "SelriMexKioskDemo/" + CurrentAppVersion());
+                    client.Headers.Add("X-Kiosk-Token", deviceToken);
+                    listBytes = client.DownloadData(filesUrl);
+                }
+                string listSha;
+                using (SHA256 sha = SHA256.Create())
+                {
+                    listSha = BitConverter.ToString(sha.ComputeHash(listBytes)).Replace("-", "");
+                }
+                // Same comparison as DownloadAndVerify: case ignored, spaces dropped from the
+                // expected value.
+                if (!String.Equals(listSha, SafeTrim(filesSha).Replace(" ", ""), StringComparison.OrdinalIgnoreCase))
+                {
+                    Log("Maj morcelee : empreinte de la liste invalide (attendu " + filesSha + ", obtenu " + listSha + ").");
+                    return false;
+                }
+                List<string[]> entries = ParseContentFileEntries(Encoding.UTF8.GetString(listBytes));
+                if (entries.Count == 0)
+                {
+                    Log("Maj morcelee : liste vide ou illisible.");
+                    return false;
+                }
+                // Priority order, ties kept in path order so each run stages in the same order.
+                entries.Sort(delegate(string[] a, string[] b)
+                {
+                    int byRank = DeltaPriorityRank(a[0]).CompareTo(DeltaPriorityRank(b[0]));
+                    return byRank != 0 ? byRank : String.CompareOrdinal(a[0], b[0]);
+                });
+                long totalBytes = 0;
+                foreach (string[] entry in entries)
+                {
+                    long size;
+                    if (Int64.TryParse(entry[2], NumberStyles.Integer, CultureInfo.InvariantCulture, out size)) totalBytes += size;
+                }
+                string stagingRoot = Path.Combine(dataDir, "update", "staging");
+                Directory.CreateDirectory(stagingRoot);
+                List<string[]> toApply = new List<string[]>();
+                long doneBytes = 0;
+                int unchanged = 0;
+                for (int i = 0; i < entries.Count; i++)
+                {
+                    // entries[i] = { path, sha256, size } (ParseContentFileEntries order).
+                    string relative = entries[i][0].Replace('\\', '/');
+                    string expectedSha = entries[i][1];
+                    long size;
+                    if (!Int64.TryParse(entries[i][2], NumberStyles.Integer, CultureInfo.InvariantCulture, out size)) size = 0;
+                    // Same path rules as the zip: no "..", and only files with a standard
+                    // destination.
+                    string targetPath = relative.Contains("..") ? null : ResolveImportTargetPath(relative, Path.GetFileName(relative));
+                    if (targetPath != null && File.Exists(targetPath)
+                        && String.Equals(FileSha256(targetPath), expectedSha, StringComparison.OrdinalIgnoreCase))
+                    {
+                        unchanged++;
+                    }
+                    else if (targetPath != null)
+                    {
+                        string stagedPath = EnsureStagedEntry(filesUrl, stagingRoot, relative, expectedSha);
+                        if (stagedPath == null)
+                        {
+                            return false;
+                        }
+                        toApply.Add(new string[] { relative, stagedPath });
+                    }
+                    doneBytes += size;
+                    ReportDeployProgress("content", contentVersion, "downloading", doneBytes, totalBytes, i + 1, entries.Count, "");
+                }
+                Log("Maj morcelee \"" + contentVersion + "\" : " + toApply.Count + " fichier(s) a ecrire, " + unchanged + " deja a jour.");
+                ReportDeployProgress("content", contentVersion, "applying", doneBytes, totalBytes, entries.Count, entries.Count, "", true);
+                bool applied = false;
+                // Applied on the UI thread, as the zip is; the version is saved only on success.
+                this.Dispatcher.Invoke(new Action(delegate
+                {
+                    if (!ApplyStagedContent(toApply)) return;
+                    applied = true;
+                    appliedContentVersion = contentVersion;
+                    SaveKioskIdentity();
+                    // The staged copies are no longer needed once written in place.
+                    try { Directory.Delete(stagingRoot, true); }
+                    catch (Exception cleanEx) { Log("Maj morcelee : nettoyage du dossier de preparation : " + cleanEx.Message); }
+                    Log("[MAJ] Contenu \"" + contentVersion + "\" APPLIQUE (morcele). Redemarrage.");
+                    ReportDeployProgress("content", contentVersion, "succeeded", doneBytes, totalBytes, entries.Count, entries.Count, "", true);
+                    TrackEvent("content_applied", "content", contentVersion, 0, "{\"mode\":\"delta\"}");
+                    RestartApplication();
+                }));
+                return applied;
+            }
+            catch (Exception ex)
+            {
+                Log("TryDeltaContentUpdate : " + ex.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Between attempts the UI keeps running for roughly 250 ms, so a media element can release
         /// its file lock.
         /// </summary>

@@ -71,6 +71,7 @@ namespace BellaDex
                 RedrawSwarmEqStage();
                 // Dragging a band counts as shopper activity, the same as a tap.
                 lastActivity = DateTime.Now;
+                NoteUiEffect();
             };
             hit.PreviewMouseLeftButtonDown += delegate(object s, MouseButtonEventArgs e)
             {

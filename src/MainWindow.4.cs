@@ -531,6 +531,10 @@ namespace BellaDex
         // CategoryHome : ecran d'accueil "categories d'abord", distinct de l'idle media.
         private bool inCategoryHome { get { return kioskState == KioskState.CategoryHome; } }
 
+        // Heure (TickCount) de la derniere saisie clavier/souris/tactile de la session Windows.
+        [DllImport("user32.dll")]
+        private static extern bool GetLastInputInfo(ref LASTINPUTINFO plii);
+
         private static double SystemIdleSeconds()
         {
             try

@@ -500,6 +500,228 @@ namespace BellaDex
             SaveUsageMetrics();
         }
 
+        /// <summary>POST JSON vers le hub (TLS 1.2, User-Agent, X-Kiosk-Token) avec un délai court ;
+        /// toute réponse hors 2xx lève une exception, que l'appelant journalise.</summary>
+        private void PostHubJson(string url, string json, int timeoutMs)
+        {
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            using (TimeoutWebClient web = new TimeoutWebClient())
+            {
+                web.TimeoutMs = timeoutMs;
+                web.Encoding = Encoding.UTF8;
+                web.Headers.Add("Content-Type", "application/json; charset=utf-8");
+                web.Headers.Add("User-Agent", "SelriMexKioskDemo/" + CurrentAppVersion());
+                web.Headers.Add("X-Kiosk-Token", deviceToken);
+                web.UploadString(url, "POST", json);
+            }
+        }
+
+        private string GetEventsPendingPath()
+        {
+            return Path.Combine(dataDir, "config", "events-pending.json");
+        }
+
+        /// <summary>Envoie la file d'événements (config\events.jsonl) par lots, avec la logique de
+        /// SendUsageMetrics : le lot figé (batchId + événements) est enregistré avant l'envoi, renvoyé
+        /// à l'identique tant que le hub ne l'accepte pas, puis effacé.</summary>
+        private void SendQueuedEvents(string eventsUrl)
+        {
+            if (string.IsNullOrEmpty(eventsUrl))
+            {
+                return;
+            }
+            // At most 20 batches per call: a long backlog drains over a few check-ins without
+            // holding the check-in thread for long.
+            for (int round = 0; round < 20; round++)
+            {
+                string pendingPath = GetEventsPendingPath();
+                string body = File.Exists(pendingPath) ? File.ReadAllText(pendingPath, Encoding.UTF8) : "";
+                if (body.Trim().Length == 0)
+                {
+                    body = FreezeEventBatch(500);
+                    if (body == null)
+                    {
+                        return;
+                    }
+                }
+                // A failed POST throws and leaves the frozen batch on disk, so the next check-in
+                // resends the same batchId.
+                PostHubJson(eventsUrl, body, 30000);
+                File.Delete(pendingPath);
+            }
+        }
+
+        /// <summary>Fige les premiers événements de la file dans un lot en attente (corps JSON complet)
+        /// et les retire de la file ; null si la file est vide.</summary>
+        private string FreezeEventBatch(int maxEvents)
+        {
+            lock (eventQueueLock)
+            {
+                string queuePath = GetEventsQueuePath();
+                if (!File.Exists(queuePath))
+                {
+                    return null;
+                }
+                string[] lines = File.ReadAllLines(queuePath, Encoding.UTF8);
+                List<string> batch = new List<string>();
+                int taken = 0;
+                for (; taken < lines.Length && batch.Count < maxEvents; taken++)
+                {
+                    string line = lines[taken].Trim();
+                    // Each line is inserted raw into the array, so a line that is not a whole JSON
+                    // object (a write cut short) is dropped.
+                    if (line.StartsWith("{", StringComparison.Ordinal) && line.EndsWith("}", StringComparison.Ordinal))
+                    {
+                        batch.Add(line);
+                    }
+                }
+                string body = null;
+                if (batch.Count > 0)
+                {
+                    StringBuilder sb = new StringBuilder("{");
+                    sb.Append("\"kioskId\":\"").Append(JsonEscape(kioskId)).Append("\",");
+                    sb.Append("\"store\":\"").Append(JsonEscape(storeName)).Append("\",");
+                    sb.Append("\"appVersion\":\"").Append(JsonEscape(CurrentAppVersion())).Append("\",");
+                    sb.Append("\"batchId\":\"").Append(Guid.NewGuid().ToString("N")).Append("\",");
+                    sb.Append("\"events\":[").Append(string.Join(",", batch.ToArray())).Append("]}");
+                    body = sb.ToString();
+                    // The batch is on disk before the lines leave the queue: a stop in between
+                    // resends them at worst, and the hub deduplicates by eventId.
+                    File.WriteAllText(GetEventsPendingPath(), body, new UTF8Encoding(false));
+                }
+                // Events appended after the read are not in `lines`; they are only ever added at
+                // the end under this lock, so the rest of the file is what remains.
+                if (taken >= lines.Length)
+                {
+                    File.Delete(queuePath);
+                }
+                else
+                {
+                    StringBuilder rest = new StringBuilder();
+                    for (int i = taken; i < lines.Length; i++)
+                    {
+                        rest.Append(lines[i]).Append("\n");
+                    }
+                    string tmp = queuePath + ".tmp";
+                    File.WriteAllText(tmp, rest.ToString(), new UTF8Encoding(false));
+                    File.Replace(tmp, queuePath, null);
+                }
+                return body;
+            }
+        }
+
+        /// <summary>POST de l'instantané de la borne vers le hub : identité, réseau, matériel,
+        /// périphériques, état des mises à jour et cause de la dernière sortie. Délai court (la
+        /// fermeture n'attend que 3 s). Les champs à usage unique sont effacés après un 2xx ; les
+        /// erreurs remontent à l'appelant, qui les journalise.</summary>
+        private void SendTelemetry(string url)
+        {
+            // The device-scan caller does not check these itself.
+            if (string.IsNullOrEmpty(url) || !remoteUpdateEnabled)
+            {
+                return;
+            }
+            EnsureGeoFresh();
+            string exitCause;
+            string exitAt;
+            string exitDetail;
+            lock (presenceLock)
+            {
+                exitCause = pendingExitCause ?? "";
+                exitAt = pendingExitAt ?? "";
+                exitDetail = pendingExitDetail ?? "";
+            }
+            string netDiag;
+            lock (netDiagLock)
+            {
+                netDiag = pendingNetDiag ?? "";
+            }
+            string succeededVersion = pendingUpdateSucceededVersion ?? "";
+            double p50;
+            double p95;
+            int perfCount;
+            GetProductChangePercentiles(out p50, out p95, out perfCount);
+            string hardware = HardwareSpecsSnapshot();
+            double freeGb = DataDriveFreeGb();
+
+            StringBuilder sb = new StringBuilder("{");
+            sb.Append("\"kioskId\":\"").Append(JsonEscape(kioskId)).Append("\",");
+            sb.Append("\"machine\":\"").Append(JsonEscape(Environment.MachineName)).Append("\",");
+            sb.Append("\"store\":\"").Append(JsonEscape(storeName)).Append("\",");
+            sb.Append("\"enseigne\":\"").Append(JsonEscape(enseigneName)).Append("\",");
+            sb.Append("\"appVersion\":\"").Append(JsonEscape(CurrentAppVersion())).Append("\",");
+            sb.Append("\"contentVersion\":\"").Append(JsonEscape(appliedContentVersion)).Append("\",");
+            sb.Append("\"sentAt\":\"").Append(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)).Append("\",");
+            sb.Append("\"localIp\":\"").Append(JsonEscape(LocalIPv4())).Append("\",");
+            sb.Append("\"publicIp\":\"").Append(JsonEscape(geoPublicIp)).Append("\",");
+            sb.Append("\"country\":\"").Append(JsonEscape(geoCountry)).Append("\",");
+            sb.Append("\"city\":\"").Append(JsonEscape(geoCity)).Append("\",");
+            sb.Append("\"region\":\"").Append(JsonEscape(geoRegion)).Append("\",");
+            sb.Append("\"isp\":\"").Append(JsonEscape(geoIsp)).Append("\",");
+            sb.Append("\"screen\":\"").Append(JsonEscape(ScreenInfo())).Append("\",");
+            sb.Append("\"touch\":").Append(hasTouchScreen ? "true" : "false").Append(",");
+            // The hardware snapshot is a JSON object inserted raw; null until the startup scan
+            // has finished.
+            sb.Append("\"hardware\":").Append(string.IsNullOrEmpty(hardware) ? "null" : hardware).Append(",");
+            sb.Append("\"peripherals\":").Append(PeripheralsJson()).Append(",");
+            sb.Append("\"memoryMb\":").Append(CurrentMemoryMb().ToString(CultureInfo.InvariantCulture)).Append(",");
+            sb.Append("\"uncleanRestarts\":").Append(ReadRecentUncleanRestarts().ToString(CultureInfo.InvariantCulture)).Append(",");
+            // A negative free space means "could not read" and is sent as null, never as a full disk.
+            sb.Append("\"diskFreeGb\":").Append(freeGb < 0 ? "null" : freeGb.ToString("0.0", CultureInfo.InvariantCulture)).Append(",");
+            sb.Append("\"autostart\":\"").Append(JsonEscape(StartupTaskState())).Append("\",");
+            sb.Append("\"startupMs\":").Append(startupMs.ToString(CultureInfo.InvariantCulture)).Append(",");
+            sb.Append("\"staffRemoved\":\"").Append(JsonEscape(StaffRemovedSummary())).Append("\",");
+            sb.Append("\"productChangeMs\":{\"p50\":").Append(p50.ToString("0", CultureInfo.InvariantCulture))
+              .Append(",\"p95\":").Append(p95.ToString("0", CultureInfo.InvariantCulture))
+              .Append(",\"count\":").Append(perfCount.ToString(CultureInfo.InvariantCulture)).Append("},");
+            sb.Append("\"updateSucceededVersion\":\"").Append(JsonEscape(succeededVersion)).Append("\",");
+            sb.Append("\"updateFail\":{\"version\":\"").Append(JsonEscape(updateFailVersion))
+              .Append("\",\"reason\":\"").Append(JsonEscape(updateFailReason))
+              .Append("\",\"count\":").Append(updateFailCount.ToString(CultureInfo.InvariantCulture))
+              .Append(",\"at\":\"").Append(JsonEscape(updateFailAt))
+              .Append("\",\"detail\":\"").Append(JsonEscape(updateFailDetail)).Append("\"},");
+            sb.Append("\"netDown\":{\"kbps\":").Append(netDownKbps.ToString("0.#", CultureInfo.InvariantCulture))
+              .Append(",\"bytes\":").Append(netDownBytes.ToString(CultureInfo.InvariantCulture))
+              .Append(",\"at\":\"").Append(JsonEscape(netDownAt)).Append("\"},");
+            sb.Append("\"netDiag\":\"").Append(JsonEscape(netDiag)).Append("\",");
+            sb.Append("\"exit\":{\"cause\":\"").Append(JsonEscape(exitCause))
+              .Append("\",\"at\":\"").Append(JsonEscape(exitAt))
+              .Append("\",\"detail\":\"").Append(JsonEscape(exitDetail)).Append("\"}");
+            sb.Append("}");
+
+            PostHubJson(url, sb.ToString(), 8000);
+
+            // Accepted (2xx): the one-shot fields are cleared, unless a newer value replaced the
+            // one just sent in the meantime.
+            lock (presenceLock)
+            {
+                if (exitCause.Length > 0 && pendingExitCause == exitCause && pendingExitAt == exitAt)
+                {
+                    pendingExitCause = "";
+                    pendingExitAt = "";
+                    pendingExitDetail = "";
+                }
+            }
+            bool netDiagSent = false;
+            lock (netDiagLock)
+            {
+                if (netDiag.Length > 0 && pendingNetDiag == netDiag)
+                {
+                    pendingNetDiag = "";
+                    netDiagSent = true;
+                }
+            }
+            // pendingNetDiag is persisted in store.json, so the cleared value is saved too.
+            if (netDiagSent)
+            {
+                SaveKioskIdentity();
+            }
+            if (succeededVersion.Length > 0 && pendingUpdateSucceededVersion == succeededVersion)
+            {
+                pendingUpdateSucceededVersion = null;
+            }
+        }
+
         // ---------------------------------------------------------------
         // ENVIRONNEMENT + MATERIEL.
         // ---------------------------------------------------------------
@@ -629,6 +851,31 @@ namespace BellaDex
             if (label.Length > 96) label = label.Substring(0, 96);
             return label;
         }
+
+        // SetupAPI : inventaire des périphériques présents (jeu d'infos, parcours, identifiant,
+        // propriétés). Les variantes W imposent CharSet.Unicode pour le StringBuilder et les
+        // tampons UTF-16.
+        [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern IntPtr SetupDiGetClassDevsW(ref Guid classGuid, IntPtr enumerator, IntPtr hwndParent, uint flags);
+
+        [DllImport("setupapi.dll", SetLastError = true)]
+        private static extern bool SetupDiEnumDeviceInfo(IntPtr deviceInfoSet, uint memberIndex, ref SpDevInfoData deviceInfoData);
+
+        [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool SetupDiGetDeviceInstanceIdW(IntPtr deviceInfoSet, ref SpDevInfoData deviceInfoData,
+                                                               StringBuilder deviceInstanceId, uint deviceInstanceIdSize, out uint requiredSize);
+
+        [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool SetupDiGetDeviceRegistryPropertyW(IntPtr deviceInfoSet, ref SpDevInfoData deviceInfoData, uint property,
+                                                                     out uint propertyRegDataType, byte[] propertyBuffer, uint propertyBufferSize, out uint requiredSize);
+
+        // DEVPROPTYPE est un ULONG natif (32 bits) ; l'appelant le lit en ulong, sans l'utiliser.
+        [DllImport("setupapi.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool SetupDiGetDevicePropertyW(IntPtr deviceInfoSet, ref SpDevInfoData deviceInfoData, ref DevPropKey propertyKey,
+                                                             out ulong propertyType, byte[] propertyBuffer, uint propertyBufferSize, out uint requiredSize, uint flags);
+
+        [DllImport("setupapi.dll", SetLastError = true)]
+        private static extern bool SetupDiDestroyDeviceInfoList(IntPtr deviceInfoSet);
 
         private static string DeviceProperty(IntPtr set, ref SpDevInfoData info, uint property)
         {
@@ -911,6 +1158,29 @@ namespace BellaDex
             deviceCheckTimer.Start();
         }
 
+        private int GetCheckinMinutes()
+        {
+            // Borné à 5..120 min, comme la valeur poussée par le hub.
+            return Math.Max(5, Math.Min(120, checkinMinutes));
+        }
+
+        private void ApplyCheckinInterval()
+        {
+            if (checkinTimer == null)
+            {
+                return;
+            }
+            TimeSpan interval = TimeSpan.FromMinutes(GetCheckinMinutes());
+            // As for the device timer, an unchanged interval leaves the countdown running.
+            if (checkinTimer.Interval == interval)
+            {
+                return;
+            }
+            checkinTimer.Stop();
+            checkinTimer.Interval = interval;
+            checkinTimer.Start();
+        }
+
         /// <summary>Vrai si un rappel d'absence répété mérite d'être renvoyé.</summary>
         internal static bool ShouldRepeatMissingReport(double minutesSinceLoss, double maxMinutes)
         {
@@ -1057,6 +1327,122 @@ namespace BellaDex
                 }
             }
             return "";
+        }
+
+        /// <summary>Une ligne par objet WMI, une case par propriété demandée (texte invariant,
+        /// trimé, "" si absent). Espace de noms root\cimv2 si <paramref name="scope"/> est vide.
+        /// Jamais d'exception : liste vide en cas d'échec.</summary>
+        private static List<string[]> WmiRows(string query, string[] properties, string scope)
+        {
+            List<string[]> rows = new List<string[]>();
+            try
+            {
+                System.Management.ManagementScope managementScope =
+                    new System.Management.ManagementScope(string.IsNullOrEmpty(scope) ? @"root\cimv2" : scope);
+                // A WMI provider that hangs must not block the scan thread for ever.
+                System.Management.EnumerationOptions options = new System.Management.EnumerationOptions();
+                options.Timeout = TimeSpan.FromSeconds(10);
+                options.ReturnImmediately = true;
+                options.Rewindable = false;
+                using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher(
+                    managementScope, new System.Management.ObjectQuery(query), options))
+                using (System.Management.ManagementObjectCollection results = searcher.Get())
+                {
+                    foreach (System.Management.ManagementBaseObject item in results)
+                    {
+                        using (item)
+                        {
+                            string[] row = new string[properties.Length];
+                            for (int i = 0; i < properties.Length; i++)
+                            {
+                                object value = null;
+                                // A property this class does not have reads as "" instead of
+                                // losing the whole row.
+                                try { value = item[properties[i]]; }
+                                catch { }
+                                row[i] = value == null ? "" : SafeTrim(Convert.ToString(value, CultureInfo.InvariantCulture));
+                            }
+                            rows.Add(row);
+                        }
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                LogLine("[BellaDex] WmiRows (" + query + ") : " + ex.Message);
+            }
+            return rows;
+        }
+
+        /// <summary>Snapshot matériel (objet JSON) : processeur, machine, mémoire, système,
+        /// cartes graphiques, disques, numéro de série du BIOS. Lu une fois au démarrage.</summary>
+        private static string CollectHardwareSpecs()
+        {
+            StringBuilder sb = new StringBuilder("{");
+            List<string[]> cpu = WmiRows("SELECT Name, NumberOfCores, NumberOfLogicalProcessors FROM Win32_Processor",
+                new string[] { "Name", "NumberOfCores", "NumberOfLogicalProcessors" }, null);
+            string[] firstCpu = cpu.Count > 0 ? cpu[0] : new string[] { "", "", "" };
+            sb.Append("\"cpu\":\"").Append(JsonEscape(firstCpu[0])).Append("\",");
+            sb.Append("\"cpuCount\":").Append(cpu.Count.ToString(CultureInfo.InvariantCulture)).Append(",");
+            sb.Append("\"cores\":").Append(WmiNumber(firstCpu[1])).Append(",");
+            sb.Append("\"logicalProcessors\":").Append(WmiNumber(firstCpu[2])).Append(",");
+            sb.Append("\"manufacturer\":\"").Append(JsonEscape(WmiFirst("SELECT Manufacturer FROM Win32_ComputerSystem", "Manufacturer"))).Append("\",");
+            sb.Append("\"model\":\"").Append(JsonEscape(WmiFirst("SELECT Model FROM Win32_ComputerSystem", "Model"))).Append("\",");
+            long ramBytes;
+            string ramMb = long.TryParse(WmiFirst("SELECT TotalPhysicalMemory FROM Win32_ComputerSystem", "TotalPhysicalMemory"),
+                                         NumberStyles.Integer, CultureInfo.InvariantCulture, out ramBytes) && ramBytes > 0
+                ? (ramBytes / 1048576L).ToString(CultureInfo.InvariantCulture) : "null";
+            sb.Append("\"ramMb\":").Append(ramMb).Append(",");
+            List<string[]> os = WmiRows("SELECT Caption, Version, BuildNumber FROM Win32_OperatingSystem",
+                new string[] { "Caption", "Version", "BuildNumber" }, null);
+            string[] firstOs = os.Count > 0 ? os[0] : new string[] { "", "", "" };
+            sb.Append("\"os\":\"").Append(JsonEscape(firstOs[0])).Append("\",");
+            sb.Append("\"osVersion\":\"").Append(JsonEscape(firstOs[1])).Append("\",");
+            sb.Append("\"osBuild\":\"").Append(JsonEscape(firstOs[2])).Append("\",");
+            sb.Append("\"is64Bit\":").Append(Environment.Is64BitOperatingSystem ? "true" : "false").Append(",");
+            sb.Append("\"gpus\":[");
+            bool first = true;
+            foreach (string[] gpu in WmiRows("SELECT Name, DriverVersion FROM Win32_VideoController",
+                                             new string[] { "Name", "DriverVersion" }, null))
+            {
+                if (gpu[0].Length == 0)
+                {
+                    continue;
+                }
+                if (!first)
+                {
+                    sb.Append(",");
+                }
+                sb.Append("{\"name\":\"").Append(JsonEscape(gpu[0])).Append("\",\"driver\":\"").Append(JsonEscape(gpu[1])).Append("\"}");
+                first = false;
+            }
+            sb.Append("],\"disks\":[");
+            first = true;
+            foreach (string[] disk in WmiRows("SELECT Model, Size FROM Win32_DiskDrive",
+                                              new string[] { "Model", "Size" }, null))
+            {
+                long sizeBytes;
+                string sizeGb = long.TryParse(disk[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out sizeBytes) && sizeBytes > 0
+                    ? (sizeBytes / 1073741824L).ToString(CultureInfo.InvariantCulture) : "null";
+                if (!first)
+                {
+                    sb.Append(",");
+                }
+                sb.Append("{\"model\":\"").Append(JsonEscape(disk[0])).Append("\",\"sizeGb\":").Append(sizeGb).Append("}");
+                first = false;
+            }
+            sb.Append("],");
+            sb.Append("\"biosSerial\":\"").Append(JsonEscape(WmiFirst("SELECT SerialNumber FROM Win32_BIOS", "SerialNumber"))).Append("\"");
+            sb.Append("}");
+            return sb.ToString();
+        }
+
+        // Nombre WMI tel quel s'il est lisible, sinon null (JSON).
+        private static string WmiNumber(string raw)
+        {
+            long value;
+            return long.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out value)
+                ? value.ToString(CultureInfo.InvariantCulture) : "null";
         }
     }
 }

@@ -27,7 +27,14 @@ namespace BellaDex
         private const double DefaultPricePopoutY = 0.35;
         private const string DefaultRemoteUpdateUrl = "";
         private const string ExitCauseAppClosed = "app_closed";
+        private const string ExitCauseCrash = "crash";
+        private const string ExitCausePowerLoss = "power_loss";
+        // Sentinelle "session en cours" : si elle reste au démarrage suivant, la session s'est
+        // terminée sans passer par la fermeture.
+        private const string ExitCauseRunning = "running";
         private const string ExitCauseShutdown = "os_shutdown";
+        private const string ExitCauseSuspend = "os_suspend";
+        private const string ExitCauseUnexpected = "unexpected_exit";
         private RoutedEventHandler _detailEndedHandler;
         private RoutedEventHandler _heroEndedHandler;
         private List<Button> adminExitButtons;
@@ -570,6 +577,576 @@ namespace BellaDex
             };
         }
 
+        private const string ExitCauseTimeFormat = "yyyy-MM-dd HH:mm:ss";
+        // Derniere cause ecrite par cette session ("running" au demarrage et a la reprise).
+        private string sessionExitCause;
+
+        private string ExitCausePath()
+        {
+            return Path.Combine(dataDir, "config", "exit-cause.txt");
+        }
+
+        /// <summary>
+        /// Reads the cause the previous session left in config\exit-cause.txt (cause, time and
+        /// detail, tab separated) into pendingExitCause/At/Detail for the next telemetry. A
+        /// "running" sentinel still there means that session ended without a close: it is
+        /// classified as a crash, a power loss or an unexpected end. This session then writes its
+        /// own sentinel. With no file (first run) nothing is reported.
+        /// </summary>
+        private void LoadExitCauseAtStartup()
+        {
+            lock (presenceLock)
+            {
+                try
+                {
+                    string path = ExitCausePath();
+                    if (File.Exists(path))
+                    {
+                        string[] f = File.ReadAllText(path, System.Text.Encoding.UTF8).Split('\t');
+                        string cause = SafeTrim(f[0]);
+                        string at = f.Length > 1 ? SafeTrim(f[1]) : "";
+                        string detail = f.Length > 2 ? SafeTrim(f[2]) : "";
+                        if (cause == ExitCauseRunning)
+                        {
+                            ClassifyUncleanExit(at, out cause, out at, out detail);
+                        }
+                        if (cause.Length > 0)
+                        {
+                            pendingExitCause = cause;
+                            pendingExitAt = at;
+                            pendingExitDetail = detail;
+                            Log("[Presence] Session precedente terminee : " + cause + " (" + at + ") " + detail);
+                        }
+                    }
+                }
+                catch (Exception ex) { LogLine("[BellaDex] LoadExitCauseAtStartup : " + ex.Message); }
+                WriteRunningSentinel();
+            }
+        }
+
+        /// <summary>
+        /// Classifies a session that left its "running" sentinel: a [CRASH] line logged after it
+        /// started is a crash; otherwise a Windows power-loss event (Kernel-Power 41, EventLog
+        /// 6008) is a power loss; anything else (process killed) is an unexpected end. The time is
+        /// the crash line, or else the session's last log line.
+        /// </summary>
+        private void ClassifyUncleanExit(string startedAt, out string cause, out string at, out string detail)
+        {
+            DateTime since;
+            if (!DateTime.TryParseExact(startedAt, ExitCauseTimeFormat, System.Globalization.CultureInfo.InvariantCulture,
+                                        System.Globalization.DateTimeStyles.None, out since))
+            {
+                since = DateTime.MinValue;
+            }
+            DateTime crashAt, lastLineAt;
+            string crashText;
+            ScanPreviousSessionLog(since, appStartTime, out crashAt, out crashText, out lastLineAt);
+            if (crashAt != DateTime.MinValue)
+            {
+                cause = ExitCauseCrash;
+                at = crashAt.ToString(ExitCauseTimeFormat, System.Globalization.CultureInfo.InvariantCulture);
+                int restarts = ReadRecentUncleanRestarts();
+                detail = "Plantage : " + crashText + (restarts > 0 ? " (relances automatiques en 10 min : " + restarts + ")" : "");
+                return;
+            }
+            DateTime powerAt;
+            string powerText;
+            bool powerLoss = FindPowerLossSince(since, out powerAt, out powerText);
+            cause = powerLoss ? ExitCausePowerLoss : ExitCauseUnexpected;
+            DateTime end = lastLineAt != DateTime.MinValue ? lastLineAt : (powerLoss ? powerAt : since);
+            at = end == DateTime.MinValue ? "" : end.ToString(ExitCauseTimeFormat, System.Globalization.CultureInfo.InvariantCulture);
+            detail = powerLoss ? powerText : "Arret inattendu : processus termine sans fermeture ni plantage journalise.";
+        }
+
+        /// <summary>
+        /// Reads the end of runtime.log (the data directory's and the crash directory's) between
+        /// the previous session's start and this process's start: the first [CRASH] line and the
+        /// time of the last line. Continuation lines (stack traces) have no time and are skipped.
+        /// </summary>
+        private void ScanPreviousSessionLog(DateTime since, DateTime until, out DateTime crashAt, out string crashText, out DateTime lastLineAt)
+        {
+            crashAt = DateTime.MinValue;
+            crashText = "";
+            lastLineAt = DateTime.MinValue;
+            List<string> paths = new List<string>();
+            if (!string.IsNullOrEmpty(logFile)) paths.Add(logFile);
+            string crashLog = Path.Combine(AppEntry.GetCrashDataDir(), "logs", "runtime.log");
+            if (!paths.Exists(p => string.Equals(Path.GetFullPath(p), Path.GetFullPath(crashLog), StringComparison.OrdinalIgnoreCase))) paths.Add(crashLog);
+            foreach (string path in paths)
+            {
+                try
+                {
+                    if (!File.Exists(path)) continue;
+                    string text;
+                    using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                    {
+                        // Only the last 512 KB are read; the session's end is there.
+                        fs.Seek(Math.Max(0, fs.Length - 512 * 1024), SeekOrigin.Begin);
+                        using (StreamReader reader = new StreamReader(fs, System.Text.Encoding.UTF8)) { text = reader.ReadToEnd(); }
+                    }
+                    foreach (string raw in text.Split('\n'))
+                    {
+                        string line = raw.TrimEnd('\r');
+                        DateTime stamp;
+                        if (line.Length < 19 || !DateTime.TryParseExact(line.Substring(0, 19), ExitCauseTimeFormat, System.Globalization.CultureInfo.InvariantCulture,
+                                                                          System.Globalization.DateTimeStyles.None, out stamp)) continue;
+                        if (stamp < since || stamp >= until) continue;
+                        if (stamp > lastLineAt) lastLineAt = stamp;
+                        int mark = line.IndexOf("[CRASH]", StringComparison.Ordinal);
+                        if (mark >= 0 && (crashAt == DateTime.MinValue || stamp < crashAt))
+                        {
+                            crashAt = stamp;
+                            crashText = line.Substring(mark + 7).Trim();
+                        }
+                    }
+                }
+                catch (Exception ex) { LogLine("[BellaDex] ScanPreviousSessionLog : " + ex.Message); }
+            }
+            if (crashText.Length > 300) crashText = crashText.Substring(0, 300);
+        }
+
+        /// <summary>
+        /// First Windows power-loss event since the given time: Kernel-Power 41 (power cut or
+        /// forced stop) or EventLog 6008 (unexpected shutdown), both logged at the next boot.
+        /// </summary>
+        private static bool FindPowerLossSince(DateTime since, out DateTime at, out string detail)
+        {
+            at = DateTime.MinValue;
+            detail = "";
+            // Without the session's start, no event can be tied to it.
+            if (since == DateTime.MinValue) return false;
+            try
+            {
+                string query = "*[System[((Provider[@Name='Microsoft-Windows-Kernel-Power'] and (EventID=41)) or (Provider[@Name='EventLog'] and (EventID=6008)))"
+                    + " and TimeCreated[@SystemTime>='" + since.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture) + "']]]";
+                System.Diagnostics.Eventing.Reader.EventLogQuery q = new System.Diagnostics.Eventing.Reader.EventLogQuery("System", System.Diagnostics.Eventing.Reader.PathType.LogName, query);
+                using (System.Diagnostics.Eventing.Reader.EventLogReader reader = new System.Diagnostics.Eventing.Reader.EventLogReader(q))
+                using (System.Diagnostics.Eventing.Reader.EventRecord record = reader.ReadEvent())
+                {
+                    if (record == null) return false;
+                    at = record.TimeCreated ?? since;
+                    detail = record.Id == 41
+                        ? "Coupure d'alimentation ou arret force de Windows (Kernel-Power 41)."
+                        : "Arret inattendu de Windows (EventLog 6008).";
+                    return true;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogLine("[BellaDex] FindPowerLossSince : " + ex.Message);
+                return false;
+            }
+        }
+
+        // Appelant sous presenceLock.
+        private void WriteRunningSentinel()
+        {
+            WriteExitCauseFile(ExitCauseRunning, DateTime.Now.ToString(ExitCauseTimeFormat, System.Globalization.CultureInfo.InvariantCulture),
+                               "v" + CurrentAppVersion() + " pid " + System.Diagnostics.Process.GetCurrentProcess().Id);
+        }
+
+        // Appelant sous presenceLock. Ecrit et vide sur disque : le processus peut s'arreter juste apres.
+        private void WriteExitCauseFile(string cause, string at, string detail)
+        {
+            try
+            {
+                string path = ExitCausePath();
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+                string line = string.Join("\t", cause, at, (detail ?? "").Replace('\t', ' ').Replace('\r', ' ').Replace('\n', ' '));
+                byte[] bytes = new System.Text.UTF8Encoding(false).GetBytes(line);
+                using (FileStream fs = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read))
+                {
+                    fs.Write(bytes, 0, bytes.Length);
+                    fs.Flush(true);
+                }
+                sessionExitCause = cause;
+            }
+            catch (Exception ex)
+            {
+                LogLine("[BellaDex] WriteExitCauseFile : " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Records why this session ends, for the next start's telemetry. persistNow writes it at
+        /// once, because the process is ending; otherwise it is written off the calling thread.
+        /// A Windows shutdown already recorded stands when the window then closes.
+        /// </summary>
+        private void RecordExitCause(string cause, string detail, bool persistNow)
+        {
+            string at = DateTime.Now.ToString(ExitCauseTimeFormat, System.Globalization.CultureInfo.InvariantCulture);
+            System.Threading.WaitCallback write = delegate
+            {
+                lock (presenceLock)
+                {
+                    // La fermeture qui suit la fin de session Windows garde la cause "arret".
+                    if (cause == ExitCauseAppClosed && sessionExitCause == ExitCauseShutdown) return;
+                    WriteExitCauseFile(cause, at, detail);
+                }
+                LogLine("[Presence] Cause de sortie enregistree : " + cause + " - " + detail);
+            };
+            if (persistNow) write(null);
+            else System.Threading.ThreadPool.QueueUserWorkItem(write);
+        }
+
+        /// <summary>
+        /// Windows events that record a cause or bring the kiosk back: sleep and resume, session
+        /// lock and unlock (logged), and network availability (flaps, confirmed losses for the
+        /// hub). The SystemEvents session end is hooked in ConfigureWindow; WPF's own session end
+        /// is hooked here too, because it may close the window before SystemEvents is told.
+        /// SystemEvents and NetworkChange hold their handlers statically, so they are removed
+        /// when the window closes.
+        /// </summary>
+        private void HookPresenceEvents()
+        {
+            try
+            {
+                Microsoft.Win32.SystemEvents.PowerModeChanged += OnPowerModeChanged;
+                Microsoft.Win32.SystemEvents.SessionSwitch += OnSessionSwitch;
+                System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
+                if (Application.Current != null) Application.Current.SessionEnding += OnApplicationSessionEnding;
+                Closed += delegate
+                {
+                    Microsoft.Win32.SystemEvents.PowerModeChanged -= OnPowerModeChanged;
+                    Microsoft.Win32.SystemEvents.SessionSwitch -= OnSessionSwitch;
+                    System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged -= OnNetworkAvailabilityChanged;
+                    if (Application.Current != null) Application.Current.SessionEnding -= OnApplicationSessionEnding;
+                };
+            }
+            catch (Exception ex) { LogLine("[BellaDex] HookPresenceEvents : " + ex.Message); }
+            // Le Wi-Fi courant est releve une premiere fois hors thread UI.
+            System.Threading.ThreadPool.QueueUserWorkItem(delegate { RefreshCachedSsid(); });
+        }
+
+        private void OnPowerModeChanged(object sender, Microsoft.Win32.PowerModeChangedEventArgs e)
+        {
+            if (e.Mode == Microsoft.Win32.PowerModes.Suspend)
+            {
+                // Une coupure pendant la veille laissera cette cause au demarrage suivant.
+                lastMachineSuspendAt = DateTime.Now;
+                RecordExitCause(ExitCauseSuspend, "Mise en veille de Windows.", true);
+            }
+            else if (e.Mode == Microsoft.Win32.PowerModes.Resume)
+            {
+                Dispatcher.BeginInvoke(new Action(ResumeAfterSystemSleep));
+            }
+        }
+
+        /// <summary>
+        /// Back from Windows sleep (wake timer, power button): the session is running again, the
+        /// screen is held again unless the store is still closed, and the hub hears from the
+        /// kiosk at once.
+        /// </summary>
+        private void ResumeAfterSystemSleep()
+        {
+            Log("[Presence] Reprise apres la veille de Windows.");
+            lock (presenceLock) { WriteRunningSentinel(); }
+            if (deepSleepActive) SetThreadExecutionState(EsContinuous | EsSystemRequired);
+            else KeepSystemAwake();
+            UpdateDeepSleepState();
+            ReportCheckInAsync();
+        }
+
+        private void OnApplicationSessionEnding(object sender, SessionEndingCancelEventArgs e)
+        {
+            // WPF ferme ensuite la fenetre : la fermeture doit aboutir et garder la cause "arret".
+            allowClose = true;
+            RecordExitCause(ExitCauseShutdown, "Fin de session Windows : " + e.ReasonSessionEnding, true);
+        }
+
+        private void OnSessionSwitch(object sender, Microsoft.Win32.SessionSwitchEventArgs e)
+        {
+            LogLine("[Presence] Session Windows : " + e.Reason + ".");
+        }
+
+        /// <summary>
+        /// Network availability changed (thread pool). Each change counts as a flap over the last
+        /// hour. A loss still there after NetworkLossConfirmSeconds becomes pendingNetDiag, kept in
+        /// store.json until the telemetry delivers it. A return refreshes the Wi-Fi name.
+        /// </summary>
+        private void OnNetworkAvailabilityChanged(object sender, System.Net.NetworkInformation.NetworkAvailabilityEventArgs e)
+        {
+            DateTime now = DateTime.Now;
+            lock (netFlapLock)
+            {
+                netFlapTimes.Add(now);
+                netFlapTimes.RemoveAll(t => (now - t).TotalHours > 1);
+            }
+            if (e.IsAvailable)
+            {
+                LogLine("[Reseau] Reseau de nouveau disponible.");
+                RefreshCachedSsid();
+                return;
+            }
+            LogLine("[Reseau] Reseau indisponible, confirmation dans " + NetworkLossConfirmSeconds + " s.");
+            string ssid = cachedSsid ?? "";
+            new System.Threading.Thread(delegate()
+            {
+                System.Threading.Thread.Sleep(NetworkLossConfirmSeconds * 1000);
+                // Une coupure breve n'est que comptee.
+                if (System.Net.NetworkInformation.NetworkInterface.GetIsNetworkAvailable()) return;
+                int flaps;
+                lock (netFlapLock) { flaps = netFlapTimes.Count; }
+                string diag = "Perte reseau " + now.ToString(ExitCauseTimeFormat, System.Globalization.CultureInfo.InvariantCulture)
+                    + " confirmee apres " + NetworkLossConfirmSeconds + " s ; changements sur 1 h : " + flaps
+                    + " ; Wi-Fi : " + (ssid.Length > 0 ? ssid : "aucun (filaire ou inconnu)");
+                lock (netDiagLock) { pendingNetDiag = diag; }
+                SaveKioskIdentity();
+                LogLine("[Reseau] " + diag);
+            }) { IsBackground = true }.Start();
+        }
+
+        /// <summary>Nom du Wi-Fi connecte (netsh wlan), memorise dans cachedSsid ; "" en filaire.</summary>
+        private void RefreshCachedSsid()
+        {
+            try
+            {
+                System.Diagnostics.ProcessStartInfo psi = new System.Diagnostics.ProcessStartInfo
+                {
+                    FileName = "netsh.exe",
+                    Arguments = "wlan show interfaces",
+                    UseShellExecute = false,
+                    CreateNoWindow = true,
+                    RedirectStandardOutput = true,
+                    StandardOutputEncoding = System.Text.Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage),
+                };
+                using (System.Diagnostics.Process p = System.Diagnostics.Process.Start(psi))
+                {
+                    var outTask = p.StandardOutput.ReadToEndAsync();
+                    if (!p.WaitForExit(5000))
+                    {
+                        try { p.Kill(); } catch { }
+                        return;
+                    }
+                    string ssid = "";
+                    foreach (string raw in outTask.Result.Split('\n'))
+                    {
+                        // "SSID : nom" ; la ligne "BSSID" est une autre cle.
+                        string line = raw.Trim();
+                        int colon = line.IndexOf(':');
+                        if (colon > 0 && line.Substring(0, colon).Trim() == "SSID")
+                        {
+                            ssid = line.Substring(colon + 1).Trim();
+                            break;
+                        }
+                    }
+                    cachedSsid = ssid;
+                    cachedSsidAt = DateTime.Now;
+                }
+            }
+            catch (Exception ex)
+            {
+                LogLine("[BellaDex] RefreshCachedSsid : " + ex.Message);
+            }
+        }
+
+        private void OnUserInteraction(object sender, MouseButtonEventArgs e)
+        {
+            // A touch is already handled by the PreviewTouchDown handler above. The mouse press
+            // WPF promotes from it is skipped, so the tap is not counted twice.
+            if (IsPromotedFromTouch(e)) return;
+            if (adminLayer == null || adminLayer.Visibility != Visibility.Visible)
+            {
+                NoteTap(e.GetPosition(this));
+                NoteWakeSource(isIdle ? OpenSourceSlide : "page");
+            }
+            ActivateFromInteraction();
+        }
+
+        // Derniere position de la souris, pour mesurer chaque deplacement.
+        private Point? lastMousePosition;
+
+        // Evenement souris synthetise par WPF a partir d'un toucher (deja traite par PreviewTouchDown).
+        private static bool IsPromotedFromTouch(MouseEventArgs e)
+        {
+            return e.StylusDevice != null && e.StylusDevice.TabletDevice != null
+                   && e.StylusDevice.TabletDevice.Type == TabletDeviceType.Touch;
+        }
+
+        private void OnUserMouseMove(object sender, MouseEventArgs e)
+        {
+            // A finger dragging is not a mouse: only real mouse moves pause the attract loop.
+            if (IsPromotedFromTouch(e)) return;
+            Point position = e.GetPosition(this);
+            Point? previous = lastMousePosition;
+            lastMousePosition = position;
+            if (!previous.HasValue) return;
+            double dx = position.X - previous.Value.X;
+            double dy = position.Y - previous.Value.Y;
+            // WPF also raises a move when the content changes under a still cursor; only a real
+            // displacement is measured.
+            if (dx == 0 && dy == 0) return;
+            DateTime now = DateTime.Now;
+            // Small jitters (a bumped table, a loose mouse) are not deliberate and change nothing.
+            if (!NoteMouseDelta(dx, dy, now)) return;
+            lastMouseMoveActivity = now;
+            if (kioskState == KioskState.ScreenSleep) { ActivateFromInteraction(); return; }
+            // On the attract loop a move only pauses the loop; elsewhere it keeps the visit alive.
+            if (isIdle && (adminLayer == null || adminLayer.Visibility != Visibility.Visible)) HandleKioskEvent(KioskEvent.MouseMove);
+            else lastActivity = now;
+        }
+
+        private void OnPreviewKeyDown(object sender, KeyEventArgs e)
+        {
+            if (adminLayer != null && adminLayer.Visibility == Visibility.Visible)
+            {
+                // The admin keeps its keys (text boxes, lists). Only its full-screen preview
+                // answers: Escape closes it, the arrows page it, as its buttons say.
+                if (adminFullscreenPreview != null && adminFullscreenPreview.Visibility == Visibility.Visible)
+                {
+                    if (e.Key == Key.Escape) { CloseAdminFullscreenPreview(); e.Handled = true; }
+                    else if (e.Key == Key.Left) { NavigateAdminFullscreenPreview(-1); e.Handled = true; }
+                    else if (e.Key == Key.Right) { NavigateAdminFullscreenPreview(1); e.Handled = true; }
+                }
+                ActivateFromInteraction();
+                return;
+            }
+            // "Flèches ou touches 1 à 6 pour parcourir les produits" : the arrows step through the
+            // loop, the digits open the nth product of the loop.
+            int target = -1;
+            string source = OpenSourceNav;
+            if (e.Key == Key.Left) target = GetPreviousActiveIndex(selectedIndex);
+            else if (e.Key == Key.Right) target = GetNextActiveIndex(selectedIndex);
+            else
+            {
+                int shortcut = -1;
+                if (e.Key >= Key.D1 && e.Key <= Key.D6) shortcut = e.Key - Key.D1;
+                else if (e.Key >= Key.NumPad1 && e.Key <= Key.NumPad6) shortcut = e.Key - Key.NumPad1;
+                if (shortcut >= 0)
+                {
+                    List<int> indices = GetActiveProductIndices();
+                    // A digit beyond the loop length only wakes the kiosk.
+                    if (shortcut < indices.Count) target = indices[shortcut];
+                    source = OpenSourceShortcut;
+                }
+            }
+            // A sleeping screen is only woken by the key, and an open overlay (comparator, guide,
+            // Swarm) keeps the product behind it. Any other key wakes the attract loop or keeps
+            // the visit alive.
+            if (target < 0 || kioskState == KioskState.ScreenSleep || IsVisitorOverlayOpen())
+            {
+                ActivateFromInteraction();
+                return;
+            }
+            e.Handled = true;
+            lastActivity = DateTime.Now;
+            lastInteractionAt = DateTime.Now;
+            NoteWakeSource(isIdle ? OpenSourceShortcut : "page");
+            // From the attract loop or the category home the key goes straight to the product
+            // page; on the product page it holds the rotation like a tap.
+            if (kioskState != KioskState.ProductBrowse) HandleKioskEvent(KioskEvent.ProductSlideClicked);
+            else PauseExploreRotationForInteraction();
+            pendingOpenSource = source;
+            SelectProduct(target, true);
+        }
+
+        /// <summary>
+        /// Any visitor input (touch, click, key, deliberate mouse move): it restarts the inactivity
+        /// delay, wakes a sleeping screen or the attract loop, and holds the product rotation.
+        /// </summary>
+        private void ActivateFromInteraction()
+        {
+            DateTime now = DateTime.Now;
+            lastActivity = now;
+            lastInteractionAt = now;
+            if (kioskState == KioskState.ScreenSleep)
+            {
+                // "Une interaction (souris, tactile) réveille la borne 10 minutes."
+                deepSleepOverrideUntil = now.AddMinutes(10);
+                HandleKioskEvent(KioskEvent.ScreenSleepEnd);
+                return;
+            }
+            if (adminLayer != null && adminLayer.Visibility == Visibility.Visible) return;
+            if (isIdle) HandleKioskEvent(KioskEvent.TouchOrClick);
+            if (kioskState == KioskState.ProductBrowse) PauseExploreRotationForInteraction();
+        }
+
+        /// <summary>
+        /// The 1 s clock: store hours, the deferred update retry, the re-show of a minimized
+        /// kiosk, the admin counters, then the visitor timers (attract pause, inactivity return,
+        /// product rotation).
+        /// </summary>
+        private void OnClockTick(object sender, EventArgs e)
+        {
+            DateTime now = DateTime.Now;
+            UpdateDeepSleepState();
+            // Un creneau de mise a jour refuse par le hub est repris ici des qu'il est echu.
+            MaybeAutoCheckRemoteUpdate();
+            if (kioskMinimized)
+            {
+                // "L'app ... se réaffiche après inactivité" : once the PC has had no input for
+                // reactivateIdleMinutes (0 = never), the kiosk comes back full screen.
+                if (reactivateIdleMinutes > 0 && SystemIdleSeconds() >= reactivateIdleMinutes * 60.0) ActivateKiosk();
+                return;
+            }
+            if (adminLayer != null && adminLayer.Visibility == Visibility.Visible)
+            {
+                // The visitor timers wait while the admin is open. The login lockout countdown
+                // ends by itself and the "Enregistré il y a Ns" counter keeps counting.
+                if (adminLoginLockedUntil != DateTime.MinValue) UpdateAdminLoginLockState();
+                if (adminEditorPanel != null && adminEditorPanel.Visibility == Visibility.Visible) UpdateAdminDirtyIndicator();
+                return;
+            }
+            if (kioskState == KioskState.ScreenSleep) return;
+            if (isIdle)
+            {
+                // The paused attract loop resumes attractPauseSeconds after the last mouse move.
+                if (kioskState == KioskState.AttractPaused && (now - lastMouseMoveActivity).TotalSeconds >= attractPauseSeconds)
+                    HandleKioskEvent(KioskEvent.AttractPauseElapsed);
+                secondsOnSlide++;
+                return;
+            }
+            // Retour automatique : un titre audio en cours allonge le delai (audioIdleGuardSeconds).
+            double idleLimit = browseInactivitySeconds;
+            if (isAudioPlaying) idleLimit = Math.Max(idleLimit, audioIdleGuardSeconds);
+            // Without a visit on the rest page itself there is nothing to return from, so the
+            // event does not fire again every second.
+            if ((now - lastActivity).TotalSeconds >= idleLimit
+                && (!string.IsNullOrEmpty(currentSessionId) || kioskState != RestStateFor(mainPage, homeCategoriesEnabled, idleReturnEnabled, attentionSlideEnabled)))
+            {
+                HandleKioskEvent(KioskEvent.BrowseInactivityElapsed);
+                return;
+            }
+            if (kioskState != KioskState.ProductBrowse) return;
+            // A playing demo or an open overlay (comparator, guide, Swarm) holds the rotation, as a
+            // tap does, so the product does not change under the visitor.
+            if (isAudioPlaying || IsVisitorOverlayOpen())
+            {
+                PauseExploreRotationForInteraction();
+                return;
+            }
+            if (exploreRotationPausedUntil != DateTime.MinValue)
+            {
+                if (now < exploreRotationPausedUntil) return;
+                // The pause is over: the rotation resumes from where the progress froze.
+                double frozen = Math.Max(0.0, exploreRotationPausedElapsedSeconds);
+                exploreRotationStartedAt = now.AddSeconds(-frozen);
+                secondsOnExploreProduct = (int)frozen;
+                ClearExploreRotationPause();
+            }
+            secondsOnExploreProduct++;
+            if (selectedIndex < 0 || selectedIndex >= products.Count) return;
+            DemoProduct p = products[selectedIndex];
+            int displaySeconds = p.DisplaySeconds > 0 ? p.DisplaySeconds : rotationSeconds;
+            if (secondsOnExploreProduct < displaySeconds) return;
+            int next = GetNextActiveIndex(selectedIndex);
+            if (next == selectedIndex)
+            {
+                // A single product has nothing to rotate to; its cycle simply starts again.
+                secondsOnExploreProduct = 0;
+                exploreRotationStartedAt = now;
+                return;
+            }
+            SelectProduct(next, false);
+        }
+
+        // 33 ms : les deux barres de progression (rotation des fiches, retour automatique).
+        private void OnProgressTick(object sender, EventArgs e)
+        {
+            UpdateExploreRotationProgress();
+            UpdateIdleReturnProgress();
+        }
+
         private void BuildUi()
         {
             root = new Grid();
@@ -629,6 +1206,18 @@ namespace BellaDex
             // The breadcrumb ignores hit testing, so taps on it reach the elements underneath.
             breadcrumbBlock.IsHitTestVisible = false;
             root.Children.Add(breadcrumbBlock);
+            // Compte a rebours du retour automatique : fine barre en bas de l'ecran, qui se vide
+            // jusqu'au retour a la page de repos. It ignores hit testing, like the breadcrumb.
+            idleReturnProgressBar = new Border();
+            idleReturnProgressBar.Height = 6;
+            idleReturnProgressBar.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch; idleReturnProgressBar.VerticalAlignment = VerticalAlignment.Bottom;
+            idleReturnProgressBar.Background = new SolidColorBrush(Color.FromArgb(72, 255, 255, 255));
+            idleReturnProgressBar.IsHitTestVisible = false; idleReturnProgressBar.Visibility = Visibility.Collapsed;
+            idleReturnProgressFill = new Border();
+            idleReturnProgressFill.Background = Solid("#FFF071");
+            idleReturnProgressFill.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
+            idleReturnProgressBar.Child = idleReturnProgressFill;
+            root.Children.Add(idleReturnProgressBar);
 
             // Bouton "Comparer" : même style que le bouton Accueil.
             comparerButton = new Button();
@@ -660,11 +1249,9 @@ namespace BellaDex
 
         // Bouton « Toutes les gammes » de la slide d'appel (placé par UpdateSlideGammesButtonVisibility).
         private Button slideGammesButton;
-        // Navigation produit de l'écran Hors Jeu : flèches + pastilles, et barre de rotation.
+        // Navigation produit de l'écran Hors Jeu : flèches + pastilles.
         private Grid productNavHost;
         private StackPanel productNavDots;
-        private Border exploreRotationTrack;
-        private Border exploreRotationFill;
 
         /// <summary>
         /// Couche d'accroche : fond (image, vidéo, voile), slide d'appel, ancien contenu de slide et
@@ -905,20 +1492,20 @@ namespace BellaDex
 
             // Barre de rotation : the fill width shows the time spent on the product against its
             // display time (UpdateExploreRotationProgress).
-            exploreRotationFill = new Border();
-            exploreRotationFill.Background = Solid("#FFF071");
-            exploreRotationFill.CornerRadius = new CornerRadius(3);
-            exploreRotationFill.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
-            exploreRotationFill.Width = 0;
-            exploreRotationTrack = new Border();
-            exploreRotationTrack.Width = 2368; exploreRotationTrack.Height = 6;
-            exploreRotationTrack.Background = SolidWithAlpha("#FFFFFF", 72);
-            exploreRotationTrack.CornerRadius = new CornerRadius(3);
-            exploreRotationTrack.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; exploreRotationTrack.VerticalAlignment = VerticalAlignment.Top;
-            exploreRotationTrack.Margin = new Thickness(48, 1365, 0, 0);
-            exploreRotationTrack.IsHitTestVisible = false;
-            exploreRotationTrack.Child = exploreRotationFill;
-            layer.Children.Add(exploreRotationTrack);
+            exploreRotationProgressFill = new Border();
+            exploreRotationProgressFill.Background = Solid("#FFF071");
+            exploreRotationProgressFill.CornerRadius = new CornerRadius(3);
+            exploreRotationProgressFill.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            exploreRotationProgressFill.Width = 0;
+            exploreRotationProgressTrack = new Border();
+            exploreRotationProgressTrack.Width = 2368; exploreRotationProgressTrack.Height = 6;
+            exploreRotationProgressTrack.Background = SolidWithAlpha("#FFFFFF", 72);
+            exploreRotationProgressTrack.CornerRadius = new CornerRadius(3);
+            exploreRotationProgressTrack.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; exploreRotationProgressTrack.VerticalAlignment = VerticalAlignment.Top;
+            exploreRotationProgressTrack.Margin = new Thickness(48, 1365, 0, 0);
+            exploreRotationProgressTrack.IsHitTestVisible = false;
+            exploreRotationProgressTrack.Child = exploreRotationProgressFill;
+            layer.Children.Add(exploreRotationProgressTrack);
 
             // The canvases only know their size after the first layout pass; until then the
             // placements fall back to other sizes. Everything is placed again once it is known.

@@ -313,6 +313,8 @@ namespace BellaDex {
         }
 
         private void ToggleSwarmProfileMenu() {
+            // Opening or closing the menu is a visible effect of the tap.
+            NoteUiEffect();
             if (swarmSimProfileMenu != null) {
                 swarmSimBody.Children.Remove(swarmSimProfileMenu);
                 swarmSimProfileMenu = null;

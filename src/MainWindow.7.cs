@@ -34,6 +34,8 @@ namespace BellaDex
         private int adminFullscreenPreviewProductIndex;
         private DemoProduct adminFullscreenPreviewMotionProduct;
         private Image adminFullscreenPreviewProductImage;
+        // True while "Tester l'animation" is playing the product motion in the fullscreen preview.
+        private bool adminFullscreenPreviewAnimationRunning;
 
         private Grid BuildAdminLayer()
         {
@@ -93,8 +95,9 @@ namespace BellaDex
             card.Width = 540;
             card.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
             card.VerticalAlignment = System.Windows.VerticalAlignment.Center;
-            card.Background = Solid("#FFFFFF");
-            card.BorderBrush = Solid("#E9DDF8");
+            // Dark card: the login messages use light warning colours (#FFB347, #FF8C78, #FFF071).
+            card.Background = SeriouslyGradient();
+            card.BorderBrush = SolidWithAlpha("#FFFFFF", 120);
             card.BorderThickness = new Thickness(1);
             card.CornerRadius = new CornerRadius(22);
             card.Padding = new Thickness(34, 30, 34, 30);
@@ -104,14 +107,14 @@ namespace BellaDex
             stack.Children.Add(new TextBlock
             {
                 Text = "Accès administration",
-                Foreground = Solid("#21194D"),
+                Foreground = Brushes.White,
                 FontSize = 26,
                 FontWeight = FontWeights.Bold
             });
             stack.Children.Add(new TextBlock
             {
                 Text = "Mot de passe magasin : visibilité des fiches et prix. Mot de passe administrateur : configuration complète.",
-                Foreground = Solid("#6D668C"),
+                Foreground = Solid("#E8DFFF"),
                 FontSize = 14,
                 TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0, 4, 0, 18)
@@ -433,6 +436,17 @@ namespace BellaDex
             adminFullscreenPreviewSceneHost.LayoutTransform = new ScaleTransform(scale, scale);
         }
 
+        /// <summary>
+        /// Height of the 2560-wide design scene the previews draw in. The kiosk layers, the
+        /// attention scene and GetFittedSceneRect all use the 16:9 design size 2560×1440, so the
+        /// preview scenes do too. It is needed while the UI is built, before the window has a
+        /// size, so it does not depend on the screen.
+        /// </summary>
+        private double ComputePreviewSceneHeight()
+        {
+            return 2560d * 9d / 16d;
+        }
+
         private void OpenAdminFullscreenPreview()
         {
             if (adminFullscreenPreview == null || adminFullscreenPreviewSceneHost == null) return;
@@ -474,6 +488,40 @@ namespace BellaDex
             // Clearing the scene host drops the preview elements. A background MediaElement then
             // gets unloaded, and its Unloaded handler stops the video.
             if (adminFullscreenPreviewSceneHost != null) adminFullscreenPreviewSceneHost.Children.Clear();
+        }
+
+        private void StopAdminFullscreenPreviewAnimation()
+        {
+            // Also called before the preview was ever opened, so the image and button may be null.
+            ProductImageMotionState state = adminFullscreenPreviewProductImage == null ? null : adminFullscreenPreviewProductImage.Tag as ProductImageMotionState;
+            if (state != null) StopProductImageMotion(state);
+            adminFullscreenPreviewAnimationRunning = false;
+            if (adminFullscreenPreviewAnimationButton != null) adminFullscreenPreviewAnimationButton.Content = "▶ Tester l'animation";
+        }
+
+        private void ToggleAdminFullscreenPreviewAnimation()
+        {
+            // The attention scene has no product image to move; its button is hidden there.
+            if (adminFullscreenPreviewAttentionMode) return;
+            if (adminFullscreenPreviewAnimationRunning)
+            {
+                StopAdminFullscreenPreviewAnimation();
+                return;
+            }
+            if (adminFullscreenPreviewProductImage == null) return;
+            DemoProduct motionProduct = adminFullscreenPreviewMotionProduct;
+            // ApplyProductImageMotion leaves the image still when motion is reduced or turned off
+            // for the product, so the admin is told why instead of seeing a button that does
+            // nothing.
+            bool motionEnabled = motionProduct == null ? productMotionEnabled : motionProduct.MotionEnabled;
+            if (reduceMotion || !motionEnabled)
+            {
+                ShowAdminToast(reduceMotion ? "Animation désactivée : mouvements réduits sur cette borne" : "Animation désactivée pour ce produit", false);
+                return;
+            }
+            ApplyProductImageMotion(adminFullscreenPreviewProductImage, motionProduct);
+            adminFullscreenPreviewAnimationRunning = true;
+            if (adminFullscreenPreviewAnimationButton != null) adminFullscreenPreviewAnimationButton.Content = "■ Arrêter l'animation";
         }
 
         private void SetAdminFullscreenPreviewControlVisibility()
@@ -546,6 +594,307 @@ namespace BellaDex
             adminFullscreenPreviewMotionProduct = previewProduct;
             adminFullscreenPreviewSceneHost.Children.Clear();
             adminFullscreenPreviewSceneHost.Children.Add(BuildAdminFullscreenPreviewScene(previewProduct, true));
+        }
+
+        /// <summary>
+        /// Builds the product shown by the fullscreen preview. It is always a new object, so the
+        /// preview never changes a real product. The product open in the form, or a new one not
+        /// yet saved (index -1), gets the form values laid over it, with the same mapping as
+        /// SaveAdminProductFromForm but without its checks or file copies: text that does not
+        /// parse keeps the stored or default value. Any other product is copied as stored.
+        /// </summary>
+        private DemoProduct CreateAdminFullscreenPreviewProductSnapshot()
+        {
+            int index = adminFullscreenPreviewProductIndex;
+            DemoProduct stored = index >= 0 && index < products.Count ? products[index] : null;
+            DemoProduct snapshot = new DemoProduct("Nom produit", "Produit SelriMex", "", "Compatible PC", null, new string[0], new string[0]);
+            if (stored != null)
+            {
+                snapshot.Name = stored.Name;
+                snapshot.Category = stored.Category;
+                snapshot.CategoryKey = stored.CategoryKey;
+                snapshot.ProductUrl = stored.ProductUrl;
+                snapshot.UsageTags = stored.UsageTags;
+                snapshot.DemoKind = stored.DemoKind;
+                snapshot.UsbId = stored.UsbId;
+                snapshot.SwarmBenefits = stored.SwarmBenefits;
+                snapshot.SwarmTour = stored.SwarmTour;
+                snapshot.SwarmDevice = stored.SwarmDevice;
+                snapshot.Tagline = stored.Tagline;
+                snapshot.Platform = stored.Platform;
+                snapshot.ImageFile = stored.ImageFile;
+                snapshot.VideoFile = stored.VideoFile;
+                snapshot.VideoGammeFile = stored.VideoGammeFile;
+                if (stored.Attributes != null)
+                {
+                    foreach (KeyValuePair<string, List<string>> attribute in stored.Attributes) snapshot.Attributes[attribute.Key] = new List<string>(attribute.Value ?? new List<string>());
+                }
+                snapshot.BackgroundFile = stored.BackgroundFile;
+                snapshot.AudioDemos = stored.AudioDemos == null ? new AudioDemo[0] : (AudioDemo[])stored.AudioDemos.Clone();
+                snapshot.Highlights = stored.Highlights == null ? null : (string[])stored.Highlights.Clone();
+                snapshot.Metrics = stored.Metrics == null ? null : (string[])stored.Metrics.Clone();
+                snapshot.IsActive = stored.IsActive;
+                snapshot.Placement = stored.Placement;
+                snapshot.CategorySortOrder = stored.CategorySortOrder;
+                snapshot.IsCustom = stored.IsCustom;
+                snapshot.AdminKey = stored.AdminKey;
+                snapshot.ProductScale = stored.ProductScale;
+                snapshot.ProductX = stored.ProductX;
+                snapshot.ProductY = stored.ProductY;
+                snapshot.VideoOpacity = stored.VideoOpacity;
+                snapshot.MotionEnabled = stored.MotionEnabled;
+                snapshot.MotionMode = stored.MotionMode;
+                snapshot.MotionIntensity = stored.MotionIntensity;
+                snapshot.MotionSeconds = stored.MotionSeconds;
+                snapshot.DisplaySeconds = stored.DisplaySeconds;
+                snapshot.PriceEnabled = stored.PriceEnabled;
+                snapshot.PublicPrice = stored.PublicPrice;
+                snapshot.StorePrice = stored.StorePrice;
+                snapshot.ShowPublicPriceStrike = stored.ShowPublicPriceStrike;
+                snapshot.DiscountEnabled = stored.DiscountEnabled;
+                snapshot.PriceStyle = stored.PriceStyle;
+                // A product other than the one in the form is shown exactly as stored.
+                if (!ReferenceEquals(stored, adminEditingProduct)) return snapshot;
+            }
+            else if (index >= 0 || !ShouldSaveAdminProductForm())
+            {
+                // No product to show and nothing typed in the form: the placeholder stays.
+                return snapshot;
+            }
+
+            snapshot.Name = DefaultIfBlank(adminNameBox == null ? null : adminNameBox.Text, snapshot.Name);
+            snapshot.Category = DefaultIfBlank(adminCategoryBox == null ? null : adminCategoryBox.Text, DefaultIfBlank(snapshot.Category, "Produit SelriMex"));
+            if (adminFamilyComboBox != null) snapshot.CategoryKey = FamilyLabelToKey(adminFamilyComboBox.SelectedItem as string);
+            snapshot.Tagline = DefaultIfBlank(GetAdminTaglineValue(), DefaultIfBlank(snapshot.Tagline, "Demo interactive locale."));
+            snapshot.Platform = DefaultIfBlank(adminPlatformBox == null ? null : adminPlatformBox.Text, DefaultIfBlank(snapshot.Platform, "Compatible PC"));
+            // Asset boxes hold either a name inside the asset folders or an absolute path; the
+            // scene resolves both. A blank box means no file, as on save.
+            if (adminImageBox != null) snapshot.ImageFile = SafeTrim(adminImageBox.Text).Length == 0 ? null : SafeTrim(adminImageBox.Text);
+            if (adminVideoBox != null) snapshot.VideoFile = SafeTrim(adminVideoBox.Text).Length == 0 ? null : SafeTrim(adminVideoBox.Text);
+            if (adminBackgroundBox != null) snapshot.BackgroundFile = SafeTrim(adminBackgroundBox.Text).Length == 0 ? null : SafeTrim(adminBackgroundBox.Text);
+            if (adminAudioTracks != null) snapshot.AudioDemos = GetAdminAudioTracksSnapshot();
+            // Empty lists get the same single placeholder line as on save.
+            string[] highlights = SplitTextLines(adminHighlightsBox == null ? "" : adminHighlightsBox.Text);
+            snapshot.Highlights = highlights.Length == 0 ? new string[] { "Demo locale|Produit ajoute depuis l'administration." } : highlights;
+            string[] metrics = SplitTextLines(adminMetricsBox == null ? "" : adminMetricsBox.Text);
+            snapshot.Metrics = metrics.Length == 0 ? new string[] { "Demo|Active" } : metrics;
+            double parsed;
+            if (adminProductScaleBox != null && TryParseFlexibleDouble(adminProductScaleBox.Text, out parsed)) snapshot.ProductScale = ClampDouble(parsed, 0.25, 2.8);
+            snapshot.ProductX = adminDraftProductX;
+            snapshot.ProductY = adminDraftProductY;
+            if (adminVideoOpacityBox != null && TryParseFlexibleDouble(adminVideoOpacityBox.Text, out parsed)) snapshot.VideoOpacity = ClampDouble(parsed, 0d, 1d);
+            snapshot.MotionEnabled = adminProductMotionEnabledBox != null ? adminProductMotionEnabledBox.IsChecked == true : productMotionEnabled;
+            snapshot.MotionMode = NormalizeMotionMode(adminProductMotionModeBox != null && adminProductMotionModeBox.SelectedItem != null ? adminProductMotionModeBox.SelectedItem.ToString() : productMotionMode);
+            snapshot.MotionIntensity = adminProductMotionIntensityBox != null && TryParseFlexibleDouble(adminProductMotionIntensityBox.Text, out parsed)
+                ? ClampDouble(parsed, 1d, DefaultMainHeadlineFontSize)
+                : (snapshot.MotionIntensity > 0 ? snapshot.MotionIntensity : productMotionIntensity);
+            snapshot.MotionSeconds = adminProductMotionSpeedBox != null && TryParseFlexibleDouble(adminProductMotionSpeedBox.Text, out parsed)
+                ? ClampDouble(parsed, 2d, GeoRefreshHours)
+                : (snapshot.MotionSeconds > 0 ? snapshot.MotionSeconds : productMotionSeconds);
+            snapshot.PriceEnabled = adminPriceEnabledBox != null ? adminPriceEnabledBox.IsChecked == true : snapshot.PriceEnabled;
+            if (adminPublicPriceBox != null) snapshot.PublicPrice = SafeTrim(adminPublicPriceBox.Text);
+            if (adminStorePriceBox != null) snapshot.StorePrice = SafeTrim(adminStorePriceBox.Text);
+            if (adminPriceStrikeBox != null) snapshot.ShowPublicPriceStrike = adminPriceStrikeBox.IsChecked == true;
+            if (adminDiscountBox != null) snapshot.DiscountEnabled = adminDiscountBox.IsChecked == true;
+            if (adminPriceStyleBox != null) snapshot.PriceStyle = PricePerFicheOptionToValue(adminPriceStyleBox.SelectedItem == null ? PriceStyleInherit : adminPriceStyleBox.SelectedItem.ToString());
+            return snapshot;
+        }
+
+        /// <summary>
+        /// Rebuilds the kiosk product page for one product in a self-contained 2560-wide scene:
+        /// background, logos, headline, product image, detail sheet and QR code. With
+        /// fullscreenPreview true it is the fullscreen preview: the background video plays, the
+        /// price panel is shown and the product image is prepared for "Tester l'animation". With
+        /// false it is the still backdrop of the staff price editor, which draws its own draggable
+        /// price panel on top, so neither video nor price panel is added.
+        /// </summary>
+        private UIElement BuildAdminFullscreenPreviewScene(DemoProduct product, bool fullscreenPreview)
+        {
+            double sceneWidth = 2560;
+            double sceneHeight = ComputePreviewSceneHeight();
+            Grid scene = new Grid();
+            scene.Width = sceneWidth;
+            scene.Height = sceneHeight;
+            scene.ClipToBounds = true;
+            scene.Background = SeriouslyGradient();
+            Canvas canvas = new Canvas();
+            canvas.Width = sceneWidth;
+            canvas.Height = sceneHeight;
+            canvas.ClipToBounds = true;
+            scene.Children.Add(canvas);
+            if (product == null) return scene;
+
+            Rect sceneRect = GetFittedSceneRect(sceneWidth, sceneHeight);
+            double fit = GetSceneScale(sceneWidth, sceneHeight);
+
+            // Same fade rule as the live page: a global fade overrides the product's own opacity.
+            double fade = globalVideoFade >= 0
+                ? ClampDouble(globalVideoFade, 0.0, 1.0)
+                : ClampDouble(product.VideoOpacity < 0 ? 0.32 : product.VideoOpacity, 0.0, 1.0);
+            string video = fullscreenPreview ? ResolveEditableVideoPath(product.VideoFile, null) : null;
+            if (video != null)
+            {
+                MediaElement media = new MediaElement();
+                // Manual behaviour lets Loaded start the muted loop and Unloaded stop it when the
+                // preview is closed and its scene cleared.
+                media.LoadedBehavior = MediaState.Manual;
+                media.UnloadedBehavior = MediaState.Manual;
+                media.Stretch = Stretch.UniformToFill;
+                media.Volume = 0;
+                media.Width = sceneWidth;
+                media.Height = sceneHeight;
+                media.Opacity = fade;
+                media.Source = new Uri(video);
+                media.MediaEnded += delegate { media.Position = TimeSpan.Zero; media.Play(); };
+                media.MediaFailed += delegate(object sender, ExceptionRoutedEventArgs e) { LogLine("[BellaDex] adminFullscreenPreview.MediaFailed : " + (e.ErrorException == null ? "(unknown)" : e.ErrorException.Message)); StopVideo(media); };
+                media.Loaded += delegate { media.Play(); };
+                media.Unloaded += delegate { StopVideo(media); };
+                canvas.Children.Add(media);
+            }
+            else
+            {
+                // The product background wins, otherwise the common background, as on the live
+                // page when there is no video.
+                Image background = new Image();
+                background.Stretch = Stretch.UniformToFill;
+                background.Width = sceneWidth;
+                background.Height = sceneHeight;
+                background.Opacity = fade;
+                background.Source = LoadEditableImage(product.BackgroundFile, globalBackgroundFile);
+                if (background.Source != null) canvas.Children.Add(background);
+            }
+
+            // Logos: the files typed in the admin boxes, otherwise the stored ones, at their stored
+            // places and widths.
+            Action<bool, TextBox, string, double, double, double> addLogo = delegate(bool visible, TextBox sourceBox, string fallbackFile, double x, double y, double width)
+            {
+                if (!visible) return;
+                ImageSource source = LoadEditableImage(AdminEditing() && sourceBox != null ? sourceBox.Text : null, fallbackFile);
+                if (source == null) return;
+                Image logo = new Image();
+                logo.Stretch = Stretch.Uniform;
+                logo.Source = source;
+                logo.Width = Math.Max(70 * fit, sceneRect.Width * ClampDouble(width, 0.05, DefaultAttentionBulletsWidth));
+                Canvas.SetLeft(logo, sceneRect.Left + sceneRect.Width * ClampDouble(x, 0.0, 0.95));
+                Canvas.SetTop(logo, sceneRect.Top + sceneRect.Height * ClampDouble(y, 0.0, 0.9));
+                Panel.SetZIndex(logo, 3);
+                canvas.Children.Add(logo);
+            };
+            addLogo(turtleLogoVisible, adminTurtleLogoBox, turtleLogoFile, turtleLogoX, turtleLogoY, turtleLogoWidth);
+            addLogo(seriouslyLogoVisible, adminSeriouslyLogoBox, seriouslyLogoFile, seriouslyLogoX, seriouslyLogoY, seriouslyLogoWidth);
+            addLogo(true, adminSecondaryLogoBox, secondaryLogoFile, secondaryLogoX, secondaryLogoY, secondaryLogoWidth);
+
+            string headlineText = GetAdminHeadlineText();
+            if (headlineVisible && !String.IsNullOrWhiteSpace(headlineText))
+            {
+                TextBlock headline = new TextBlock();
+                headline.Text = headlineText;
+                headline.Foreground = Brushes.White;
+                headline.FontWeight = FontWeights.Bold;
+                headline.TextAlignment = TextAlignment.Center;
+                headline.TextWrapping = TextWrapping.Wrap;
+                ApplyTypographyToText(headline, GetAdminHeadlineFontFamilyValue());
+                headline.FontSize = GetAdminHeadlineFontSizeValue() * fit;
+                headline.LineHeight = headline.FontSize + 6 * fit;
+                headline.Width = sceneRect.Width * ClampDouble(mainHeadlineWidth, 0.12, 0.9);
+                Canvas.SetLeft(headline, sceneRect.Left + sceneRect.Width * ClampDouble(mainHeadlineX, 0.0, 0.95));
+                Canvas.SetTop(headline, sceneRect.Top + sceneRect.Height * ClampDouble(mainHeadlineY, 0.0, 0.9));
+                Panel.SetZIndex(headline, 3);
+                canvas.Children.Add(headline);
+            }
+
+            Image productImage = new Image();
+            productImage.Stretch = Stretch.Uniform;
+            productImage.Source = LoadEditableImage(product.ImageFile, null) ?? LoadProductImageOrPlaceholder(null);
+            double productScale = ClampDouble(product.ProductScale <= 0 ? 1.0 : product.ProductScale, 0.25, 2.8);
+            double productX = product.ProductX;
+            double productY = product.ProductY;
+            // A placement imposed by the hub overrides the product's own, as on the live page.
+            if (hubVisualX >= 0)
+            {
+                productX = hubVisualX;
+                productY = hubVisualY;
+                productScale = ClampDouble(hubVisualW / 0.24, 0.25, 2.8);
+            }
+            productImage.Width = AdminPreviewProductBaseWidth * fit * productScale;
+            productImage.Height = AdminPreviewProductBaseHeight * fit * productScale;
+            Canvas.SetLeft(productImage, sceneRect.Left + sceneRect.Width * productX);
+            Canvas.SetTop(productImage, sceneRect.Top + sceneRect.Height * productY);
+            productImage.Effect = new System.Windows.Media.Effects.DropShadowEffect
+            {
+                Color = Color.FromRgb(0x23, 0x10, 0x5B),
+                BlurRadius = DefaultMainHeadlineFontSize,
+                ShadowDepth = 12,
+                Opacity = 0.52
+            };
+            Panel.SetZIndex(productImage, 1);
+            canvas.Children.Add(productImage);
+            if (fullscreenPreview)
+            {
+                // Prepared but still: "Tester l'animation" starts the motion on demand.
+                PrepareProductMotionImage(productImage);
+                adminFullscreenPreviewProductImage = productImage;
+            }
+
+            TextBlock category = new TextBlock();
+            category.Text = SafeTrim(product.Category).ToUpperInvariant();
+            TextBlock title = new TextBlock();
+            title.Text = product.Name ?? "";
+            RichTextBox tagline = BuildReadOnlyRichText(22, "#FFF1FC");
+            TextBlock platform = new TextBlock();
+            platform.Text = product.Platform ?? "";
+            StackPanel metrics = new StackPanel();
+            StackPanel bullets = new StackPanel();
+            TextBlock audio = new TextBlock();
+            FrameworkElement detail = BuildProductDetailLayoutShell(sceneWidth, sceneHeight, category, title, tagline, platform, metrics, bullets, audio);
+            SetRichTextContent(tagline, product.Tagline, 22, "#FFF1FC");
+            ApplyProductTitleTypography(title);
+            string[] metricLines = product.Metrics ?? new string[0];
+            for (int i = 0; i < metricLines.Length; i++) metrics.Children.Add(BuildMetric(metricLines[i]));
+            string[] bulletLines = product.Highlights ?? new string[0];
+            for (int i = 0; i < bulletLines.Length; i++) bullets.Children.Add(BuildBullet(bulletLines[i], 17));
+            int audioCount = product.AudioDemos == null ? 0 : product.AudioDemos.Length;
+            audio.Text = audioCount > 0 ? audioCount + " piste(s) audio disponible(s)" : "Aucun audio pour ce produit";
+            Panel.SetZIndex(detail, 2);
+            canvas.Children.Add(detail);
+
+            string url = SafeTrim(product.ProductUrl);
+            ImageSource qrSource = url.Length > 0 ? LoadImage(QrAssetName(url)) : null;
+            if (qrSource != null)
+            {
+                StackPanel qrPanel = new StackPanel();
+                qrPanel.Children.Add(new Image { Source = qrSource, Stretch = Stretch.Uniform });
+                qrPanel.Children.Add(new TextBlock
+                {
+                    Text = "Scannez pour en savoir plus",
+                    Foreground = Solid("#F4D7FF"),
+                    FontSize = 14,
+                    FontWeight = FontWeights.SemiBold,
+                    Margin = new Thickness(2, 8, 0, 0)
+                });
+                PlaceDetailElement(qrPanel, detailQrX, detailQrY, detailQrW, sceneRect);
+                Panel.SetZIndex(qrPanel, 20);
+                canvas.Children.Add(qrPanel);
+            }
+
+            if (fullscreenPreview)
+            {
+                Border pricePanel = new Border();
+                pricePanel.Padding = new Thickness(16, 10, 16, 10);
+                pricePanel.CornerRadius = new CornerRadius(12);
+                pricePanel.Background = SolidWithAlpha("#FFFFFF", 42);
+                pricePanel.BorderBrush = SolidWithAlpha("#FFFFFF", 105);
+                pricePanel.BorderThickness = new Thickness(1);
+                StackPanel priceStack = new StackPanel();
+                pricePanel.Child = priceStack;
+                Panel.SetZIndex(pricePanel, 20);
+                canvas.Children.Add(pricePanel);
+                // The product's own price style, or the global one when it inherits.
+                string priceStyle = EffectivePriceStyle(product);
+                SetPriceInfoContent(pricePanel, priceStack, product.PriceEnabled, product.PublicPrice, product.StorePrice, product.ShowPublicPriceStrike, product.DiscountEnabled, PriceFontLarge, PriceFontSmall, false, priceStyle);
+                PositionPricePanel(pricePanel, sceneWidth, sceneHeight, priceStyle);
+            }
+            return scene;
         }
 
         private Grid BuildAdminAttentionPreviewScene()
@@ -691,10 +1040,16 @@ namespace BellaDex
                 cta.Cursor = System.Windows.Input.Cursors.Hand;
                 cta.Focusable = true;
                 cta.ToolTip = "Ouvrir le catalogue par gammes";
-                cta.Click += delegate { HandleKioskEvent(KioskEvent.CtaActivated); };
-                // The touch is marked handled so touch input does not also produce a promoted
-                // click, which would raise CtaActivated a second time.
-                cta.PreviewTouchDown += delegate(object s, TouchEventArgs te) { te.Handled = true; HandleKioskEvent(KioskEvent.CtaActivated); };
+                // Only the live slide (no background) drives the kiosk; in the admin preview the
+                // button stays static, so a click there cannot change the kiosk state behind the
+                // admin.
+                if (!includeBackground)
+                {
+                    cta.Click += delegate { HandleKioskEvent(KioskEvent.CtaActivated); };
+                    // The touch is marked handled so touch input does not also produce a promoted
+                    // click, which would raise CtaActivated a second time.
+                    cta.PreviewTouchDown += delegate(object s, TouchEventArgs te) { te.Handled = true; HandleKioskEvent(KioskEvent.CtaActivated); };
+                }
                 PlaceAttentionElement(cta, GetAttentionCtaXValue(), GetAttentionCtaYValue(), GetAttentionCtaWidthValue(), sceneWidth, sceneHeight);
                 canvas.Children.Add(cta);
                 if (!includeBackground) AddAttentionCtaParticles(canvas, cta, sceneWidth, sceneHeight);

@@ -575,6 +575,33 @@ namespace BellaDex
             RefreshAdminPreview();
         }
 
+        // Section "Gammes" : titre et sous-titre de l'accueil par categories, puis la liste des
+        // gammes (lecture seule, elles viennent de la configuration ou du hub).
+        private UIElement BuildAdminCategoriesSection()
+        {
+            StackPanel stack = new StackPanel();
+
+            Border homeCard = BuildAdminCard("Accueil par categories", "Titre et sous-titre affiches au-dessus des gammes.");
+            homeCard.Margin = new Thickness(0, 0, 0, PriceFontSmall);
+            stack.Children.Add(homeCard);
+            StackPanel homeStack = (StackPanel)homeCard.Child;
+            adminCatTitleBox = BuildAdminTextBox(DeliberateMoveDistancePx, false);
+            adminCatTitleBox.Text = catHomeTitle ?? "";
+            homeStack.Children.Add(BuildAdminTextField("Titre", false, adminCatTitleBox));
+            AttachPlaceholder(adminCatTitleBox, DefaultCatHomeTitle);
+            adminCatSubtitleBox = BuildAdminTextBox(DeliberateMoveDistancePx, false);
+            adminCatSubtitleBox.Text = catHomeSubtitle ?? "";
+            homeStack.Children.Add(BuildAdminTextField("Sous-titre (optionnel)", false, adminCatSubtitleBox));
+            HookDirtyTracking(adminCatTitleBox, adminCatSubtitleBox);
+
+            Border listCard = BuildAdminCard("Gammes", "Ordre, affichage et criteres du comparateur de chaque gamme.");
+            stack.Children.Add(listCard);
+            adminCatRefList = new StackPanel();
+            // Filled by RefreshAdminCategoryRefList each time the admin opens.
+            ((StackPanel)listCard.Child).Children.Add(adminCatRefList);
+            return WrapScrollableSection(stack);
+        }
+
         // Fills the categories section's family list from categoryRefs, in their order, and brings
         // the home title and subtitle boxes back to the live values. Does nothing while that
         // section is not built.

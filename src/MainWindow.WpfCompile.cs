@@ -81,6 +81,8 @@ namespace BellaDex
         private TextBlock adminRotationValueText;
         private TextBox adminCatTitleBox;
         private TextBox adminCatSubtitleBox;
+        // Read-only family list of the categories section, filled by RefreshAdminCategoryRefList.
+        private StackPanel adminCatRefList;
         private CheckBox adminAttentionSlideBox;
         private TextBox adminAttentionLogoBox;
         private TextBox adminAttentionBackgroundBox;
@@ -401,6 +403,20 @@ namespace BellaDex
         }
 
         /// <summary>
+        /// Normalizes the hub's wake time ("wakeAt") to "HH:mm". A blank value gives "" (no wake
+        /// time: the machine wakes at opening) and an unreadable one gives null, so the caller
+        /// keeps its previous value.
+        /// </summary>
+        private static string NormalizeWakeTime(string raw)
+        {
+            string text = SafeTrim(raw);
+            if (text.Length == 0) return "";
+            int minutes;
+            if (!TryParseStoreMinutes(text, out minutes)) return null;
+            return FormatStoreMinutes(minutes);
+        }
+
+        /// <summary>
         /// Validates and applies the store hours. On any invalid input it returns false and leaves
         /// the stored hours untouched.
         /// </summary>
@@ -440,6 +456,237 @@ namespace BellaDex
             deepSleepOverrideUntil = DateTime.MinValue;
             UpdateDeepSleepState();
             return true;
+        }
+
+        // Etat d'execution Windows (SetThreadExecutionState) et alimentation du moniteur.
+        private const uint EsContinuous = 0x80000000;
+        private const uint EsSystemRequired = 0x00000001;
+        private const uint EsDisplayRequired = 0x00000002;
+        private const int WmSysCommand = 0x0112;
+        private const int ScMonitorPower = 0xF170;
+        // "Une interaction (souris, tactile) réveille la borne 10 minutes."
+        private const int DeepSleepWakeMinutes = 10;
+        // Windows rallume le moniteur au moindre mouvement de souris : l'écran noir le rééteint
+        // après une minute sans saisie.
+        private const double MonitorOffIdleSeconds = 60;
+        // Une mise en veille de la machine n'est pas redemandée avant 10 min (reprise manuelle,
+        // refus de Windows), ni pour moins de 5 min de sommeil.
+        private const double MachineSuspendRetryMinutes = 10;
+        private const double MinMachineSuspendMinutes = 5;
+        private const double SuspendRefusalLogMinutes = 60;
+        private const double WakePrepareRetryMinutes = 30;
+        // Vrai tant que la veille profonde a relâché l'écran (ES_DISPLAY_REQUIRED) ; le moniteur
+        // est alors éteint tant que screenSleepMonitorOff est vrai.
+        private bool deepSleepActive;
+        private bool screenSleepMonitorOff;
+
+        [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+        private static extern uint SetThreadExecutionState(uint esFlags);
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
+
+        [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode, SetLastError = true)]
+        private static extern IntPtr CreateWaitableTimerW(IntPtr timerAttributes, bool manualReset, string timerName);
+
+        [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool SetWaitableTimer(IntPtr timer, ref long dueTime, int period, IntPtr completionRoutine, IntPtr completionArg, bool resume);
+
+        /// <summary>
+        /// Pendant les horaires : ni veille du PC ni extinction de l'écran. L'état est continu et
+        /// tenu par le thread UI, qui vit autant que la borne.
+        /// </summary>
+        private void KeepSystemAwake()
+        {
+            if (SetThreadExecutionState(EsContinuous | EsSystemRequired | EsDisplayRequired) == 0)
+            {
+                LogLine("[BellaDex] KeepSystemAwake : SetThreadExecutionState refuse.");
+            }
+        }
+
+        /// <summary>
+        /// Vrai quand la minute du jour tombe hors de la plage d'ouverture [open, close). Une
+        /// fermeture plus tôt que l'ouverture est une plage de nuit : 18:00-02:00 est ouvert à
+        /// 23:00 et fermé à 03:00.
+        /// </summary>
+        internal static bool IsOutsideStoreHours(int minuteOfDay, int openMinutes, int closeMinutes)
+        {
+            if (openMinutes == closeMinutes) return false;
+            bool open = openMinutes < closeMinutes
+                ? minuteOfDay >= openMinutes && minuteOfDay < closeMinutes
+                : minuteOfDay >= openMinutes || minuteOfDay < closeMinutes;
+            return !open;
+        }
+
+        /// <summary>
+        /// Moment de réveil de la machine pour la fermeture en cours : wakeAt ("HH:mm") avant la
+        /// prochaine ouverture, ou l'ouverture elle-même quand wakeAt est vide, illisible ou hors
+        /// de la plage de fermeture. Par exemple, fermé 20:00-09:00 avec wakeAt "08:30" : à 23:00
+        /// le réveil est le lendemain à 08:30.
+        /// </summary>
+        internal static DateTime NightWakeTime(DateTime now, int openMinutes, int closeMinutes, string wakeAt)
+        {
+            DateTime nextOpen = now.Date.AddMinutes(openMinutes);
+            if (nextOpen <= now) nextOpen = nextOpen.AddDays(1);
+            int closedLength = ((openMinutes - closeMinutes) % 1440 + 1440) % 1440;
+            int wakeMinutes;
+            int before = 0;
+            if (!string.IsNullOrEmpty(wakeAt) && TryParseStoreMinutes(wakeAt, out wakeMinutes))
+            {
+                before = ((openMinutes - wakeMinutes) % 1440 + 1440) % 1440;
+                if (before > closedLength) before = 0;
+            }
+            return nextOpen.AddMinutes(-before);
+        }
+
+        /// <summary>
+        /// Veille profonde hors horaires d'ouverture, appelée chaque seconde par l'horloge, après un
+        /// changement d'horaires et au réveil de Windows. Hors horaires : écran noir
+        /// (ScreenSleepStart) et moniteur éteint ; le PC reste éveillé, sauf si la politique
+        /// "nightSleep" du hub le met en veille avec un réveil programmé. Une interaction repousse
+        /// la veille de 10 minutes (deepSleepOverrideUntil) ; à l'ouverture, retour à la page de
+        /// repos. L'admin ouvert, la borne réduite et une visite en cours empêchent la veille.
+        /// </summary>
+        private void UpdateDeepSleepState()
+        {
+            DateTime now = DateTime.Now;
+            bool wantSleep = storeHoursEnabled
+                && IsOutsideStoreHours(now.Hour * 60 + now.Minute, storeOpenMinutes, storeCloseMinutes)
+                && now >= deepSleepOverrideUntil
+                && !kioskMinimized
+                && (adminLayer == null || adminLayer.Visibility != Visibility.Visible)
+                && string.IsNullOrEmpty(currentSessionId);
+            if (!wantSleep)
+            {
+                if (kioskState == KioskState.ScreenSleep) HandleKioskEvent(KioskEvent.ScreenSleepEnd);
+                // Réveil (ouverture, interaction, admin) : l'écran est rallumé et de nouveau tenu.
+                if (deepSleepActive)
+                {
+                    deepSleepActive = false;
+                    screenSleepMonitorOff = false;
+                    SetMonitorPower(true);
+                    KeepSystemAwake();
+                }
+                return;
+            }
+            if (kioskState != KioskState.ScreenSleep)
+            {
+                HandleKioskEvent(KioskEvent.ScreenSleepStart);
+                if (kioskState != KioskState.ScreenSleep) return;
+            }
+            if (!deepSleepActive)
+            {
+                // Le PC reste éveillé (horloge, check-in, réveil) mais l'écran peut s'éteindre.
+                deepSleepActive = true;
+                SetThreadExecutionState(EsContinuous | EsSystemRequired);
+                SetMonitorPower(false);
+                screenSleepMonitorOff = true;
+                LogLine("[BellaDex] Veille profonde : hors horaires (" + FormatStoreMinutes(storeOpenMinutes) + "-" + FormatStoreMinutes(storeCloseMinutes) + "), moniteur eteint.");
+            }
+            else if (SystemIdleSeconds() < MonitorOffIdleSeconds)
+            {
+                // Une saisie (souris déplacée) a rallumé le moniteur sur l'écran noir.
+                screenSleepMonitorOff = false;
+            }
+            else if (!screenSleepMonitorOff)
+            {
+                SetMonitorPower(false);
+                screenSleepMonitorOff = true;
+            }
+            if (nightSleepEnabled) SuspendMachineForNight(now);
+        }
+
+        /// <summary>
+        /// Politique "nightSleep" du hub : met la machine en veille jusqu'au réveil (wakeAt, sinon
+        /// l'ouverture), après avoir armé le minuteur de réveil. Sans réveil possible, pas de
+        /// veille. Passé l'heure de réveil, la machine reste allumée jusqu'à l'ouverture.
+        /// </summary>
+        private void SuspendMachineForNight(DateTime now)
+        {
+            if ((now - lastMachineSuspendAt).TotalMinutes < MachineSuspendRetryMinutes) return;
+            if ((now - lastWakePrepareFailedAt).TotalMinutes < WakePrepareRetryMinutes) return;
+            DateTime wakeAt = NightWakeTime(now, storeOpenMinutes, storeCloseMinutes, wakeAtHhMm);
+            if ((wakeAt - now).TotalMinutes < MinMachineSuspendMinutes) return;
+            if (!ArmWakeTimer(wakeAt))
+            {
+                lastWakePrepareFailedAt = now;
+                Log("[BellaDex] Veille machine annulee : reveil programme impossible (" + wakeAt.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) + ").");
+                return;
+            }
+            lastMachineSuspendAt = now;
+            Log("[BellaDex] Veille machine jusqu'a " + wakeAt.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) + ".");
+            // SetSuspendState ne rend la main qu'au réveil : il tourne hors du thread UI, que les
+            // événements de mise en veille doivent pouvoir joindre.
+            new System.Threading.Thread(delegate()
+            {
+                bool suspended = false;
+                try { suspended = Forms.Application.SetSuspendState(Forms.PowerState.Suspend, false, false); }
+                catch (Exception ex) { LogLine("[BellaDex] SetSuspendState : " + ex.Message); }
+                if (suspended) return;
+                Dispatcher.BeginInvoke(new Action(delegate
+                {
+                    // Windows refuse (stratégie, pilote) : retenté toutes les 10 min, journalisé
+                    // au plus une fois par heure.
+                    if ((DateTime.Now - lastSuspendRefusalLogAt).TotalMinutes < SuspendRefusalLogMinutes) return;
+                    lastSuspendRefusalLogAt = DateTime.Now;
+                    Log("[BellaDex] Veille machine refusee par Windows ; la borne reste en ecran noir.");
+                }));
+            }) { IsBackground = true }.Start();
+        }
+
+        /// <summary>
+        /// Arme (ou réarme) le minuteur de réveil de la machine à l'heure donnée. Faux si Windows
+        /// ne peut pas créer le minuteur ou ne sait pas réveiller la machine.
+        /// </summary>
+        private bool ArmWakeTimer(DateTime wakeAt)
+        {
+            try
+            {
+                if (wakeTimerHandle == IntPtr.Zero)
+                {
+                    wakeTimerHandle = CreateWaitableTimerW(IntPtr.Zero, true, null);
+                    if (wakeTimerHandle == IntPtr.Zero)
+                    {
+                        LogLine("[BellaDex] CreateWaitableTimer : erreur " + System.Runtime.InteropServices.Marshal.GetLastWin32Error() + ".");
+                        return false;
+                    }
+                }
+                // A positive due time is an absolute UTC FILETIME.
+                long dueTime = wakeAt.ToFileTime();
+                bool armed = SetWaitableTimer(wakeTimerHandle, ref dueTime, 0, IntPtr.Zero, IntPtr.Zero, true);
+                int error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
+                // Windows accepts the timer but reports ERROR_NOT_SUPPORTED when the machine
+                // cannot be woken by it.
+                if (!armed || error == ErrorNotSupported)
+                {
+                    LogLine("[BellaDex] SetWaitableTimer : erreur " + error + ".");
+                    return false;
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                LogLine("[BellaDex] ArmWakeTimer : " + ex.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Allume ou éteint le moniteur (WM_SYSCOMMAND / SC_MONITORPOWER : -1 allumé, 2 éteint),
+        /// par la fenêtre de la borne.
+        /// </summary>
+        private void SetMonitorPower(bool on)
+        {
+            try
+            {
+                IntPtr hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+                if (hwnd == IntPtr.Zero) return;
+                SendMessage(hwnd, WmSysCommand, new IntPtr(ScMonitorPower), new IntPtr(on ? -1 : 2));
+            }
+            catch (Exception ex)
+            {
+                LogLine("[BellaDex] SetMonitorPower : " + ex.Message);
+            }
         }
 
         private bool ApplyAdminExperienceSettings()

@@ -43,6 +43,10 @@ namespace BellaDex
                 private string updateFailAt;
                 private double netDownKbps;
                 private long netDownBytes;
+                private bool checkinInProgress;
+                private DispatcherTimer checkinRetryTimer;
+                private bool deployProgressSending;
+                private DateTime deployProgressErrorLoggedAt;
 
                 /// <summary>
                 /// The task route never prompts; otherwise only an already elevated process can
@@ -70,6 +74,50 @@ namespace BellaDex
                         // the task route or reporting.
                         return false;
                     }
+                }
+
+                /// <summary>
+                /// True when the updater scheduled task can be queried. Exit -2 (schtasks silent)
+                /// counts as present, the same rule used when the task is started.
+                /// </summary>
+                private bool UpdaterTaskUsable()
+                {
+                    int schtasksExit;
+                    string so, se;
+                    bool taskQueryable = RunSchtasks("/Query /TN \"SelriMexKioskDemoUpdater\"",
+                                                     3000, out schtasksExit, out so, out se);
+                    return (taskQueryable && schtasksExit == 0) || schtasksExit == -2;
+                }
+
+                /// <summary>
+                /// No updater task and no elevation: the installer would raise a UAC prompt, so the
+                /// update is reported instead of launched. The failure is recorded like any other,
+                /// which lets UpdateAttemptAllowed space out the next reports for this version.
+                /// </summary>
+                private void ReportUnusableLauncher(string version)
+                {
+                    string reason = ClassifyUpdateFailure(false, false, 0, 0);
+                    string detail = UpdateFailureText(reason, 0, 0);
+                    lock (updateLaunchLock)
+                    {
+                        updateFailCount = string.Equals(updateFailVersion, version, StringComparison.Ordinal)
+                            ? updateFailCount + 1 : 1;
+                        updateFailVersion = version;
+                        updateFailReason = reason;
+                        updateFailDetail = detail;
+                        updateFailAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                        SaveUpdateFailureState();
+                        // Nothing was launched: an attempt marker written just before would make the
+                        // next start count this same failure a second time.
+                        try { if (File.Exists(UpdateAttemptPath())) File.Delete(UpdateAttemptPath()); }
+                        catch { }
+                    }
+                    Log("Maj distante : " + version + " NON lancee — tache updater absente et session non elevee (une invite UAC apparaitrait). "
+                        + "Tentative " + updateFailCount.ToString(CultureInfo.InvariantCulture) + ", prochain essai dans "
+                        + UpdateRetryDelayMinutes(updateFailCount).ToString(CultureInfo.InvariantCulture) + " min.");
+                    PostRemoteUpdateStatus("Mise à jour " + version + " non installée : tâche de mise à jour absente (réinstaller la borne).");
+                    ReportDeployProgress("app", version, "failed", 0, 0, 0, 0, detail, true);
+                    TrackEvent("update_failed", "app", version, 0, "{\"reason\":\"launcher\"}");
                 }
 
                 /// <summary>
@@ -109,6 +157,63 @@ namespace BellaDex
                         LogLine("[BellaDex] BrokerSpokeSince : " + ex.Message);
                     }
                     return any;
+                }
+
+                /// <summary>
+                /// Follows the broker log on a background thread for the launch window (10 min, as
+                /// UpdateLaunchGuardActive). A broker error, an installer exit above 0 or a broker
+                /// that stays silent is recorded as a failure; success needs nothing, since the
+                /// installer restarts the application.
+                /// </summary>
+                private void WatchBrokerOutcome(string version, DateTime launchedAt)
+                {
+                    new Thread(delegate()
+                    {
+                        try
+                        {
+                            DateTime deadline = launchedAt.AddMinutes(10);
+                            bool spoke = false;
+                            int lastCode = 0, setupCode = 0;
+                            while (true)
+                            {
+                                Thread.Sleep(15000);
+                                spoke = BrokerSpokeSince(launchedAt, out lastCode, out setupCode);
+                                if (spoke && (lastCode != 0 || setupCode > 0)) break;
+                                if (DateTime.Now >= deadline) break;
+                            }
+                            // The broker spoke without error but the app was not replaced within the
+                            // window: the attempt marker stays for EvaluatePreviousUpdateAttempt to
+                            // judge at the next start.
+                            if (spoke && lastCode == 0 && setupCode <= 0) return;
+                            string reason = ClassifyUpdateFailure(true, spoke, lastCode, setupCode);
+                            string detail = UpdateFailureText(reason, lastCode, setupCode);
+                            lock (updateLaunchLock)
+                            {
+                                updateFailCount = string.Equals(updateFailVersion, version, StringComparison.Ordinal)
+                                    ? updateFailCount + 1 : 1;
+                                updateFailVersion = version;
+                                updateFailReason = reason;
+                                updateFailDetail = detail;
+                                updateFailAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                                SaveUpdateFailureState();
+                                // The failure is counted here once: the attempt marker goes, so the
+                                // next start does not count it again, and the launch guard lifts.
+                                try { if (File.Exists(UpdateAttemptPath())) File.Delete(UpdateAttemptPath()); }
+                                catch { }
+                                if (string.Equals(updateLaunchedVersion, version, StringComparison.Ordinal))
+                                    updateLaunchedVersion = "";
+                            }
+                            Log("Maj distante : ECHEC d'installation de " + version + " (" + reason + ", tentative "
+                                + updateFailCount.ToString(CultureInfo.InvariantCulture) + ") — " + detail);
+                            PostRemoteUpdateStatus("Échec de l'installation de la version " + version + " (voir journal).");
+                            ReportDeployProgress("app", version, "failed", 0, 0, 0, 0, detail, true);
+                            TrackEvent("update_failed", "app", version, 0, "{\"reason\":\"" + JsonEscape(reason) + "\"}");
+                        }
+                        catch (Exception ex)
+                        {
+                            LogLine("[BellaDex] WatchBrokerOutcome : " + ex.Message);
+                        }
+                    }) { IsBackground = true }.Start();
                 }
 
                 internal static int ExtractSetupExitCode(string line)
@@ -169,6 +274,38 @@ namespace BellaDex
                     // Unknown current version with a known target counts as not reached.
                     if (string.IsNullOrWhiteSpace(current)) return false;
                     return !IsNewerVersion(attempted, current);
+                }
+
+                /// <summary>
+                /// Short machine reason of a failed update, from the most basic cause up: no
+                /// updater task, a silent broker, an installer exit, a broker error code.
+                /// </summary>
+                internal static string ClassifyUpdateFailure(bool taskPresent, bool brokerSpoke, int lastCode, int setupExit)
+                {
+                    if (!taskPresent) return "task_missing";
+                    if (!brokerSpoke) return "broker_silent";
+                    if (setupExit > 0) return "installer_failed";
+                    if (lastCode != 0) return "broker_error";
+                    return "not_applied";
+                }
+
+                // Phrase lisible (journal, hub) pour une raison d'echec, avec les codes.
+                internal static string UpdateFailureText(string reason, int lastCode, int setupExit)
+                {
+                    switch (reason)
+                    {
+                        case "task_missing":
+                            return "La tâche planifiée SelriMexKioskDemoUpdater est absente : l'installeur ne peut pas être lancé sans invite.";
+                        case "broker_silent":
+                            return "Le service de mise à jour n'a rien écrit dans updater.log depuis le lancement.";
+                        case "installer_failed":
+                            return "L'installeur a renvoyé le code " + setupExit.ToString(CultureInfo.InvariantCulture)
+                                + (lastCode != 0 ? " (code broker " + lastCode.ToString(CultureInfo.InvariantCulture) + ")." : ".");
+                        case "broker_error":
+                            return "Le service de mise à jour a signalé l'erreur " + lastCode.ToString(CultureInfo.InvariantCulture) + ".";
+                        default:
+                            return "L'installation a été lancée mais la version en place n'a pas changé.";
+                    }
                 }
 
                 private void EvaluatePreviousUpdateAttempt()
@@ -273,6 +410,48 @@ namespace BellaDex
                     catch { }
                 }
 
+                // Marqueur de la derniere installation lancee : "version<TAB>yyyy-MM-dd HH:mm:ss".
+                private string UpdateAttemptPath()
+                {
+                    return Path.Combine(dataDir, "config", "update-attempt.txt");
+                }
+
+                // Etat d'echec : version, raison, date, compteur, detail (separes par des tabulations).
+                private string UpdateFailurePath()
+                {
+                    return Path.Combine(dataDir, "config", "update-failure.tsv");
+                }
+
+                private void RecordUpdateAttempt(string version)
+                {
+                    try
+                    {
+                        string path = UpdateAttemptPath();
+                        Directory.CreateDirectory(Path.GetDirectoryName(path));
+                        // Same layout that EvaluatePreviousUpdateAttempt parses at the next start.
+                        File.WriteAllText(path,
+                            (version ?? "") + "\t" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
+                            new UTF8Encoding(false));
+                    }
+                    catch (Exception ex)
+                    {
+                        LogLine("[BellaDex] RecordUpdateAttempt : " + ex.Message);
+                    }
+                }
+
+                /// <summary>
+                /// Back-off between attempts at a target that keeps failing: 30 min after the first
+                /// failure, then 2 h, 6 h, and once a day from the fourth.
+                /// </summary>
+                internal static int UpdateRetryDelayMinutes(int failCount)
+                {
+                    if (failCount <= 0) return 0;
+                    if (failCount == 1) return 30;
+                    if (failCount == 2) return 120;
+                    if (failCount == 3) return 360;
+                    return 1440;
+                }
+
                 private bool UpdateAttemptAllowed(string targetVersion)
                 {
                     // No failures, or failures recorded for another version, never block an
@@ -287,6 +466,21 @@ namespace BellaDex
                                                 CultureInfo.InvariantCulture, DateTimeStyles.None, out last))
                         return true;
                     return (DateTime.Now - last).TotalMinutes >= minutes;
+                }
+
+                /// <summary>
+                /// True while an installation of this version was launched less than 10 minutes
+                /// ago (the window in which the installer may still be running, as
+                /// CleanupPendingUpdateSetup assumes).
+                /// </summary>
+                private bool UpdateLaunchGuardActive(string version)
+                {
+                    lock (updateLaunchLock)
+                    {
+                        if (string.IsNullOrEmpty(updateLaunchedVersion)) return false;
+                        if (!string.Equals(updateLaunchedVersion, version, StringComparison.Ordinal)) return false;
+                        return (DateTime.Now - updateLaunchedAt).TotalMinutes < 10d;
+                    }
                 }
 
                 private void MaybeAutoCheckRemoteUpdate()
@@ -364,6 +558,90 @@ namespace BellaDex
                     }) { IsBackground = true }.Start();
                 }
 
+                /// <summary>
+                /// Check-in with the hub on a background thread, never two at once: the
+                /// "probe=checkin" manifest request (it carries the store name), then the telemetry
+                /// snapshot, the usage counters and the event queue. Its result feeds the hub line
+                /// of the health banner; a failure is retried once 5 minutes later, as the banner
+                /// announces.
+                /// </summary>
+                private void ReportCheckInAsync()
+                {
+                    string hub = SafeTrim(remoteUpdateUrl);
+                    // Borne autonome ou URL non https : aucun envoi, la banniere affiche
+                    // "desactivee (borne autonome)".
+                    if (!remoteUpdateEnabled || !hub.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) return;
+                    if (checkinInProgress) return;
+                    // Set on the calling thread, like remoteUpdateInProgress, and cleared by the
+                    // worker's finally.
+                    checkinInProgress = true;
+                    new Thread(delegate()
+                    {
+                        try
+                        {
+                            lastCheckinAttemptAt = DateTime.Now;
+                            try
+                            {
+                                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                                using (TimeoutWebClient client = new TimeoutWebClient())
+                                {
+                                    client.TimeoutMs = 15000;
+                                    client.Encoding = Encoding.UTF8;
+                                    client.Headers.Add("User-Agent", "SelriMexKioskDemo/" + CurrentAppVersion());
+                                    client.Headers.Add("X-Kiosk-Token", deviceToken);
+                                    // The body is the manifest, acted on by CheckForRemoteUpdate; a
+                                    // reply without exception is what counts here.
+                                    client.DownloadString(BuildCheckinManifestUrl(hub));
+                                }
+                                lastCheckinOkAt = DateTime.Now;
+                                lastCheckinResult = "ok";
+                            }
+                            catch (Exception ex)
+                            {
+                                lastCheckinResult = ClassifyNetError(ex);
+                                Log("Check-in hub : echec (" + lastCheckinResult + "), nouvelle tentative dans 5 min.");
+                                // One retry timer only, restarted by each failure, so failed ticks
+                                // never pile up retries.
+                                try
+                                {
+                                    this.Dispatcher.BeginInvoke(new Action(delegate
+                                    {
+                                        if (checkinRetryTimer == null)
+                                        {
+                                            checkinRetryTimer = new DispatcherTimer();
+                                            checkinRetryTimer.Interval = TimeSpan.FromMinutes(5);
+                                            checkinRetryTimer.Tick += delegate { checkinRetryTimer.Stop(); ReportCheckInAsync(); };
+                                        }
+                                        checkinRetryTimer.Stop();
+                                        checkinRetryTimer.Start();
+                                    }));
+                                }
+                                catch { }
+                                // Hub unreachable: the other uploads would only wait for the same
+                                // timeout, and their data stays queued for the next check-in.
+                                return;
+                            }
+                            try { SendTelemetry(SiblingApiUrl("telemetry")); }
+                            catch (Exception teleEx) { Log("SendTelemetry (check-in) : " + teleEx.Message); }
+                            // The batch logic of SendUsageMetrics keeps an unaccepted batch under its
+                            // batchId for the next check-in.
+                            string metricsUrl = SiblingApiUrl("metrics");
+                            if (metricsUrl != null)
+                            {
+                                try { SendUsageMetrics(metricsUrl); }
+                                catch (Exception metricsEx) { Log("SendUsageMetrics : " + metricsEx.Message); }
+                            }
+                            try { SendQueuedEvents(SiblingApiUrl("events")); }
+                            catch (Exception eventsEx) { Log("SendQueuedEvents : " + eventsEx.Message); }
+                        }
+                        catch (Exception ex)
+                        {
+                            LogLine("[BellaDex] ReportCheckInAsync : " + ex.Message);
+                        }
+                        finally { checkinInProgress = false; }
+                    }) { IsBackground = true }.Start();
+                }
+
                 private static string CurrentAppVersion()
                 {
                     try { return Assembly.GetExecutingAssembly().GetName().Version.ToString(); }
@@ -385,6 +663,24 @@ namespace BellaDex
                 private string BuildCheckinManifestUrl(string baseUrl)
                 {
                     return BuildManifestUrl(baseUrl) + "&probe=checkin";
+                }
+
+                /// <summary>
+                /// URL of a sibling hub endpoint: the manifest URL without query or fragment, its
+                /// last path segment replaced by the endpoint ("…/api/manifest" gives
+                /// "…/api/telemetry"). Null when no URL is set, or it is invalid or not https, so
+                /// no token ever leaves over plain http.
+                /// </summary>
+                private string SiblingApiUrl(string endpoint)
+                {
+                    string manifestUrl = SafeTrim(remoteUpdateUrl);
+                    Uri uri;
+                    if (manifestUrl.Length == 0 || !Uri.TryCreate(manifestUrl, UriKind.Absolute, out uri)) return null;
+                    if (!string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase)) return null;
+                    string path = uri.AbsolutePath;
+                    int slash = path.LastIndexOf('/');
+                    string folder = slash >= 0 ? path.Substring(0, slash + 1) : "/";
+                    return uri.GetLeftPart(UriPartial.Authority) + folder + endpoint;
                 }
 
                 private void RunRemoteUpdateCheck(string baseUrl, bool manual)
@@ -718,6 +1014,144 @@ namespace BellaDex
                     }
                     PostRemoteUpdateStatus("À jour (vérifié le " + DateTime.Now.ToString("dd/MM HH:mm") + ").");
                     if (manual) Log("Maj distante : aucune mise a jour disponible (verification manuelle).");
+                }
+
+                /// <summary>
+                /// Acknowledges a remote command to the hub: "succeeded", or "failed_retryable" so
+                /// the hub offers it again. A manifest without a command id has nothing to
+                /// acknowledge. A failed send is only logged; the hub then re-offers the command.
+                /// </summary>
+                private void AckRemoteCommand(string commandId, string status)
+                {
+                    if (string.IsNullOrWhiteSpace(commandId)) return;
+                    string url = SiblingApiUrl("command-ack");
+                    if (url == null)
+                    {
+                        Log("AckRemoteCommand : URL du hub absente ou non https, accuse non envoye.");
+                        return;
+                    }
+                    StringBuilder sb = new StringBuilder("{");
+                    sb.Append("\"kioskId\":\"").Append(JsonEscape(kioskId)).Append("\",");
+                    sb.Append("\"commandId\":\"").Append(JsonEscape(SafeTrim(commandId))).Append("\",");
+                    sb.Append("\"status\":\"").Append(JsonEscape(status)).Append("\",");
+                    sb.Append("\"appVersion\":\"").Append(JsonEscape(CurrentAppVersion())).Append("\",");
+                    sb.Append("\"at\":\"").Append(DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)).Append("\"}");
+                    try
+                    {
+                        PostHubJson(url, sb.ToString(), 15000);
+                        Log("Commande distante " + SafeTrim(commandId) + " : accuse \"" + status + "\" transmis au hub.");
+                    }
+                    catch (Exception ex)
+                    {
+                        Log("AckRemoteCommand : " + ClassifyNetError(ex) + " (" + ex.Message + ")");
+                    }
+                }
+
+                /// <summary>
+                /// Queues a deploy progress report for the hub. It is called for every downloaded
+                /// chunk, so it stays cheap: apart from forced reports, only a new phase, a step of
+                /// 5 points in the percentage or 10 s without a report gets through. A background
+                /// thread sends the queue.
+                /// </summary>
+                private void ReportDeployProgress(string channel, string version, string phase, long bytesDone, long bytesTotal,
+                                                  int filesDone, int filesTotal, string error, bool force = false)
+                {
+                    // Percentage by bytes, else by files; -1 when no total is known.
+                    int percent = bytesTotal > 0
+                        ? (int)Math.Max(0L, Math.Min(100L, bytesDone * 100L / bytesTotal))
+                        : (filesTotal > 0 ? Math.Max(0, Math.Min(100, filesDone * 100 / filesTotal)) : -1);
+                    bool startSender = false;
+                    lock (deployProgressLock)
+                    {
+                        bool newPhase = !string.Equals(phase ?? "", lastDeployProgressPhase, StringComparison.Ordinal);
+                        bool stepped = percent >= 0 && Math.Abs(percent - lastDeployProgressPercent) >= 5;
+                        bool quiet = (DateTime.Now - lastDeployProgressAt).TotalSeconds >= 10;
+                        if (!force && !newPhase && !stepped && !quiet) return;
+                        lastDeployProgressPhase = phase ?? "";
+                        lastDeployProgressPercent = percent;
+                        lastDeployProgressAt = DateTime.Now;
+                        // Bounded queue: while the hub cannot be reached, the oldest reports give way
+                        // to the newest.
+                        while (deployProgressQueue.Count >= 50) deployProgressQueue.Dequeue();
+                        deployProgressQueue.Enqueue(new string[]
+                        {
+                            channel ?? "", version ?? "", phase ?? "",
+                            bytesDone.ToString(CultureInfo.InvariantCulture), bytesTotal.ToString(CultureInfo.InvariantCulture),
+                            filesDone.ToString(CultureInfo.InvariantCulture), filesTotal.ToString(CultureInfo.InvariantCulture),
+                            error ?? "", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture)
+                        });
+                        if (!deployProgressSending)
+                        {
+                            deployProgressSending = true;
+                            startSender = true;
+                        }
+                    }
+                    if (startSender) new Thread(SendDeployProgressQueue) { IsBackground = true }.Start();
+                }
+
+                // Envoie la file des progressions au hub, dans l'ordre ; s'arrete au premier echec
+                // (la progression suivante relance l'envoi).
+                private void SendDeployProgressQueue()
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            string[] item;
+                            lock (deployProgressLock)
+                            {
+                                if (deployProgressQueue.Count == 0)
+                                {
+                                    deployProgressSending = false;
+                                    return;
+                                }
+                                item = deployProgressQueue.Peek();
+                            }
+                            string url = SiblingApiUrl("deploy-progress");
+                            if (url == null)
+                            {
+                                lock (deployProgressLock)
+                                {
+                                    deployProgressQueue.Clear();
+                                    deployProgressSending = false;
+                                }
+                                return;
+                            }
+                            StringBuilder sb = new StringBuilder("{");
+                            sb.Append("\"kioskId\":\"").Append(JsonEscape(kioskId)).Append("\",");
+                            sb.Append("\"channel\":\"").Append(JsonEscape(item[0])).Append("\",");
+                            sb.Append("\"version\":\"").Append(JsonEscape(item[1])).Append("\",");
+                            sb.Append("\"phase\":\"").Append(JsonEscape(item[2])).Append("\",");
+                            sb.Append("\"bytesDone\":").Append(item[3]).Append(",");
+                            sb.Append("\"bytesTotal\":").Append(item[4]).Append(",");
+                            sb.Append("\"filesDone\":").Append(item[5]).Append(",");
+                            sb.Append("\"filesTotal\":").Append(item[6]).Append(",");
+                            sb.Append("\"error\":\"").Append(JsonEscape(item[7])).Append("\",");
+                            sb.Append("\"appVersion\":\"").Append(JsonEscape(CurrentAppVersion())).Append("\",");
+                            sb.Append("\"at\":\"").Append(item[8]).Append("\"}");
+                            PostHubJson(url, sb.ToString(), 10000);
+                            lock (deployProgressLock)
+                            {
+                                // Only the report just sent leaves the queue, even if the bound
+                                // dropped older ones meanwhile.
+                                if (deployProgressQueue.Count > 0 && ReferenceEquals(deployProgressQueue.Peek(), item))
+                                    deployProgressQueue.Dequeue();
+                            }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        bool logNow;
+                        lock (deployProgressLock)
+                        {
+                            deployProgressSending = false;
+                            // One line every 5 minutes at most: during a download a report is due
+                            // every few seconds.
+                            logNow = (DateTime.Now - deployProgressErrorLoggedAt).TotalMinutes >= 5;
+                            if (logNow) deployProgressErrorLoggedAt = DateTime.Now;
+                        }
+                        if (logNow) LogLine("[BellaDex] ReportDeployProgress : " + ClassifyNetError(ex) + " (" + ex.Message + ")");
+                    }
                 }
 
                 private string DownloadAndVerify(string url, string expectedSha, string extension)
