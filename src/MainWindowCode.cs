@@ -98,20 +98,9 @@ namespace BellaDex
                 {
                     string reason = ClassifyUpdateFailure(false, false, 0, 0);
                     string detail = UpdateFailureText(reason, 0, 0);
-                    lock (updateLaunchLock)
-                    {
-                        updateFailCount = string.Equals(updateFailVersion, version, StringComparison.Ordinal)
-                            ? updateFailCount + 1 : 1;
-                        updateFailVersion = version;
-                        updateFailReason = reason;
-                        updateFailDetail = detail;
-                        updateFailAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-                        SaveUpdateFailureState();
-                        // Nothing was launched: an attempt marker written just before would make the
-                        // next start count this same failure a second time.
-                        try { if (File.Exists(UpdateAttemptPath())) File.Delete(UpdateAttemptPath()); }
-                        catch { }
-                    }
+                    // Nothing was launched: an attempt marker written just before would make the
+                    // next start count this same failure a second time, so it goes too.
+                    lock (updateLaunchLock) RecordUpdateFailure(version, reason, detail);
                     Log("Maj distante : " + version + " NON lancee — tache updater absente et session non elevee (une invite UAC apparaitrait). "
                         + "Tentative " + updateFailCount.ToString(CultureInfo.InvariantCulture) + ", prochain essai dans "
                         + UpdateRetryDelayMinutes(updateFailCount).ToString(CultureInfo.InvariantCulture) + " min.");
@@ -189,17 +178,9 @@ namespace BellaDex
                             string detail = UpdateFailureText(reason, lastCode, setupCode);
                             lock (updateLaunchLock)
                             {
-                                updateFailCount = string.Equals(updateFailVersion, version, StringComparison.Ordinal)
-                                    ? updateFailCount + 1 : 1;
-                                updateFailVersion = version;
-                                updateFailReason = reason;
-                                updateFailDetail = detail;
-                                updateFailAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-                                SaveUpdateFailureState();
                                 // The failure is counted here once: the attempt marker goes, so the
                                 // next start does not count it again, and the launch guard lifts.
-                                try { if (File.Exists(UpdateAttemptPath())) File.Delete(UpdateAttemptPath()); }
-                                catch { }
+                                RecordUpdateFailure(version, reason, detail);
                                 if (string.Equals(updateLaunchedVersion, version, StringComparison.Ordinal))
                                     updateLaunchedVersion = "";
                             }
@@ -400,6 +381,22 @@ namespace BellaDex
                     {
                         LogLine("[BellaDex] SaveUpdateFailureState : " + ex.Message);
                     }
+                }
+
+                // Counts one more failure of `version` (a different target restarts the count at 1),
+                // saves it and removes the attempt marker, so the next start does not count it again.
+                // Callers hold updateLaunchLock.
+                private void RecordUpdateFailure(string version, string reason, string detail)
+                {
+                    updateFailCount = string.Equals(updateFailVersion, version, StringComparison.Ordinal)
+                        ? updateFailCount + 1 : 1;
+                    updateFailVersion = version;
+                    updateFailReason = reason;
+                    updateFailDetail = detail;
+                    updateFailAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                    SaveUpdateFailureState();
+                    try { if (File.Exists(UpdateAttemptPath())) File.Delete(UpdateAttemptPath()); }
+                    catch { }
                 }
 
                 private void ClearUpdateFailureState()
