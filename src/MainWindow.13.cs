@@ -68,9 +68,10 @@ namespace BellaDex
             brandStack.Children.Add(BuildFriendlyPickerCard("Fond commun (optionnel)", adminGlobalBackgroundBox, "Images|*.png;*.jpg;*.jpeg;*.webp", true, "Pour les fiches sans video ni fond propre", null, true));
 
             adminGlobalVideoFadeBox = BuildAdminTextBox(DeliberateMoveDistancePx, false);
-            // Blank means "no common fade": each product keeps its own video opacity.
+            // Blank means "no common fade": each product keeps its own video opacity. No
+            // RestrictToNumeric here: leaving the box would turn blank into 0 (every video hidden);
+            // ApplyAdminLayoutSettings already clamps a typed value to 0..1.
             adminGlobalVideoFadeBox.Text = globalVideoFade >= 0 ? globalVideoFade.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) : "";
-            RestrictToNumeric(adminGlobalVideoFadeBox, 0, 1, true);
             brandStack.Children.Add(BuildAdminTextField("Fondu commun de la video de fond (0 a 1, vide = reglage de chaque fiche)", false, adminGlobalVideoFadeBox, "fade"));
 
             TextBlock visibleHeader = BuildFieldLabel("Elements affiches", false);

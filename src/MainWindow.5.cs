@@ -412,11 +412,11 @@ namespace BellaDex
             DispatcherTimer usageTimer = new DispatcherTimer();
             usageTimer.Interval = TimeSpan.FromMinutes(1);
             // Run minutes are counted every minute. Interaction minutes are counted only for the
-            // minutes that end while the kiosk is not idle.
+            // minutes that end while the kiosk is not idle, nor on the black screen of the sleep.
             usageTimer.Tick += delegate
             {
                 Metric("runMinutes");
-                if (!isIdle) { Metric("interactMinutes"); }
+                if (!isIdle && kioskState != KioskState.ScreenSleep) { Metric("interactMinutes"); }
             };
             usageTimer.Start();
             DispatcherTimer checkinTimer = new DispatcherTimer();
@@ -1033,11 +1033,11 @@ namespace BellaDex
             lastInteractionAt = DateTime.Now;
             NoteWakeSource(isIdle ? OpenSourceShortcut : "page");
             // From the attract loop or the category home the key goes straight to the product
-            // page; on the product page it holds the rotation like a tap.
+            // page; there, as on the product page, it holds the rotation like a tap.
             if (kioskState != KioskState.ProductBrowse) HandleKioskEvent(KioskEvent.ProductSlideClicked);
-            else PauseExploreRotationForInteraction();
             pendingOpenSource = source;
             SelectProduct(target, true);
+            PauseExploreRotationForInteraction();
         }
 
         /// <summary>
@@ -1070,8 +1070,9 @@ namespace BellaDex
         {
             DateTime now = DateTime.Now;
             UpdateDeepSleepState();
-            // Un creneau de mise a jour refuse par le hub est repris ici des qu'il est echu.
-            MaybeAutoCheckRemoteUpdate();
+            // Un creneau de mise a jour refuse par le hub est repris ici des qu'il est echu. Before
+            // any check has run, the first one stays the start-up timer's, 4 s after launch.
+            if (lastRemoteUpdateCheck != DateTime.MinValue) MaybeAutoCheckRemoteUpdate();
             if (kioskMinimized)
             {
                 // "L'app ... se réaffiche après inactivité" : once the PC has had no input for
@@ -1254,6 +1255,33 @@ namespace BellaDex
         private StackPanel productNavDots;
 
         /// <summary>
+        /// Fond commun des couches d'accroche et Hors Jeu : still image, then a muted video, both
+        /// hidden until a render picks one. The ended handler rewinds and plays again, so the
+        /// video loops; a failure shows the fallback image instead.
+        /// </summary>
+        private MediaElement AddLayerBackground(Grid layer, out Image backgroundImage, RoutedEventHandler ended, EventHandler<ExceptionRoutedEventArgs> failed)
+        {
+            backgroundImage = new Image();
+            backgroundImage.Stretch = Stretch.UniformToFill;
+            backgroundImage.IsHitTestVisible = false;
+            backgroundImage.Visibility = Visibility.Collapsed;
+            layer.Children.Add(backgroundImage);
+
+            MediaElement video = new MediaElement();
+            // Manual behaviour, otherwise Play, Pause and Stop called from code throw.
+            video.LoadedBehavior = MediaState.Manual;
+            video.UnloadedBehavior = MediaState.Manual;
+            video.Stretch = Stretch.UniformToFill;
+            video.Volume = 0;
+            video.IsHitTestVisible = false;
+            video.Visibility = Visibility.Collapsed;
+            video.MediaEnded += ended;
+            video.MediaFailed += failed;
+            layer.Children.Add(video);
+            return video;
+        }
+
+        /// <summary>
         /// Couche d'accroche : fond (image, vidéo, voile), slide d'appel, ancien contenu de slide et
         /// bouton « Toutes les gammes ».
         /// </summary>
@@ -1265,26 +1293,7 @@ namespace BellaDex
             // The background stack is the one the attention preview draws: still image, then
             // video, then the tinted shade. RenderAttentionIdleSlide picks the image or the video
             // and sets the shared opacity.
-            heroBackgroundImage = new Image();
-            heroBackgroundImage.Stretch = Stretch.UniformToFill;
-            heroBackgroundImage.IsHitTestVisible = false;
-            heroBackgroundImage.Visibility = Visibility.Collapsed;
-            layer.Children.Add(heroBackgroundImage);
-
-            heroVideo = new MediaElement();
-            // Manual behaviour, otherwise Play, Pause and Stop called from code throw.
-            heroVideo.LoadedBehavior = MediaState.Manual;
-            heroVideo.UnloadedBehavior = MediaState.Manual;
-            heroVideo.Stretch = Stretch.UniformToFill;
-            // The attract video is always muted.
-            heroVideo.Volume = 0;
-            heroVideo.IsHitTestVisible = false;
-            heroVideo.Visibility = Visibility.Collapsed;
-            // The ended handler rewinds and plays again, so the video loops. A failure shows the
-            // fallback image instead.
-            heroVideo.MediaEnded += _heroEndedHandler;
-            heroVideo.MediaFailed += OnHeroVideoMediaFailed;
-            layer.Children.Add(heroVideo);
+            heroVideo = AddLayerBackground(layer, out heroBackgroundImage, _heroEndedHandler, OnHeroVideoMediaFailed);
 
             Border shade = new Border();
             // Same gradient as the shade of the attention preview, so the live slide matches it.
@@ -1376,22 +1385,7 @@ namespace BellaDex
             Grid layer = new Grid();
             layer.ClipToBounds = true;
 
-            detailBackgroundImage = new Image();
-            detailBackgroundImage.Stretch = Stretch.UniformToFill;
-            detailBackgroundImage.IsHitTestVisible = false;
-            detailBackgroundImage.Visibility = Visibility.Collapsed;
-            layer.Children.Add(detailBackgroundImage);
-
-            detailVideo = new MediaElement();
-            detailVideo.LoadedBehavior = MediaState.Manual;
-            detailVideo.UnloadedBehavior = MediaState.Manual;
-            detailVideo.Stretch = Stretch.UniformToFill;
-            detailVideo.Volume = 0;
-            detailVideo.IsHitTestVisible = false;
-            detailVideo.Visibility = Visibility.Collapsed;
-            detailVideo.MediaEnded += _detailEndedHandler;
-            detailVideo.MediaFailed += OnDetailVideoMediaFailed;
-            layer.Children.Add(detailVideo);
+            detailVideo = AddLayerBackground(layer, out detailBackgroundImage, _detailEndedHandler, OnDetailVideoMediaFailed);
 
             // Visuel produit : ApplyProductVisualSize places it on this canvas from the product's
             // fractions, and the motion needs the transforms prepared here.

@@ -428,6 +428,8 @@ namespace BellaDex
                 Array.Copy(SwarmEqPreset(SwarmEqPresets[0]), swarmEqValues, 10);
                 swarmSimProfile = 0;
                 swarmLightEffect = "PLEIN ÉCLAIRAGE"; swarmLightLevel = 0.8; swarmLightOn = true;
+                swarmDolbyOn = true; swarmSettingsTab = "maj"; swarmMacroGroup = "";
+                swarmActuation = BorderMid; swarmHallDetail = ""; swarmHallRapidTab = "frappe";
                 swarmSimLayer.Visibility = System.Windows.Visibility.Visible;
                 // The Z-index puts the simulator above the other children of root.
                 Panel.SetZIndex(swarmSimLayer, 950);
@@ -448,6 +450,9 @@ namespace BellaDex
             StopSwarmLightAnimation();
             swarmLightKeys.Clear();
             lastSwarmScreenTracked = "";
+            // A profile menu left open is dropped with the body on the next opening; the field
+            // must follow, or the first tap on the profile header would only clear it.
+            swarmSimProfileMenu = null;
             if (swarmSimLayer == null) return;
             // The UI effect is noted only when the layer was actually visible, so a redundant hide
             // does not count.

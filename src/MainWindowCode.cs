@@ -618,8 +618,13 @@ namespace BellaDex
                                 // timeout, and their data stays queued for the next check-in.
                                 return;
                             }
-                            try { SendTelemetry(SiblingApiUrl("telemetry")); }
-                            catch (Exception teleEx) { Log("SendTelemetry (check-in) : " + teleEx.Message); }
+                            // A manifest check running alongside (the timer tick, "Actualiser") sends
+                            // the same snapshot itself, so it is not sent twice.
+                            if (!remoteUpdateInProgress)
+                            {
+                                try { SendTelemetry(SiblingApiUrl("telemetry")); }
+                                catch (Exception teleEx) { Log("SendTelemetry (check-in) : " + teleEx.Message); }
+                            }
                             // The batch logic of SendUsageMetrics keeps an unaccepted batch under its
                             // batchId for the next check-in.
                             string metricsUrl = SiblingApiUrl("metrics");
