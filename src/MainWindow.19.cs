@@ -521,12 +521,15 @@ namespace BellaDex
             string backgroundFile;
             AudioDemo[] audioDemos;
             // Asset copying happens before any field of the product is touched, so a copy failure
-            // leaves the existing product unchanged.
+            // leaves the existing product unchanged. A video or background name that matches no
+            // file is kept as typed, as the audio tracks are; only the image must resolve.
             try
             {
+                string video = SafeTrim(adminVideoBox.Text);
+                string background = SafeTrim(adminBackgroundBox.Text);
                 imageFile = CopyOrKeepAsset(SafeTrim(adminImageBox.Text), imageDir, adminEditingProduct == null ? null : adminEditingProduct.ImageFile, Slug(name), false, "Image produit");
-                videoFile = CopyOrKeepAsset(SafeTrim(adminVideoBox.Text), videoDir, adminEditingProduct == null ? null : adminEditingProduct.VideoFile, Slug(name) + "-video", false, "Video produit");
-                backgroundFile = CopyOrKeepAsset(SafeTrim(adminBackgroundBox.Text), imageDir, adminEditingProduct == null ? null : adminEditingProduct.BackgroundFile, Slug(name) + "-background", false, "Background produit");
+                videoFile = video.Length > 0 && !System.IO.File.Exists(System.IO.Path.Combine(videoDir, video)) && !System.IO.File.Exists(video) ? video : CopyOrKeepAsset(video, videoDir, adminEditingProduct == null ? null : adminEditingProduct.VideoFile, Slug(name) + "-video", false, "Video produit");
+                backgroundFile = background.Length > 0 && !System.IO.File.Exists(System.IO.Path.Combine(imageDir, background)) && !System.IO.File.Exists(background) ? background : CopyOrKeepAsset(background, imageDir, adminEditingProduct == null ? null : adminEditingProduct.BackgroundFile, Slug(name) + "-background", false, "Background produit");
                 audioDemos = BuildAudioDemosFromAdminTracks(name);
             }
             catch (Exception ex)

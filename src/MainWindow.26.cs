@@ -502,20 +502,7 @@ namespace BellaDex
             if (adminRemoteUpdateBox == null || adminPublishTokenBox == null) return;
             remoteUpdateEnabled = adminRemoteUpdateBox.IsChecked == true;
             publishToken = SafeTrim(adminPublishTokenBox.Text);
-            try
-            {
-                SaveAdminConfig();
-            }
-            catch (Exception ex)
-            {
-                Log("SaveRemoteUpdateSettings : " + ex.Message);
-                if (!silent)
-                {
-                    SetRemoteUpdateStatus("Enregistrement impossible : " + ex.Message);
-                    ShowAdminToast("Enregistrement impossible", false);
-                }
-                return;
-            }
+            SaveAdminConfig();
             SaveKioskIdentity();
             if (!silent)
             {

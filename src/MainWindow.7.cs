@@ -277,7 +277,7 @@ namespace BellaDex
 
             Button saveButton = BuildActionButton("Enregistrer", DefaultButtonGradientStartColor, "#FFFFFF");
             saveButton.Margin = new Thickness(0, 0, 10, 0);
-            saveButton.Click += delegate { SaveAdminSettings(); };
+            saveButton.Click += delegate { if (adminStaffSession) SaveStaffPriceForm(true); else SaveAdminSettings(); };
             headerActions.Children.Add(saveButton);
 
             Button backButton = BuildActionButton("Retour à la borne", "#FFFFFF", DefaultButtonGradientStartColor);

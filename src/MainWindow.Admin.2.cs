@@ -407,8 +407,9 @@ namespace BellaDex
         }
         bool SaveAdminChangesBeforeExit()
         {
-            // The product form is saved first. If it fails, the settings are not saved and the
-            // exit is cancelled.
+            // A staff session saves only its price form. Otherwise the product form is saved
+            // first; if it fails, the settings are not saved and the exit is cancelled.
+            if (adminStaffSession) return SaveStaffPriceForm(true);
             if (ShouldSaveAdminProductForm() && !SaveAdminProductFromForm(false)) { ShowAdminSaveError(); return false; }
             return SaveAdminSettings(false);
         }

@@ -130,7 +130,7 @@ public partial class MainWindow
                 "attention",
                 true));
         // Opacity is shown as a percentage of the stored fraction, like the layout values.
-        adminAttentionLogoOpacityBox = BuildAdminTextBox(6, false);
+        adminAttentionLogoOpacityBox = BuildAdminTextBox(DeliberateMoveDistancePx, false);
         adminAttentionLogoOpacityBox.Text = FormatAttentionLayoutPercent(attentionLogoOpacity);
         editorPanel.Children.Add(
             BuildAdminTextField(
@@ -138,7 +138,7 @@ public partial class MainWindow
                 false,
                 adminAttentionLogoOpacityBox));
 
-        adminAttentionBgFadeBox = BuildAdminTextBox(6, false);
+        adminAttentionBgFadeBox = BuildAdminTextBox(DeliberateMoveDistancePx, false);
         adminAttentionBgFadeBox.Text = FormatAttentionLayoutPercent(attentionBgFade);
         editorPanel.Children.Add(
             BuildAdminTextField(
@@ -146,7 +146,7 @@ public partial class MainWindow
                 false,
                 adminAttentionBgFadeBox));
 
-        adminAttentionCtaBgBox = BuildAdminTextBox(9, false);
+        adminAttentionCtaBgBox = BuildAdminTextBox(DeliberateMoveDistancePx, false);
         adminAttentionCtaBgBox.Text = attentionCtaBgColor;
         editorPanel.Children.Add(
             BuildAdminTextField(
@@ -154,7 +154,7 @@ public partial class MainWindow
                 false,
                 adminAttentionCtaBgBox));
 
-        adminAttentionCtaTextColorBox = BuildAdminTextBox(9, false);
+        adminAttentionCtaTextColorBox = BuildAdminTextBox(DeliberateMoveDistancePx, false);
         adminAttentionCtaTextColorBox.Text = attentionCtaTextColor;
         editorPanel.Children.Add(
             BuildAdminTextField(

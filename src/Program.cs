@@ -203,12 +203,8 @@ namespace BellaDex
                     adminSpeedPresetCycleText.Text = tip;
                 }
 
-                // TextChanged is raised by hand so that the motion cycle slider and the handlers
-                // listening on the hidden box pick up the new value.
-                if (adminMotionSpeedBox != null)
-                {
-                    adminMotionSpeedBox.RaiseEvent(new RoutedEventArgs(TextBoxBase.TextChangedEvent));
-                }
+                // The motion cycle slider follows the preset.
+                UpdateLabeledSliderValue(SliderMotionCycleLabel, cycSeed);
             };
             displayPanel.Children.Add(BuildLabeledElement("Vitesse", adminSpeedPresetBox, "motion"));
 
