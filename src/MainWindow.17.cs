@@ -89,7 +89,8 @@ namespace BellaDex
         }
 
         /// <summary>
-        /// Rank active products against quiz answers. For each active product count the answered
+        /// Rank active products against quiz answers; a hidden one (placement "hidden") is never
+        /// proposed. For each active product count the answered
         /// attributes it matches; score = sum of weights (or 1 per match). When weights is null or missing
         /// a key, every match counts 1. Sort by score desc, then name asc, then keep the first limit
         /// entries when limit is positive. Products with zero matches are dropped.
@@ -103,7 +104,7 @@ namespace BellaDex
             for (int i = 0; i < items.Count; i++)
             {
                 DemoProduct p = items[i];
-                if (p == null || !p.IsActive) continue;
+                if (p == null || !p.IsActive || IsHiddenProduct(p)) continue;
                 RecoResult r = new RecoResult();
                 r.Product = p;
                 r.Score = 0.0;

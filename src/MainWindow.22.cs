@@ -289,11 +289,13 @@ namespace BellaDex
             CloseVisitorOverlays();
 
             // The rest target depends on four settings together. AttractLoop and CategoryHome each
-            // have their own screen, and every other result falls back to the explore view.
+            // have their own screen, and every other result falls back to the explore view. The
+            // breadcrumb then follows the screen shown, whoever called.
             KioskState rest = RestStateFor(mainPage, homeCategoriesEnabled, idleReturnEnabled, attentionSlideEnabled);
-            if (rest == KioskState.AttractLoop) { ShowIdle(); return; }
-            if (rest == KioskState.CategoryHome) { ShowCategoryHome(); return; }
-            ShowExplore();
+            if (rest == KioskState.AttractLoop) ShowIdle();
+            else if (rest == KioskState.CategoryHome) ShowCategoryHome();
+            else ShowExplore();
+            UpdateBreadcrumb();
         }
 
         /// <summary>

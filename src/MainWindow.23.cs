@@ -182,6 +182,8 @@ namespace BellaDex
         private void EnterCategory(string familyKey)
         {
             currentCategoryFilter = familyKey ?? "";
+            // The visit starts with this tap, so its first event already carries the session id.
+            StartVisitorSession();
             TrackEvent("category_opened", "category", currentCategoryFilter, 0, null);
             categoryLayer.Visibility = Visibility.Collapsed;
             ShowExplore();

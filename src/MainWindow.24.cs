@@ -314,7 +314,7 @@ namespace BellaDex {
                 // Marking the touch handled keeps WPF from turning it into a promoted mouse press,
                 // which would run moveTo a second time for the same contact.
                 moveTo(e.GetTouchPoint(track).Position.X); lastActivity = DateTime.Now; e.Handled = true; };
-            track.TouchMove += (s, e) => { if (track.IsMouseCaptured) {
+            track.TouchMove += (s, e) => { if (track.AreAnyTouchesCaptured) {
                 moveTo(e.GetTouchPoint(track).Position.X); e.Handled = true; } };
             track.TouchUp += (s, e) => { track.ReleaseTouchCapture(e.TouchDevice); };
             root.Children.Add(track);

@@ -17,7 +17,8 @@ namespace BellaDex
         private const double AdminPreviewProductBaseWidth = 614.4;
         private const double ExpectedProductCenterY = 0.5;
         private const double DefaultPricePopoutX = 0.3;
-        private const double DefaultPriceBannerBottomMargin = 0.06;
+        // The default banner (y 1212-1296 of 1440) ends above the carousel dots (productNavDots, from y 1317).
+        private const double DefaultPriceBannerBottomMargin = 0.1;
         private Image adminPreviewProductImage;
         private Canvas adminPreviewGridCanvas;
         private Border adminPreviewProductCenterVerticalGuide;

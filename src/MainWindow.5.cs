@@ -563,17 +563,23 @@ namespace BellaDex
             HookUsageProbe();
             PreviewKeyDown += OnPreviewKeyDown;
             PreviewMouseDown += OnUserInteraction;
+            // The release of a mouse press that woke the kiosk does not act on the screen it shows.
+            PreviewMouseUp += delegate(object sender, MouseButtonEventArgs e)
+            {
+                if (wakeMouseReleasePending && !IsPromotedFromTouch(e)) { wakeMouseReleasePending = false; e.Handled = true; }
+            };
             PreviewMouseMove += OnUserMouseMove;
             PreviewTouchDown += delegate(object sender, TouchEventArgs e)
             {
                 // Taps are logged as usage only while the admin layer is hidden. Any touch still
-                // reactivates the kiosk.
+                // reactivates the kiosk; a touch that woke it is handled, so WPF promotes no mouse
+                // press or release from it onto the screen it shows.
                 if (adminLayer == null || adminLayer.Visibility != Visibility.Visible)
                 {
                     NoteTap(e.GetTouchPoint(this).Position);
                     NoteWakeSource(isIdle ? OpenSourceSlide : "page");
                 }
-                ActivateFromInteraction();
+                if (ActivateFromInteraction()) e.Handled = true;
             };
         }
 
@@ -792,8 +798,7 @@ namespace BellaDex
         /// <summary>
         /// Windows events that record a cause or bring the kiosk back: sleep and resume, session
         /// lock and unlock (logged), and network availability (flaps, confirmed losses for the
-        /// hub). The SystemEvents session end is hooked in ConfigureWindow; WPF's own session end
-        /// is hooked here too, because it may close the window before SystemEvents is told.
+        /// hub). The SystemEvents session end is hooked in ConfigureWindow.
         /// SystemEvents and NetworkChange hold their handlers statically, so they are removed
         /// when the window closes.
         /// </summary>
@@ -804,13 +809,11 @@ namespace BellaDex
                 Microsoft.Win32.SystemEvents.PowerModeChanged += OnPowerModeChanged;
                 Microsoft.Win32.SystemEvents.SessionSwitch += OnSessionSwitch;
                 System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
-                if (Application.Current != null) Application.Current.SessionEnding += OnApplicationSessionEnding;
                 Closed += delegate
                 {
                     Microsoft.Win32.SystemEvents.PowerModeChanged -= OnPowerModeChanged;
                     Microsoft.Win32.SystemEvents.SessionSwitch -= OnSessionSwitch;
                     System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged -= OnNetworkAvailabilityChanged;
-                    if (Application.Current != null) Application.Current.SessionEnding -= OnApplicationSessionEnding;
                 };
             }
             catch (Exception ex) { LogLine("[BellaDex] HookPresenceEvents : " + ex.Message); }
@@ -843,15 +846,10 @@ namespace BellaDex
             lock (presenceLock) { WriteRunningSentinel(); }
             if (deepSleepActive) SetThreadExecutionState(EsContinuous | EsSystemRequired);
             else KeepSystemAwake();
+            // Apres une reprise, pas de nouvelle veille machine avant MachineSuspendRetryMinutes.
+            lastMachineSuspendAt = DateTime.Now;
             UpdateDeepSleepState();
             ReportCheckInAsync();
-        }
-
-        private void OnApplicationSessionEnding(object sender, SessionEndingCancelEventArgs e)
-        {
-            // WPF ferme ensuite la fenetre : la fermeture doit aboutir et garder la cause "arret".
-            allowClose = true;
-            RecordExitCause(ExitCauseShutdown, "Fin de session Windows : " + e.ReasonSessionEnding, true);
         }
 
         private void OnSessionSwitch(object sender, Microsoft.Win32.SessionSwitchEventArgs e)
@@ -950,11 +948,13 @@ namespace BellaDex
                 NoteTap(e.GetPosition(this));
                 NoteWakeSource(isIdle ? OpenSourceSlide : "page");
             }
-            ActivateFromInteraction();
+            wakeMouseReleasePending = ActivateFromInteraction();
         }
 
         // Derniere position de la souris, pour mesurer chaque deplacement.
         private Point? lastMousePosition;
+        // L'appui souris courant a reveille la borne : son relachement est ignore.
+        private bool wakeMouseReleasePending;
 
         // Evenement souris synthetise par WPF a partir d'un toucher (deja traite par PreviewTouchDown).
         private static bool IsPromotedFromTouch(MouseEventArgs e)
@@ -1043,8 +1043,9 @@ namespace BellaDex
         /// <summary>
         /// Any visitor input (touch, click, key, deliberate mouse move): it restarts the inactivity
         /// delay, wakes a sleeping screen or the attract loop, and holds the product rotation.
+        /// Returns true when the input woke the kiosk.
         /// </summary>
-        private void ActivateFromInteraction()
+        private bool ActivateFromInteraction()
         {
             DateTime now = DateTime.Now;
             lastActivity = now;
@@ -1052,13 +1053,15 @@ namespace BellaDex
             if (kioskState == KioskState.ScreenSleep)
             {
                 // "Une interaction (souris, tactile) réveille la borne 10 minutes."
-                deepSleepOverrideUntil = now.AddMinutes(10);
+                deepSleepOverrideUntil = now.AddMinutes(DeepSleepWakeMinutes);
                 HandleKioskEvent(KioskEvent.ScreenSleepEnd);
-                return;
+                return true;
             }
-            if (adminLayer != null && adminLayer.Visibility == Visibility.Visible) return;
-            if (isIdle) HandleKioskEvent(KioskEvent.TouchOrClick);
+            if (adminLayer != null && adminLayer.Visibility == Visibility.Visible) return false;
+            bool woke = isIdle;
+            if (woke) HandleKioskEvent(KioskEvent.TouchOrClick);
             if (kioskState == KioskState.ProductBrowse) PauseExploreRotationForInteraction();
+            return woke;
         }
 
         /// <summary>

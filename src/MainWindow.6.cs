@@ -162,6 +162,7 @@ namespace BellaDex
                         // attribute the visit to the guide.
                         pendingOpenSource = OpenSourceReco;
                         SelectProduct(idx, true);
+                        PauseExploreRotationForInteraction();
                     }
                 };
                 s.Children.Add(open);

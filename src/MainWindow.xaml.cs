@@ -775,6 +775,8 @@ namespace BellaDex
         {
             List<AttributeRef> questions = RecoQuestions();
             recoContent.Children.Clear();
+            // The redraw is the visible effect of the tap that asked for it (answer, back, restart).
+            NoteUiEffect();
             // Once the index passes the last question, the results replace the question view.
             if (recoIndex >= questions.Count)
             {
