@@ -560,8 +560,9 @@ namespace BellaDex
                 centerY = hubVisualY;
                 scale = ClampDouble(hubVisualW / 0.24, 0.25, 2.8);
             }
-            // Only the detail image is placed on the fitted scene rect. Centre values are
-            // fractions of that rect. Other images are only resized.
+            // Only the detail image is placed on the fitted scene rect. Its X and Y are fractions
+            // of that rect for its top-left corner, as in the admin previews. Other images are
+            // only resized.
             if (object.ReferenceEquals(image, detailImage) && exploreProductCanvas != null)
             {
                 double canvasWidth = exploreProductCanvas.ActualWidth > 0 ? exploreProductCanvas.ActualWidth : ActualWidth;

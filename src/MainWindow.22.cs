@@ -621,7 +621,7 @@ namespace BellaDex
             // Mouse and touch both log a line and return to the configured rest screen through
             // EnterRestState.
             back.MouseLeftButtonUp += delegate { LogLine("[BellaDex] Accueil gammes : retour a la page principale."); EnterRestState(); };
-            back.TouchUp += delegate { LogLine("[BellaDex] Accueil gammes : retour a la page principale (tactile)."); EnterRestState(); }; // tactile
+            back.TouchUp += delegate(object s, TouchEventArgs e) { LogLine("[BellaDex] Accueil gammes : retour a la page principale (tactile)."); EnterRestState(); e.Handled = true; }; // tactile
             cl.Children.Add(back);
 
             // Canvas du layout managé, caché par défaut

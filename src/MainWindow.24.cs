@@ -37,7 +37,7 @@ namespace BellaDex {
             // A null onTap is allowed: the item is still drawn and still records activity when
             // tapped.
             b.MouseLeftButtonUp += (s, e) => { if (onTap != null) onTap(); lastActivity = DateTime.Now; };
-            b.TouchUp += (s, e) => { if (onTap != null) onTap(); lastActivity = DateTime.Now; };
+            b.TouchUp += (s, e) => { if (onTap != null) onTap(); lastActivity = DateTime.Now; e.Handled = true; };
             return b;
         }
 
@@ -228,9 +228,10 @@ namespace BellaDex {
                 lastActivity = DateTime.Now;
                 NoteUiEffect();
             };
-            // Both the mouse and touch handlers call flip.
+            // Both the mouse and touch handlers call flip. The touch is marked handled so WPF
+            // promotes no mouse release from it, which would flip the toggle back.
             shell.MouseLeftButtonUp += (s, e) => flip();
-            shell.TouchUp += (s, e) => flip();
+            shell.TouchUp += (s, e) => { flip(); e.Handled = true; };
             return shell;
         }
 

@@ -243,7 +243,7 @@ namespace BellaDex
                     NoteUiEffect();
                 };
                 dot.MouseLeftButtonUp += delegate(object s, MouseButtonEventArgs ev) { pick(); };
-                dot.TouchUp += delegate(object s, TouchEventArgs ev) { pick(); };
+                dot.TouchUp += delegate(object s, TouchEventArgs ev) { pick(); ev.Handled = true; };
                 stackPanel.Children.Add(dot);
             }
             return stackPanel;
@@ -275,7 +275,7 @@ namespace BellaDex
                 segments[i] = segment;
                 labels[i] = label;
                 segment.MouseLeftButtonUp += delegate(object s, MouseButtonEventArgs ev) { select(captured); this.lastActivity = DateTime.Now; NoteUiEffect(); };
-                segment.TouchUp += delegate(object s, TouchEventArgs ev) { select(captured); this.lastActivity = DateTime.Now; NoteUiEffect(); };
+                segment.TouchUp += delegate(object s, TouchEventArgs ev) { select(captured); this.lastActivity = DateTime.Now; NoteUiEffect(); ev.Handled = true; };
                 row.Children.Add(segment);
             }
             select(selectedIndex);
@@ -334,7 +334,7 @@ namespace BellaDex
             // pick is a RoutedEventHandler that ignores its arguments, so it is invoked with nulls
             // from both mouse and touch input.
             tile.MouseLeftButtonUp += delegate(object s, MouseButtonEventArgs ev) { pick(null, null); };
-            tile.TouchUp += delegate(object s, TouchEventArgs ev) { pick(null, null); };
+            tile.TouchUp += delegate(object s, TouchEventArgs ev) { pick(null, null); ev.Handled = true; };
             return tile;
         }
 
@@ -495,7 +495,9 @@ namespace BellaDex
                     break;
                 case "VAGUE DE COULEUR":
                     // Arc-en-ciel qui défile horizontalement au fil de la phase.
+                    // Wrapped into [0,1): a negative hue would read as the gradient sentinel.
                     hue = nx * 0.9 - phase * 0.6;
+                    hue -= Math.Floor(hue);
                     lum = 1.0;
                     break;
                 case "PLEIN ÉCLAIRAGE":

@@ -47,8 +47,9 @@ namespace BellaDex
             };
             track.PreviewTouchMove += delegate(object s, TouchEventArgs e)
             {
-                // No drag flag is needed for touch: only the captured finger's moves reach here
-                // between down and up.
+                // Only a finger captured by its press on the track moves the cursor; one that
+                // touched down elsewhere and slides across the track does not.
+                if (!track.AreAnyTouchesCaptured) return;
                 moveTo(e.GetTouchPoint(track).Position.X);
                 e.Handled = true;
             };
@@ -97,6 +98,8 @@ namespace BellaDex
             };
             hit.PreviewTouchMove += delegate(object s, TouchEventArgs e)
             {
+                // As on a band track, only a finger pressed on this band sets its value.
+                if (!hit.AreAnyTouchesCaptured) return;
                 setFrom(e.GetTouchPoint(swarmEqStage).Position.Y);
                 e.Handled = true;
             };
@@ -213,7 +216,7 @@ namespace BellaDex
                     NoteUiEffect();
                 };
                 row.MouseLeftButtonUp += delegate { pick(); };
-                row.TouchUp += delegate { pick(); };
+                row.TouchUp += delegate(object s, TouchEventArgs e) { pick(); e.Handled = true; };
                 presets.Children.Add(row);
             }
             presets.Children.Add(new TextBlock

@@ -504,7 +504,7 @@ namespace BellaDex
             TextBlock closeText = new TextBlock { Text = "Quitter la démo  ✕", Foreground = Solid("#FFFFFF"), FontSize = 12, FontWeight = FontWeights.Bold };
             close.Child = closeText;
             close.MouseLeftButtonUp += delegate { HideSwarmSim(); };
-            close.TouchUp += delegate { HideSwarmSim(); };
+            close.TouchUp += delegate(object s, System.Windows.Input.TouchEventArgs e) { HideSwarmSim(); e.Handled = true; };
             Grid.SetColumn(close, 2); top.Children.Add(close);
             Grid.SetRow(top, 0);
             swarmSimLayer.Children.Add(top);
@@ -634,7 +634,7 @@ namespace BellaDex
             head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             TextBlock back = new TextBlock { Text = "←", Foreground = Solid("#FFFFFF"), FontSize = 22, Margin = new Thickness(0, 2, 18, 0), Cursor = System.Windows.Input.Cursors.Hand };
             back.MouseLeftButtonUp += delegate { RenderSwarmHome(); };
-            back.TouchUp += delegate { RenderSwarmHome(); };
+            back.TouchUp += delegate(object s, System.Windows.Input.TouchEventArgs e) { RenderSwarmHome(); e.Handled = true; };
             Grid.SetColumn(back, 0); head.Children.Add(back);
             StackPanel titleBox = new StackPanel();
             TextBlock titleText = new TextBlock { Text = title, FontSize = 21, FontWeight = FontWeights.Bold, Foreground = Solid("#FFFFFF") };
@@ -730,7 +730,7 @@ namespace BellaDex
                 });
                 item.Child = row;
                 item.MouseLeftButtonUp += delegate { swarmMacroGroup = key; RenderSwarmMacros(); };
-                item.TouchUp += delegate { swarmMacroGroup = key; RenderSwarmMacros(); };
+                item.TouchUp += delegate(object s, System.Windows.Input.TouchEventArgs e) { swarmMacroGroup = key; RenderSwarmMacros(); e.Handled = true; };
                 list.Children.Add(item);
             }
             left.Child = list;

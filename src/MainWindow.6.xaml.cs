@@ -121,7 +121,7 @@ namespace BellaDex {
                 // Both mouse and touch release open the device, so the card works on the touch
                 // screen as well as with a mouse.
                 card.MouseLeftButtonUp += (_, __) => OpenSwarmDevice(dev);
-                card.TouchUp += (_, __) => OpenSwarmDevice(dev);
+                card.TouchUp += (_, e) => { OpenSwarmDevice(dev); e.Handled = true; };
                 card.MouseEnter += (_, __) => card.Background = Solid("#1B222A");
                 card.MouseLeave += (_, __) => card.Background = Solid(SwPanel);
             }
@@ -199,7 +199,7 @@ namespace BellaDex {
                 Margin = new Thickness(0, 2, 18, 0), Cursor = Cursors.Hand
             };
             back.MouseLeftButtonUp += (_, __) => RenderSwarmHome();
-            back.TouchUp += (_, __) => RenderSwarmHome();
+            back.TouchUp += (_, e) => { RenderSwarmHome(); e.Handled = true; };
             Grid.SetColumn(back, 0);
             bar.Children.Add(back);
 
@@ -254,10 +254,12 @@ namespace BellaDex {
                 // Record the tap as user activity.
                 lastActivity = DateTime.Now;
             };
-            dolby.TouchUp += (_, __) => {
+            // Handled, so no promoted mouse release flips the state a second time.
+            dolby.TouchUp += (_, e) => {
                 swarmDolbyOn = !swarmDolbyOn;
                 RenderSwarmDevice(swarmSimSection);
                 lastActivity = DateTime.Now;
+                e.Handled = true;
             };
             Grid.SetColumn(dolby, 2);
             var divider = new Border { Width = 1, Background = Solid(SwLine),
@@ -285,7 +287,8 @@ namespace BellaDex {
             profile.Children.Add(swarmSimProfileLabel);
             profile.Children.Add(BuildSwarmProfileBadge(swarmSimProfile, 34));
             profile.MouseLeftButtonUp += (_, __) => ToggleSwarmProfileMenu();
-            profile.TouchUp += (_, __) => ToggleSwarmProfileMenu();
+            // Handled, so the promoted mouse release does not land on the new overlay and close it.
+            profile.TouchUp += (_, e) => { ToggleSwarmProfileMenu(); e.Handled = true; };
             Grid.SetColumn(profile, 4);
             bar.Children.Add(profile);
             return bar;
@@ -329,7 +332,7 @@ namespace BellaDex {
             // outside the panel reaches this border and closes the menu.
             var dim = new Border { Background = Brushes.Transparent };   // capture le reste du clic
             dim.MouseLeftButtonUp += (_, __) => ToggleSwarmProfileMenu();
-            dim.TouchUp += (_, __) => ToggleSwarmProfileMenu();
+            dim.TouchUp += (_, e) => { ToggleSwarmProfileMenu(); e.Handled = true; };
             swarmSimProfileMenu.Children.Add(dim);
             var panel = new Border {
                 Background = Solid("#12161B"), BorderBrush = Solid(SwLine),
@@ -376,11 +379,12 @@ namespace BellaDex {
                     RenderSwarmDevice(swarmSimSection);
                     lastActivity = DateTime.Now;
                 };
-                row.TouchUp += (_, __) => {
+                row.TouchUp += (_, e) => {
                     swarmSimProfile = captured;
                     ToggleSwarmProfileMenu();
                     RenderSwarmDevice(swarmSimSection);
                     lastActivity = DateTime.Now;
+                    e.Handled = true;
                 };
                 list.Children.Add(row);
             }
@@ -438,9 +442,10 @@ namespace BellaDex {
                     swarmSimGlobal = "";
                     RenderSwarmDevice(captured);
                 };
-                item.TouchUp += (_, __) => {
+                item.TouchUp += (_, e) => {
                     swarmSimGlobal = "";
                     RenderSwarmDevice(captured);
+                    e.Handled = true;
                 };
                 items.Children.Add(item);
             }

@@ -611,7 +611,7 @@ namespace BellaDex
             var underline = new Border { Height = 2, Background = active ? Solid("#AD3CCF") : Brushes.Transparent };
             tab.Children.Add(underline);
             tab.MouseLeftButtonUp += (s, e) => { if (onTap != null) onTap(); lastActivity = DateTime.Now; };
-            tab.TouchUp += (s, e) => { if (onTap != null) onTap(); lastActivity = DateTime.Now; };
+            tab.TouchUp += (s, e) => { if (onTap != null) onTap(); lastActivity = DateTime.Now; e.Handled = true; };
             return tab;
         }
 
@@ -677,7 +677,7 @@ namespace BellaDex
             {
                 var back = new TextBlock { Text = "‹", Foreground = Solid("#FFFFFF"), FontSize = 20, Margin = new Thickness(0, -4, 12, 0), Cursor = Cursors.Hand };
                 back.MouseLeftButtonUp += (s, e) => { swarmHallDetail = ""; RenderSwarmDevice(swarmSimSection); };
-                back.TouchUp += (s, e) => { swarmHallDetail = ""; RenderSwarmDevice(swarmSimSection); };
+                back.TouchUp += (s, e) => { swarmHallDetail = ""; RenderSwarmDevice(swarmSimSection); e.Handled = true; };
                 Grid.SetColumn(back, 0);
                 header.Children.Add(back);
             }
@@ -759,7 +759,7 @@ namespace BellaDex
                     row.Children.Add(value);
                     var line = new Border { Padding = new Thickness(0, 12, 0, 12), Background = Brushes.Transparent, Cursor = Cursors.Hand, BorderBrush = Solid(SwLine), BorderThickness = new Thickness(0, 0, 0, 1), Child = row };
                     line.MouseLeftButtonUp += (s, e) => { swarmHallDetail = key; RenderSwarmDevice(swarmSimSection); };
-                    line.TouchUp += (s, e) => { swarmHallDetail = key; RenderSwarmDevice(swarmSimSection); };
+                    line.TouchUp += (s, e) => { swarmHallDetail = key; RenderSwarmDevice(swarmSimSection); e.Handled = true; };
                     content.Children.Add(line);
                 }
             }

@@ -603,12 +603,15 @@ namespace BellaDex
             // frame settings.
             layer.SizeChanged += (s, e) => ApplyModalFrame(comparatorCard, layer.ActualWidth, layer.ActualHeight, cmpFrameManaged, cmpFrameX, cmpFrameY, cmpFrameW, cmpFrameH);
             layer.Children.Add(abBox);
-            StackPanel frame = new StackPanel();
+            // A DockPanel, not a StackPanel: the last child, the scroll viewer, gets the card's
+            // remaining height, so tall content scrolls instead of being clipped.
+            DockPanel frame = new DockPanel();
             abBox.Child = frame;
 
             Grid head = new Grid();
             head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            DockPanel.SetDock(head, Dock.Top);
             frame.Children.Add(head);
             comparatorTitle = new TextBlock { Foreground = Solid("#FFFFFF"), FontSize = 34, FontWeight = FontWeights.Bold };
             head.Children.Add(comparatorTitle);
@@ -626,13 +629,15 @@ namespace BellaDex
             close.Click += delegate { HideComparator(); };
             head.Children.Add(close);
 
-            frame.Children.Add(new TextBlock
+            TextBlock intro = new TextBlock
             {
                 Text = "Chaque produit empile ses fonctionnalités : les fonctions de base en bas, celles qui s'ajoutent en haut. Plus un produit est complet, plus sa pile est haute. Triés par prix conseillé (gauche → droite).",
                 Foreground = Solid("#C9B8F0"), FontSize = PriceFontSmall,
                 TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0, 4, 0, 18)
-            });
+            };
+            DockPanel.SetDock(intro, Dock.Top);
+            frame.Children.Add(intro);
 
             ScrollViewer scroll = new ScrollViewer
             {
@@ -692,12 +697,14 @@ namespace BellaDex
             layer.SizeChanged += (s, e) => ApplyModalFrame(recoCard, layer.ActualWidth, layer.ActualHeight, recoFrameManaged, recoFrameX, recoFrameY, recoFrameW, recoFrameH);
             layer.Children.Add(box);
 
-            StackPanel col = new StackPanel();
+            // As in the comparator, the scroll viewer fills the rest of the card.
+            DockPanel col = new DockPanel();
             box.Child = col;
 
             Grid head = new Grid();
             head.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             head.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            DockPanel.SetDock(head, Dock.Top);
             col.Children.Add(head);
 
             StackPanel titles = new StackPanel();
