@@ -339,6 +339,10 @@ namespace BellaDex
 
         // --- Identite et synchronisation par borne ---
 
+        // Set when store.json exists but could not be read at start: this session saves nothing
+        // over it, so its identity, store name, tokens and policy are there at the next start.
+        private bool kioskIdentityUnreadable;
+
         private string GetStoreIdentityPath()
         {
             return Path.Combine(dataDir, "config", "store.json");
@@ -412,11 +416,12 @@ namespace BellaDex
             catch (Exception ex)
             {
                 LogLine("[BellaDex] LoadKioskIdentity : " + ex.Message);
+                kioskIdentityUnreadable = string.IsNullOrEmpty(kioskId) && File.Exists(GetStoreIdentityPath());
             }
 
             // Identity and device token are generated after loading so an unreadable or partial
             // store.json still yields a usable identity; the file is saved only if something was
-            // created.
+            // created, and never over a store.json that could not be read.
             bool changed = false;
             if (string.IsNullOrEmpty(kioskId))
             {
@@ -443,6 +448,7 @@ namespace BellaDex
 
         private void SaveKioskIdentityLocked()
         {
+            if (kioskIdentityUnreadable) return;
             try
             {
                 string folder = Path.Combine(dataDir, "config");

@@ -271,8 +271,8 @@ namespace BellaDex
                     }
                     else if (string.Equals(parts[0], "attrVal", StringComparison.OrdinalIgnoreCase))
                     {
-                        // attrVal  attrKey  value  Label
-                        if (parts.Length >= 5)
+                        // attrVal  attrKey  value  Label  [Order]
+                        if (parts.Length >= 4)
                         {
                             var ar = FindAttributeRef(SafeTrim(parts[1]), true);
                             if (ar != null)

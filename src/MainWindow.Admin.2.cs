@@ -522,7 +522,9 @@ namespace BellaDex
                     string copiedFile = CopyOrKeepAsset(rawFileName, audioDir, null, Slug(productName) + "-audio-" + (i + 1), false, "Audio produit");
                     if (!String.IsNullOrWhiteSpace(copiedFile)) fileName = copiedFile;
                 }
-                catch (Exception ex) { LogLine("[BellaDex] BuildAudioDemosFromAdminTracks : " + ex.Message); fileName = rawFileName; }
+                // Only a name that matches no file is kept as typed; an oversize file or a failed
+                // copy stops the save with its message, as for the video.
+                catch (Exception ex) when (!File.Exists(rawFileName) && !File.Exists(Path.Combine(audioDir, rawFileName))) { LogLine("[BellaDex] BuildAudioDemosFromAdminTracks : " + ex.Message); fileName = rawFileName; }
                 // Default titles count only the tracks kept, so blank rows do not leave gaps in
                 // "Demo audio 1", "Demo audio 2".
                 list.Add(new AudioDemo(DefaultIfBlank(track.Title, "Demo audio " + (list.Count + 1)), fileName, DefaultIfBlank(track.Description, "Audio local")));

@@ -828,6 +828,9 @@ namespace BellaDex
                             + ") : nouvelle tentative dans ~" + retryAfter + " s.");
                         PostRemoteUpdateStatus("Mise à jour en file d'attente (le serveur régule les téléchargements)…");
                         ScheduleDeferredUpdateRetry(retryAfter);
+                        // The refused slot ends this pass: nothing is downloaded and the queued
+                        // status stands until the retry.
+                        return;
                     }
 
                     // The app update takes precedence: when a newer version is offered, content is
